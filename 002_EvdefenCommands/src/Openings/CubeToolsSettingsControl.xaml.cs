@@ -1,0 +1,6 @@
+namespace Evdefen.Commands.Openings
+{
+    public partial class CubeToolsSettingsControl
+    {
+    }
+}

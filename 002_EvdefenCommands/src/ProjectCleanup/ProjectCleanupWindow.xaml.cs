@@ -1,0 +1,6 @@
+namespace Evdefen.Commands.ProjectCleanup
+{
+    partial class ProjectCleanupWindow
+    {
+    }
+}

@@ -6,10 +6,13 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>A stand-in document: it holds the elements that a test (or RevitHost) adds.</summary>
-    public class Document
+    public partial class Document
     {
         private readonly Dictionary<ElementId, Element> _elements = new Dictionary<ElementId, Element>();
         private int _nextId = 100000;
+        private Autodesk.Revit.Creation.Document _create;
+
+        public Autodesk.Revit.Creation.Document Create { get { return _create ?? (_create = new Autodesk.Revit.Creation.Document(this)); } }
 
         /// <summary>Adds an element, giving it an id and a unique id; used by tests and the stand-in's Create methods.</summary>
         internal T Add<T>(T element) where T : Element

@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
     /// An element of a stand-in document. Tests and RevitHost build models through the internal members;
     /// the add-in sees the public ones.
     /// </summary>
-    public class Element
+    public partial class Element
     {
         internal readonly List<Parameter> ParameterList = new List<Parameter>();
 

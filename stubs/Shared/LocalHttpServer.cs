@@ -137,6 +137,25 @@ namespace Evdefen.Stubs
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
         }
 
+        public static object Field(Dictionary<string, object> source, string key)
+        {
+            object value;
+            return source != null && source.TryGetValue(key, out value) ? value : null;
+        }
+
+        public static string Text(Dictionary<string, object> source, string key)
+        {
+            object value = Field(source, key);
+            return value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>A whole number from a JSON field; 0 when it is absent or not a whole number.</summary>
+        public static long Number(Dictionary<string, object> source, string key)
+        {
+            long value;
+            return long.TryParse(Text(source, key), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out value) ? value : 0;
+        }
+
         /// <summary>ISO 8601 UTC with an offset, as the real services write dates.</summary>
         public static string Iso(DateTime time)
         {

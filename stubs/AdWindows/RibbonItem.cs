@@ -3,5 +3,10 @@ namespace Autodesk.Windows
 {
     public class RibbonItem
     {
+        public string Id { get; set; }
+
+        public string Text { get; set; }
+
+        public bool ShowText { get; set; } = true;
     }
 }

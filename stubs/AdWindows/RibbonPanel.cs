@@ -3,5 +3,8 @@ namespace Autodesk.Windows
 {
     public class RibbonPanel
     {
+        public RibbonPanelSource Source { get; set; }
+
+        public bool IsVisible { get; set; } = true;
     }
 }

@@ -3,5 +3,9 @@ namespace Autodesk.Revit.UI
 {
     public enum ExternalEventRequest
     {
+        Accepted,
+        Pending,
+        Denied,
+        TimedOut
     }
 }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.UI
 {
     public interface IDockablePaneProvider
     {
+        void SetupDockablePane(DockablePaneProviderData data);
     }
 }

@@ -3,5 +3,8 @@ namespace Autodesk.Revit.UI
 {
     public interface IExternalApplication
     {
+        Result OnStartup(UIControlledApplication application);
+
+        Result OnShutdown(UIControlledApplication application);
     }
 }

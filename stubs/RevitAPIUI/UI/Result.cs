@@ -3,5 +3,8 @@ namespace Autodesk.Revit.UI
 {
     public enum Result
     {
+        Succeeded,
+        Cancelled,
+        Failed
     }
 }

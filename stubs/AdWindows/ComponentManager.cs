@@ -5,12 +5,13 @@ namespace Autodesk.Windows
 {
     public static class ComponentManager
     {
-        private static RibbonControl _ribbon;
+        // Kept as object so the class (and its event) loads where WPF does not exist.
+        private static object _ribbon;
 
         /// <summary>The one ribbon, made on first use.</summary>
         public static RibbonControl Ribbon
         {
-            get { return _ribbon ?? (_ribbon = new RibbonControl()); }
+            get { return (RibbonControl)(_ribbon ?? (_ribbon = new RibbonControl())); }
         }
 
         /// <summary>Raised when a ribbon item runs; the args carry the item in their Item property.</summary>

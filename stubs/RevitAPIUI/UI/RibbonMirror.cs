@@ -15,8 +15,15 @@ namespace Autodesk.Revit.UI
         internal static void Tab(RecordedTab tab)
         {
             var mirror = new Autodesk.Windows.RibbonTab { Id = tab.Name, Name = tab.Name, Title = tab.Name };
-            ComponentManager.Ribbon.Tabs.Add(mirror);
+            // The tab's panels and items are mirrored even when the ribbon itself (WPF) cannot load.
             tab.Mirror = mirror;
+            AddToRibbon(mirror);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void AddToRibbon(Autodesk.Windows.RibbonTab tab)
+        {
+            ComponentManager.Ribbon.Tabs.Add(tab);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

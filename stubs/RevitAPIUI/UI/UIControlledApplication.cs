@@ -23,8 +23,6 @@ namespace Autodesk.Revit.UI
         /// <summary>What the ribbon calls built (tabs, panels, items); see RibbonRecord.Write.</summary>
         internal RibbonRecord Ribbon { get { return _application.Ribbon; } }
 
-        public IntPtr MainWindowHandle { get { return _application.MainWindowHandle; } }
-
         /// <summary>The session's Idling event; handlers get the UIApplication as sender.</summary>
         public event EventHandler<IdlingEventArgs> Idling
         {

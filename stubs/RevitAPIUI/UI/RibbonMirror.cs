@@ -1,5 +1,4 @@
 // Stand-in for the host's API, written from the add-in's calls.
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Autodesk.Windows;
 

@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class GeometryObject
     {
+        /// <summary>A copy moved by the transform; the stand-in's geometry classes override it.</summary>
+        internal virtual GeometryObject Transformed(Transform transform)
+        {
+            return this;
+        }
     }
 }

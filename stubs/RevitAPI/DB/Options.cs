@@ -3,5 +3,11 @@ namespace Autodesk.Revit.DB
 {
     public class Options
     {
+        /// <summary>Whether faces, edges and curves of the returned geometry carry references.</summary>
+        public bool ComputeReferences { get; set; }
+
+        public bool IncludeNonVisibleObjects { get; set; }
+
+        public View View { get; set; }
     }
 }

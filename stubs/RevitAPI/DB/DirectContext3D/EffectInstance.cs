@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB.DirectContext3D
 {
     public class EffectInstance
     {
+        public EffectInstance(VertexFormatBits bits) { Bits = bits; }
+
+        internal VertexFormatBits Bits { get; }
     }
 }

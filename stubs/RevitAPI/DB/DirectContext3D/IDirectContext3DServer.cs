@@ -1,7 +1,33 @@
 // Stand-in for the host's API, written from the add-in's calls.
+using System;
+
 namespace Autodesk.Revit.DB.DirectContext3D
 {
+    /// <summary>A server that draws into views; the host asks it whether and what to draw.</summary>
     public interface IDirectContext3DServer
     {
+        Guid GetServerId();
+
+        Autodesk.Revit.DB.ExternalService.ExternalServiceId GetServiceId();
+
+        string GetName();
+
+        string GetVendorId();
+
+        string GetDescription();
+
+        string GetApplicationId();
+
+        string GetSourceId();
+
+        bool UsesHandles();
+
+        bool UseInTransparentPass(View view);
+
+        bool CanExecute(View view);
+
+        Outline GetBoundingBox(View view);
+
+        void RenderScene(View view, DisplayStyle displayStyle);
     }
 }

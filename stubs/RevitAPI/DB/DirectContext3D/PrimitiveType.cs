@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
 {
     public enum PrimitiveType
     {
+        LineList,
+        TriangleList
     }
 }

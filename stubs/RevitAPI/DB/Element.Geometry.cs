@@ -71,7 +71,8 @@ namespace Autodesk.Revit.DB
         public GeometryObject GetGeometryObjectFromReference(Reference reference)
         {
             if (reference == null || reference.GeometryObject == null) return null;
-            if (reference.Element != this && (reference.Element == null || reference.Element.Id != Id)) return null;
+            var owner = reference.Element;
+            if (owner != this && (owner == null || owner.Document != Document || owner.Id != Id)) return null;
             return reference.GeometryObject;
         }
 

@@ -5,6 +5,6 @@ namespace Autodesk.Revit.DB
     {
         internal LocationPoint(XYZ point) { Point = point; }
 
-        public XYZ Point { get; }
+        public XYZ Point { get; internal set; }
     }
 }

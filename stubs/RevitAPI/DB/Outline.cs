@@ -9,9 +9,9 @@ namespace Autodesk.Revit.DB
             MaximumPoint = maximumPoint;
         }
 
-        public XYZ MinimumPoint { get; set; }
+        public XYZ MinimumPoint { get; }
 
-        public XYZ MaximumPoint { get; set; }
+        public XYZ MaximumPoint { get; }
 
         /// <summary>Whether the box min..max overlaps this outline, touching within tolerance counting; for filters.</summary>
         internal bool Intersects(XYZ min, XYZ max, double tolerance)

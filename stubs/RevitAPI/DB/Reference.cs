@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
         {
             Element = element;
             ElementId = element.Id;
-            Key = element.UniqueId;
+            Key = element.UniqueId ?? element.Id.IntegerValue.ToString();
         }
 
         private Reference()
@@ -95,6 +95,11 @@ namespace Autodesk.Revit.DB
             var element = document.GetElement(uniqueId);
             if (element == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The stable representation does not name an element of the document.");
             if (representation == uniqueId) return new Reference(element);
+            const string link = ":0:RVTLINK/";
+            var linked = element.GeometryLinkDocument;
+            if (linked != null && representation.StartsWith(uniqueId + link))
+                return ParseFromStableRepresentation(linked, representation.Substring(uniqueId.Length + link.Length))
+                    .CreateLinkReference((RevitLinkInstance)element);
             var found = element.FindReference(representation);
             if (found == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The stable representation does not name geometry of the element.");
             return found;

@@ -69,22 +69,10 @@ namespace Autodesk.Revit.DB
                     var t = face.FaceNormal.DotProduct(face.Origin - origin) / along;
                     if (t < -1e-9) continue;
                     var point = origin + direction * t;
-                    if (!Inside(face, point)) continue;
+                    if (!face.Contains(point)) continue;
                     var reference = face.Reference ?? new Reference(element);
                     yield return Tuple.Create(reference, point, Math.Max(0, t));
                 }
-        }
-
-        private static bool Inside(PlanarFace face, XYZ point)
-        {
-            var polygon = face.Polygon;
-            for (int i = 0; i < polygon.Length; i++)
-            {
-                var a = polygon[i];
-                var b = polygon[(i + 1) % polygon.Length];
-                if ((b - a).CrossProduct(point - a).DotProduct(face.FaceNormal) < -1e-9) return false;
-            }
-            return true;
         }
     }
 }

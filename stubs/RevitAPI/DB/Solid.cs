@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
 {
     /// <summary>
     /// A solid made of convex pieces with disjoint interiors (see Polyhedron). Its faces are the planar
-    /// boundary parts of the pieces; a face shared by two pieces is inside and not a face of the solid.
+    /// boundary parts of the pieces (a face shared by two pieces is inside), joined per plane where they meet.
     /// </summary>
     public class Solid : GeometryObject
     {
@@ -131,61 +131,155 @@ namespace Autodesk.Revit.DB
 
         private List<Face> BuildFaces()
         {
-            var faces = new List<Face>();
+            var parts = new List<XYZ[]>();
+            var normals = new List<XYZ>();
             for (int p = 0; p < Pieces.Count; p++)
             {
                 var piece = Pieces[p];
                 for (int f = 0; f < piece.Faces.Count; f++)
                 {
-                    var parts = new List<XYZ[]> { piece.Faces[f] };
-                    for (int q = 0; q < Pieces.Count && parts.Count > 0; q++)
+                    var left = new List<XYZ[]> { piece.Faces[f] };
+                    for (int q = 0; q < Pieces.Count && left.Count > 0; q++)
                     {
                         if (q == p || !TouchingBoxes(piece, Pieces[q])) continue;
                         var other = Pieces[q];
-                        for (int g = 0; g < other.Faces.Count && parts.Count > 0; g++)
+                        for (int g = 0; g < other.Faces.Count && left.Count > 0; g++)
                         {
                             if (!Opposite(piece, f, other, g)) continue;
-                            parts = parts.SelectMany(part => Polyhedron.PolygonDifference(part, other.Faces[g])).ToList();
+                            left = left.SelectMany(part => Polyhedron.PolygonDifference(part, other.Faces[g])).ToList();
                         }
                     }
-                    foreach (var part in parts)
-                        faces.Add(new PlanarFace(this, part, piece.Normals[f], faces.Count));
+                    parts.AddRange(left);
+                    normals.AddRange(left.Select(x => piece.Normals[f]));
                 }
             }
-            return faces;
+            // Parts of one plane that meet along a side make one face.
+            var parent = Enumerable.Range(0, parts.Count).ToArray();
+            Func<int, int> find = null;
+            find = i => parent[i] == i ? i : (parent[i] = find(parent[i]));
+            for (int i = 0; i < parts.Count; i++)
+                for (int j = i + 1; j < parts.Count; j++)
+                    if (find(i) != find(j) && normals[i].IsAlmostEqualTo(normals[j], 1e-9)
+                        && Math.Abs(normals[i].DotProduct(parts[j][0] - parts[i][0])) <= 1e-7 && Adjacent(parts[i], parts[j]))
+                        parent[find(i)] = find(j);
+            return Enumerable.Range(0, parts.Count).GroupBy(find)
+                .Select((g, index) => (Face)new PlanarFace(this, g.Select(i => parts[i]).ToList(), normals[g.First()], index))
+                .ToList();
+        }
+
+        /// <summary>Whether two coplanar convex polygons share a stretch of a side.</summary>
+        private static bool Adjacent(XYZ[] a, XYZ[] b)
+        {
+            for (int i = 0; i < a.Length; i++)
+            {
+                var side = new Side(a[i], a[(i + 1) % a.Length], XYZ.Zero);
+                for (int j = 0; j < b.Length; j++)
+                {
+                    XYZ c = b[j], d = b[(j + 1) % b.Length];
+                    if (!side.OnLine(c) || !side.OnLine(d)) continue;
+                    var low = Math.Max(0, Math.Min(side.At(c), side.At(d)));
+                    var high = Math.Min(side.Length, Math.Max(side.At(c), side.At(d)));
+                    if (high - low > 1e-7) return true;
+                }
+            }
+            return false;
         }
 
         private List<Edge> BuildEdges()
         {
-            // Each side of a face polygon is an edge, once, unless the faces on both of its sides lie in one plane.
-            var sides = new List<Tuple<XYZ, XYZ, PlanarFace>>();
+            // Sides of the face polygons. A stretch of a side that runs back along a side of a neighbouring face
+            // in the same plane lies inside a flat region and is no edge; what is left, merged per line, is.
+            var sides = new List<Side>();
             foreach (PlanarFace face in Faces)
-                for (int i = 0; i < face.Polygon.Length; i++)
-                    sides.Add(Tuple.Create(face.Polygon[i], face.Polygon[(i + 1) % face.Polygon.Length], face));
-            var edges = new List<Edge>();
-            var used = new bool[sides.Count];
-            for (int i = 0; i < sides.Count; i++)
+                foreach (var polygon in face.Parts)
+                    for (int i = 0; i < polygon.Length; i++)
+                        sides.Add(new Side(polygon[i], polygon[(i + 1) % polygon.Length], face.FaceNormal));
+            var pieces = new List<Side>();
+            foreach (var side in sides)
             {
-                if (used[i]) continue;
-                used[i] = true;
-                var twin = -1;
-                for (int j = i + 1; j < sides.Count; j++)
+                var covered = new List<double[]>();
+                foreach (var other in sides)
                 {
-                    if (used[j]) continue;
-                    if (sides[j].Item1.IsAlmostEqualTo(sides[i].Item2, 1e-7) && sides[j].Item2.IsAlmostEqualTo(sides[i].Item1, 1e-7))
-                    {
-                        twin = j;
-                        break;
-                    }
+                    if (other == side || !other.Normal.IsAlmostEqualTo(side.Normal, 1e-9)) continue;
+                    if (other.Direction.DotProduct(side.Direction) > -1 + 1e-9 || !side.OnLine(other.Start) || !side.OnLine(other.End)) continue;
+                    covered.Add(new[] { Math.Min(side.At(other.Start), side.At(other.End)), Math.Max(side.At(other.Start), side.At(other.End)) });
                 }
-                if (twin >= 0)
+                foreach (var interval in Remaining(0, side.Length, covered))
+                    pieces.Add(new Side(side.Point(interval[0]), side.Point(interval[1]), side.Normal));
+            }
+            var edges = new List<Edge>();
+            var done = new bool[pieces.Count];
+            for (int i = 0; i < pieces.Count; i++)
+            {
+                if (done[i]) continue;
+                var line = pieces[i];
+                var group = new List<double[]>();
+                for (int j = i; j < pieces.Count; j++)
                 {
-                    used[twin] = true;
-                    if (sides[twin].Item3.FaceNormal.IsAlmostEqualTo(sides[i].Item3.FaceNormal, 1e-9)) continue;
+                    if (done[j] || !line.OnLine(pieces[j].Start) || !line.OnLine(pieces[j].End)) continue;
+                    done[j] = true;
+                    group.Add(new[] { Math.Min(line.At(pieces[j].Start), line.At(pieces[j].End)), Math.Max(line.At(pieces[j].Start), line.At(pieces[j].End)) });
                 }
-                edges.Add(new Edge(sides[i].Item1, sides[i].Item2));
+                foreach (var interval in Union(group))
+                    edges.Add(new Edge(line.Point(interval[0]), line.Point(interval[1])));
             }
             return edges;
+        }
+
+        private static IEnumerable<double[]> Remaining(double from, double to, List<double[]> covered)
+        {
+            var start = from;
+            foreach (var interval in Union(covered))
+            {
+                if (interval[0] - start > 1e-7) yield return new[] { start, Math.Min(interval[0], to) };
+                start = Math.Max(start, interval[1]);
+            }
+            if (to - start > 1e-7) yield return new[] { start, to };
+        }
+
+        private static List<double[]> Union(List<double[]> intervals)
+        {
+            var merged = new List<double[]>();
+            foreach (var interval in intervals.OrderBy(x => x[0]))
+            {
+                if (merged.Count > 0 && interval[0] <= merged[merged.Count - 1][1] + 1e-7)
+                    merged[merged.Count - 1][1] = Math.Max(merged[merged.Count - 1][1], interval[1]);
+                else merged.Add(new[] { interval[0], interval[1] });
+            }
+            return merged;
+        }
+
+        /// <summary>A side of a face polygon, measured along its own line.</summary>
+        private sealed class Side
+        {
+            internal Side(XYZ start, XYZ end, XYZ normal)
+            {
+                Start = start;
+                End = end;
+                Normal = normal;
+                Length = start.DistanceTo(end);
+                Direction = (end - start).Normalize();
+            }
+
+            internal XYZ Start { get; }
+
+            internal XYZ End { get; }
+
+            internal XYZ Normal { get; }
+
+            internal XYZ Direction { get; }
+
+            internal double Length { get; }
+
+            internal double At(XYZ point) { return (point - Start).DotProduct(Direction); }
+
+            internal XYZ Point(double at) { return Start + Direction * at; }
+
+            internal bool OnLine(XYZ point)
+            {
+                var offset = point - Start;
+                return (offset - Direction * offset.DotProduct(Direction)).GetLength() <= 1e-7;
+            }
         }
     }
 }

@@ -1,17 +1,12 @@
 // Stand-in for the host's API, written from the add-in's calls.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public class CurveLoop : IEnumerable<Curve>
+    public class CurveLoop
     {
-        private readonly List<Curve> _curves = new List<Curve>();
+        internal List<Curve> Curves { get; } = new List<Curve>();
 
-        public void Append(Curve curve) { _curves.Add(curve); }
-
-        public IEnumerator<Curve> GetEnumerator() { return _curves.GetEnumerator(); }
-
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+        public void Append(Curve curve) { Curves.Add(curve); }
     }
 }

@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
         private static List<XYZ> Polygon(CurveLoop loop)
         {
             var points = new List<XYZ>();
-            foreach (var curve in loop)
+            foreach (var curve in loop.Curves)
             {
                 var tessellation = curve.Tessellate();
                 for (int i = 0; i + 1 < tessellation.Count; i++) points.Add(tessellation[i]);

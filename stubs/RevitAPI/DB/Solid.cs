@@ -65,7 +65,7 @@ namespace Autodesk.Revit.DB
             return BoundingBoxXYZ.Around(Pieces.SelectMany(p => p.Vertices)) ?? new BoundingBoxXYZ();
         }
 
-        public XYZ ComputeCentroid()
+        internal XYZ ComputeCentroid()
         {
             double total = 0, x = 0, y = 0, z = 0;
             foreach (var piece in Pieces)

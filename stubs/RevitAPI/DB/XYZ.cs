@@ -48,7 +48,7 @@ namespace Autodesk.Revit.DB
 
         public double DistanceTo(XYZ other) { return (this - other).GetLength(); }
 
-        public bool IsAlmostEqualTo(XYZ other) { return IsAlmostEqualTo(other, Tolerance); }
+        internal bool IsAlmostEqualTo(XYZ other) { return IsAlmostEqualTo(other, Tolerance); }
 
         public bool IsAlmostEqualTo(XYZ other, double tolerance)
         {

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public enum BuiltInParameterGroup
     {
+        PG_DATA = -5000100,
     }
 }

@@ -3,5 +3,11 @@ namespace Autodesk.Revit.DB
 {
     public enum ElementOnPhaseStatus
     {
+        Past = 1,
+        Existing = 2,
+        Demolished = 3,
+        New = 4,
+        Temporary = 5,
+        Future = 6,
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public enum FailureProcessingResult
     {
+        Continue = 0,
+        ProceedWithRollBack = 2,
     }
 }

@@ -6,8 +6,6 @@ namespace Autodesk.Revit.DB
     /// <summary>A parameter value of an element: a storage type and a value.</summary>
     public class Parameter
     {
-        private object _value;
-
         internal Parameter(Element element, Definition definition, StorageType storageType, BuiltInParameter builtIn)
         {
             Element = element;
@@ -18,23 +16,50 @@ namespace Autodesk.Revit.DB
 
         internal BuiltInParameter BuiltIn { get; }
 
+        /// <summary>The raw value (double, int, string or ElementId); transactions snapshot it for rollback.</summary>
+        internal object Value { get; set; }
+
         public Element Element { get; }
 
         public Definition Definition { get; }
 
         public StorageType StorageType { get; }
 
+        /// <summary>Built-in parameters carry the enum's number; project and shared ones their definition's id.</summary>
+        public ElementId Id
+        {
+            get
+            {
+                if (BuiltIn != BuiltInParameter.INVALID) return new ElementId(BuiltIn);
+                var definition = Definition as InternalDefinition;
+                return definition != null ? definition.Id : ElementId.InvalidElementId;
+            }
+        }
+
+        public bool IsShared { get { return GUID != Guid.Empty; } }
+
+        public Guid GUID
+        {
+            get
+            {
+                var external = Definition as ExternalDefinition;
+                if (external != null) return external.GUID;
+                var definition = Definition as InternalDefinition;
+                return definition != null ? definition.Guid : Guid.Empty;
+            }
+        }
+
         public bool IsReadOnly { get; internal set; }
 
-        public bool HasValue { get { return _value != null; } }
+        public bool HasValue { get { return Value != null; } }
 
-        public double AsDouble() { return _value is double d ? d : _value is int i ? i : 0; }
+        public double AsDouble() { return Value is double d ? d : Value is int i ? i : 0; }
 
-        public int AsInteger() { return _value is int i ? i : 0; }
+        public int AsInteger() { return Value is int i ? i : 0; }
 
-        public string AsString() { return StorageType == StorageType.String ? _value as string : null; }
+        public string AsString() { return StorageType == StorageType.String ? Value as string : null; }
 
-        public ElementId AsElementId() { return _value as ElementId ?? ElementId.InvalidElementId; }
+        public ElementId AsElementId() { return Value as ElementId ?? ElementId.InvalidElementId; }
 
         public string AsValueString()
         {
@@ -61,7 +86,7 @@ namespace Autodesk.Revit.DB
         {
             if (IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
             if (type != StorageType) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter's storage type is " + StorageType + ".");
-            _value = value;
+            Value = value;
             return true;
         }
     }

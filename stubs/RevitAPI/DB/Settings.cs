@@ -1,0 +1,10 @@
+// Stand-in for the host's API, written from the add-in's calls.
+namespace Autodesk.Revit.DB
+{
+    public class Settings
+    {
+        internal Settings(Document document) { Categories = new Categories(document); }
+
+        public Categories Categories { get; }
+    }
+}

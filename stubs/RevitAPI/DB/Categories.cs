@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
         {
             if (parentCategory.SubCategories.Contains(name))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("A subcategory named " + name + " already exists.");
-            var subcategory = new Category(new ElementId(_document.NewId()), name) { CategoryType = parentCategory.CategoryType };
+            var subcategory = new Category(new ElementId(_document.NewId()), name) { CategoryType = parentCategory.CategoryType, Owner = _document };
             parentCategory.SubCategories.Items.Add(subcategory);
             return subcategory;
         }

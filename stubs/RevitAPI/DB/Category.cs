@@ -28,6 +28,9 @@ namespace Autodesk.Revit.DB
 
         public CategoryNameMap SubCategories { get; }
 
+        /// <summary>The document a subcategory was made in (null for built-in categories, which all documents share).</summary>
+        internal Document Owner { get; set; }
+
         /// <summary>The one category object of a built-in category (names are the enum names unless a test gives one).</summary>
         internal static Category Of(BuiltInCategory builtIn, string name = null)
         {

@@ -16,6 +16,8 @@ namespace Autodesk.Revit.DB
 
         public bool Contains(string key) { return Items.Any(c => c.Name == key); }
 
+        public Category get_Item(string key) { return Items.FirstOrDefault(c => c.Name == key); }
+
         public IEnumerator GetEnumerator() { return Items.GetEnumerator(); }
     }
 }

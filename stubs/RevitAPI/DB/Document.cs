@@ -51,6 +51,16 @@ namespace Autodesk.Revit.DB
             return _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
         }
 
+        /// <summary>The element a reference points to; the reference's element id comes from ElementIdOf (with the geometry types).</summary>
+        public Element GetElement(Reference reference)
+        {
+            ElementId id = null;
+            if (reference != null) ElementIdOf(reference, ref id);
+            return GetElement(id);
+        }
+
+        partial void ElementIdOf(Reference reference, ref ElementId id);
+
         /// <summary>Deletes the element and what depends on it (elements whose DependsOn names it); returns all deleted ids.</summary>
         public ICollection<ElementId> Delete(ElementId id)
         {

@@ -13,27 +13,27 @@ namespace Autodesk.Revit.DB
     public class BindingMap
     {
         private readonly Document _document;
-        internal readonly List<KeyValuePair<Definition, Binding>> Items = new List<KeyValuePair<Definition, Binding>>();
+        internal readonly List<KeyValuePair<Definition, ElementBinding>> Items = new List<KeyValuePair<Definition, ElementBinding>>();
 
         internal BindingMap(Document document) { _document = document; }
 
-        public bool Insert(Definition key, Binding item, BuiltInParameterGroup parameterGroup)
+        public bool Insert(Definition key, ElementBinding item, BuiltInParameterGroup parameterGroup)
         {
             var definition = Internal(key);
             if (definition == null || item == null || IndexOf(definition) >= 0) return false;
             definition.ParameterGroup = parameterGroup;
-            Items.Add(new KeyValuePair<Definition, Binding>(definition, item));
+            Items.Add(new KeyValuePair<Definition, ElementBinding>(definition, item));
             return true;
         }
 
-        public bool ReInsert(Definition key, Binding item, BuiltInParameterGroup parameterGroup)
+        public bool ReInsert(Definition key, ElementBinding item, BuiltInParameterGroup parameterGroup)
         {
             var definition = Internal(key);
             if (definition == null || item == null) return false;
             var index = IndexOf(definition);
             if (index >= 0) Items.RemoveAt(index);
             definition.ParameterGroup = parameterGroup;
-            Items.Add(new KeyValuePair<Definition, Binding>(definition, item));
+            Items.Add(new KeyValuePair<Definition, ElementBinding>(definition, item));
             return true;
         }
 

@@ -5,10 +5,10 @@ namespace Autodesk.Revit.DB
 {
     public class DefinitionBindingMapIterator
     {
-        private readonly List<KeyValuePair<Definition, Binding>> _items;
+        private readonly List<KeyValuePair<Definition, ElementBinding>> _items;
         private int _index = -1;
 
-        internal DefinitionBindingMapIterator(List<KeyValuePair<Definition, Binding>> items) { _items = items; }
+        internal DefinitionBindingMapIterator(List<KeyValuePair<Definition, ElementBinding>> items) { _items = items; }
 
         public void Reset() { _index = -1; }
 

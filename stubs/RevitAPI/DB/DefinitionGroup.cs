@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB
 
         internal string Id { get; }
 
-        public string Name { get; }
+        internal string Name { get; }
 
         public Definitions Definitions { get; }
     }

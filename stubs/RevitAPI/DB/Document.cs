@@ -96,7 +96,10 @@ namespace Autodesk.Revit.DB
             internal set { _application = value; }
         }
 
-        public string Title { get; internal set; } = "Проект1";
+        private static int _untitled;
+
+        /// <summary>"Проект1", "Проект2"... for documents a test does not name.</summary>
+        public string Title { get; internal set; } = "Проект" + System.Threading.Interlocked.Increment(ref _untitled);
 
         public string PathName { get; internal set; } = string.Empty;
 

@@ -59,10 +59,10 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) { return MaterialIds.ToList(); }
 
-        /// <summary>Whether deleting the element with this id deletes this one too (its type, its owner view).</summary>
+        /// <summary>Whether deleting the element with this id deletes this one too (its type, its owner view, its group).</summary>
         internal virtual bool DependsOn(ElementId id)
         {
-            return TypeId == id || OwnerViewId == id;
+            return TypeId == id || OwnerViewId == id || GroupId == id;
         }
 
         /// <summary>Elements of the document that depend on this one (DependsOn) and pass the filter.</summary>

@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
 
         public ElementId Id { get; internal set; }
 
-        public BuiltInParameter BuiltInParameter { get; }
+        internal BuiltInParameter BuiltInParameter { get; }
 
         /// <summary>GUID of a shared parameter definition (Guid.Empty for others).</summary>
         internal Guid Guid { get; set; }

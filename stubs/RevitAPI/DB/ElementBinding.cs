@@ -1,13 +1,8 @@
 // Stand-in for the host's API, written from the add-in's calls.
 namespace Autodesk.Revit.DB
 {
-    public abstract class Binding
-    {
-        internal Binding() { }
-    }
-
-    /// <summary>A binding to a set of categories.</summary>
-    public abstract class ElementBinding : Binding
+    /// <summary>A binding of a parameter to a set of categories.</summary>
+    public abstract class ElementBinding
     {
         internal ElementBinding(CategorySet categories) { Categories = categories ?? new CategorySet(); }
 

@@ -187,7 +187,7 @@ namespace Autodesk.Revit.DB
             return commit;
         }
 
-        /// <summary>The element set and parameter values, for a rollback.</summary>
+        /// <summary>The element set, parameter values, type ids, parameter bindings and worksets, for a rollback.</summary>
         internal Snapshot TakeSnapshot() { return new Snapshot(this); }
 
         internal sealed class Snapshot
@@ -197,11 +197,15 @@ namespace Autodesk.Revit.DB
             private readonly Dictionary<Element, List<Parameter>> _parameters = new Dictionary<Element, List<Parameter>>();
             private readonly Dictionary<Parameter, object> _values = new Dictionary<Parameter, object>();
             private readonly Dictionary<Element, ElementId> _types = new Dictionary<Element, ElementId>();
+            private readonly List<KeyValuePair<Definition, ElementBinding>> _bindings;
+            private readonly List<Workset> _worksets;
 
             internal Snapshot(Document document)
             {
                 _document = document;
                 _elements = new Dictionary<ElementId, Element>(document._elements);
+                _bindings = document.ParameterBindings.Items.ToList();
+                _worksets = document.GetWorksetTable().Worksets.ToList();
                 foreach (var element in _elements.Values)
                 {
                     _parameters[element] = element.ParameterList.ToList();
@@ -223,6 +227,10 @@ namespace Autodesk.Revit.DB
                     element.TypeId = _types[element];
                 }
                 foreach (var pair in _values) pair.Key.Value = pair.Value;
+                _document.ParameterBindings.Items.Clear();
+                _document.ParameterBindings.Items.AddRange(_bindings);
+                _document.GetWorksetTable().Worksets.Clear();
+                _document.GetWorksetTable().Worksets.AddRange(_worksets);
             }
         }
     }

@@ -18,6 +18,8 @@ namespace Autodesk.Revit.DB
         private BindingMap _bindings;
         private WorksetTable _worksets;
         private bool _closed;
+        private ProjectInfo _projectInfo;
+        private ProjectLocation _location;
 
         public Autodesk.Revit.Creation.Document Create { get { return _create ?? (_create = new Autodesk.Revit.Creation.Document(this)); } }
 
@@ -125,16 +127,16 @@ namespace Autodesk.Revit.DB
         /// <summary>The document's phases in project order: the Phase elements in the order they were added.</summary>
         public PhaseArray Phases { get { return new PhaseArray(Elements.OfType<Phase>()); } }
 
-        /// <summary>The project information element (added on first use unless a test added one).</summary>
+        /// <summary>The project information element (added on first use unless a test added one; same id and unique id ever after).</summary>
         public ProjectInfo ProjectInformation
         {
-            get { return Elements.OfType<ProjectInfo>().FirstOrDefault() ?? Add(new ProjectInfo()); }
+            get { return Elements.OfType<ProjectInfo>().FirstOrDefault() ?? Add(_projectInfo ?? (_projectInfo = new ProjectInfo())); }
         }
 
         /// <summary>The active project location (added on first use unless a test added one).</summary>
         public ProjectLocation ActiveProjectLocation
         {
-            get { return Elements.OfType<ProjectLocation>().FirstOrDefault() ?? Add(new ProjectLocation()); }
+            get { return Elements.OfType<ProjectLocation>().FirstOrDefault() ?? Add(_location ?? (_location = new ProjectLocation())); }
         }
 
         public WorksetTable GetWorksetTable() { return _worksets ?? (_worksets = new WorksetTable(this)); }

@@ -17,7 +17,10 @@ namespace Evdefen
         public string AnimatedLogoDark { get; set; }
         public string ExtraActionText { get; set; }
         public Func<string> ExtraActionStatus { get; set; }
-        public Action<Window> ExtraAction { get; set; }
+        // Kept as object, so the options (and EvdefenProduct, which holds them) load where WPF
+        // does not exist, as in the tests under Mono.
+        private object _extraAction;
+        public Action<Window> ExtraAction { get => (Action<Window>)_extraAction; set => _extraAction = value; }
     }
 
     public sealed class ProductUpdateChannel

@@ -21,7 +21,7 @@ namespace FenmeTix
  internal static class UpdateSource
  {
   private const string YandexFolder="https://disk.yandex.ru/d/PUBLIC_FOLDER_KEY";
-  private const string YandexApi="https://cloud-api.yandex.net/v1/disk/public/resources";
+  private static string YandexApi=>Environment.GetEnvironmentVariable("EVDEFEN_YANDEX_API")??"https://cloud-api.yandex.net/v1/disk/public/resources";
   private const string GoogleFolderId="";
   public static async Task<PackageInfo>FindAndDownloadAsync(string directory,CancellationToken token)
   {

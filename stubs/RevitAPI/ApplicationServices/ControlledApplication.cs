@@ -12,5 +12,9 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized;
 
         internal void RaiseApplicationInitialized() { ApplicationInitialized?.Invoke(this, new ApplicationInitializedEventArgs()); }
+
+        public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
+
+        internal void RaiseDocumentOpened(Autodesk.Revit.DB.Document document) { DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(document)); }
     }
 }

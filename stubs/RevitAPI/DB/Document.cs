@@ -103,6 +103,11 @@ namespace Autodesk.Revit.DB
         /// <summary>"Проект1", "Проект2"... for documents a test does not name.</summary>
         public string Title { get; internal set; } = "Проект" + System.Threading.Interlocked.Increment(ref _untitled);
 
+        /// <summary>The model's warnings; tests add them.</summary>
+        internal readonly List<FailureMessage> Warnings = new List<FailureMessage>();
+
+        public IList<FailureMessage> GetWarnings() { return Warnings.ToList(); }
+
         public string PathName { get; internal set; } = string.Empty;
 
         public bool IsFamilyDocument { get; internal set; }

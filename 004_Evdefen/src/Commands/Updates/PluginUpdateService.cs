@@ -3,7 +3,7 @@ using System.Web.Script.Serialization;
 
 namespace Evdefen.Commands.Updates {
     internal static class PluginUpdateService {
-        private const string ResourcesApi = "https://cloud-api.yandex.net/v1/disk/public/resources";
+        private static string ResourcesApi => System.Environment.GetEnvironmentVariable("EVDEFEN_YANDEX_API") ?? "https://cloud-api.yandex.net/v1/disk/public/resources";
         private static readonly object SyncRoot = new object();
         private static string _scheduledVersion;
 

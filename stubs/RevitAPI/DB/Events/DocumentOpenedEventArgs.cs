@@ -1,0 +1,12 @@
+// Stand-in for the host's API, written from the add-in's calls.
+using System;
+
+namespace Autodesk.Revit.DB.Events
+{
+    public class DocumentOpenedEventArgs : EventArgs
+    {
+        internal DocumentOpenedEventArgs(Document document) { Document = document; }
+
+        public Document Document { get; }
+    }
+}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Evdefen;
 using Evdefen.Commands.Collisions;
@@ -11,9 +12,9 @@ namespace Evdefen.Tests.Support
     /// </summary>
     internal static class TestProduct
     {
-        public static void Configure(ProductUpdateChannel updates = null)
+        public static void Configure(ProductUpdateChannel updates = null, IDictionary<string, string> toolNames = null)
         {
-            EvdefenProduct.Configure(typeof(TestProduct).Assembly, null, null, null, null, "CalneRex", null, updates);
+            EvdefenProduct.Configure(typeof(TestProduct).Assembly, toolNames, null, null, null, "CalneRex", null, updates);
             UseDataFolder(EvdefenStoragePaths.LegacyDirectory);
         }
 

@@ -3,5 +3,13 @@ namespace Autodesk.Revit.DB
 {
     public enum FamilyInstanceReferenceType
     {
+        CenterLeftRight,
+        CenterFrontBack,
+        Left,
+        Right,
+        Front,
+        Back,
+        Bottom,
+        Top,
     }
 }

@@ -3,5 +3,11 @@ namespace Autodesk.Revit.DB
 {
     public class Level : Element
     {
+        /// <summary>The elevation from the project base point, when a test gives one other than Elevation.</summary>
+        internal double? ProjectElevationValue;
+
+        public double Elevation { get; internal set; }
+
+        public double ProjectElevation { get { return ProjectElevationValue ?? Elevation; } }
     }
 }

@@ -1,7 +1,15 @@
 // Stand-in for the host's API, written from the add-in's calls.
 namespace Autodesk.Revit.DB
 {
+    /// <summary>An instance of a linked model: it keeps the linked document (null when unloaded) and its placement.</summary>
     public class RevitLinkInstance : Element
     {
+        internal Document LinkDocument;
+
+        internal Transform TotalTransform;
+
+        public Document GetLinkDocument() { return LinkDocument; }
+
+        public Transform GetTotalTransform() { return TotalTransform; }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the host's API, written from the add-in's calls.
 namespace Autodesk.Revit.DB
 {
-    public class WallType : ElementType
+    public class WallType : HostObjAttributes
     {
+        public WallKind Kind { get; internal set; }
     }
 }

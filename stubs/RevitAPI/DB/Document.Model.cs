@@ -11,13 +11,7 @@ namespace Autodesk.Revit.DB
     {
         private FamilyManager _familyManager;
 
-        /// <summary>A family document has a FamilyManager; a project has none.</summary>
-        public bool IsFamilyDocument
-        {
-            get { return _familyManager != null; }
-            internal set { _familyManager = value ? _familyManager ?? new FamilyManager() : null; }
-        }
-
+        /// <summary>The parameters of a family document; a project has none.</summary>
         public FamilyManager FamilyManager { get { return _familyManager; } }
 
         /// <summary>Opens the family for editing: its family document (a new empty one on the first edit).</summary>
@@ -27,7 +21,7 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family is not in this document.");
             if (loadedFamily.IsInPlace || !loadedFamily.IsEditable)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family cannot be edited.");
-            return loadedFamily.FamilyDocument ?? (loadedFamily.FamilyDocument = new Document { IsFamilyDocument = true });
+            return loadedFamily.FamilyDocument ?? (loadedFamily.FamilyDocument = new Document { _familyManager = new FamilyManager() });
         }
 
         public bool LoadFamily(string filename, out Family family)

@@ -18,8 +18,9 @@ namespace Autodesk.Revit.Creation
                 Name = symbol.Name,
                 TypeId = symbol.Id,
                 HostId = host == null ? ElementId.InvalidElementId : host.Id,
-                Point = location,
             };
+            // Pending the kernel and geometry families: LevelId = level?.Id, Location = new LocationPoint(location),
+            // FacingOrientation = (host as Wall)?.Orientation ?? XYZ.BasisY, HandOrientation = facing x BasisZ.
             return Owner.Add(instance);
         }
     }

@@ -12,7 +12,11 @@ namespace Autodesk.Revit.DB
         private FamilyManager _familyManager;
 
         /// <summary>The parameters of a family document; a project has none.</summary>
-        public FamilyManager FamilyManager { get { return _familyManager; } }
+        public FamilyManager FamilyManager
+        {
+            // Pending the kernel's IsFamilyDocument: IsFamilyDocument ? _familyManager ?? (_familyManager = new FamilyManager()) : null.
+            get { return _familyManager; }
+        }
 
         /// <summary>Opens the family for editing: its family document (a new empty one on the first edit).</summary>
         public Document EditFamily(Family loadedFamily)
@@ -21,6 +25,7 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family is not in this document.");
             if (loadedFamily.IsInPlace || !loadedFamily.IsEditable)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family cannot be edited.");
+            // Pending the kernel: the new document gets IsFamilyDocument = true, Title = the family's name, and joins Application.
             return loadedFamily.FamilyDocument ?? (loadedFamily.FamilyDocument = new Document { _familyManager = new FamilyManager() });
         }
 

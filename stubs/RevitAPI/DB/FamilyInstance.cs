@@ -5,8 +5,8 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// A placed family type. It keeps plain data: its type (TypeId, the symbol), host, super component,
-    /// insertion point, hand and facing directions, flips, transform and the references per reference type.
+    /// A placed family type. Its insertion point is its LocationPoint; it keeps its type (TypeId, the symbol), host,
+    /// super component, hand and facing directions, flips and the references per reference type.
     /// Deleting its host or its super component deletes it.
     /// </summary>
     public class FamilyInstance : Element
@@ -14,12 +14,6 @@ namespace Autodesk.Revit.DB
         internal ElementId HostId = ElementId.InvalidElementId;
 
         internal ElementId SuperComponentId = ElementId.InvalidElementId;
-
-        /// <summary>Insertion point, from which the geometry family builds its LocationPoint.</summary>
-        internal XYZ Point;
-
-        /// <summary>The instance's transform (origin, hand, facing, up), as GetTransform returns it.</summary>
-        internal Transform InstanceTransform;
 
         internal bool HandFlipped;
 
@@ -43,22 +37,30 @@ namespace Autodesk.Revit.DB
 
         public bool CanFlipFacing { get; internal set; }
 
-        /// <summary>Flips the hand side when the family allows it (the directions follow once XYZ negation is wired).</summary>
+        /// <summary>Flips the hand side when the family allows it.</summary>
         public bool flipHand()
         {
             if (!CanFlipHand) return false;
             HandFlipped = !HandFlipped;
+            // Pending the geometry family's XYZ: HandOrientation = HandOrientation.Negate().
             return true;
         }
 
+        /// <summary>Flips the facing side when the family allows it.</summary>
         public bool flipFacing()
         {
             if (!CanFlipFacing) return false;
             FacingFlipped = !FacingFlipped;
+            // Pending the geometry family's XYZ: FacingOrientation = FacingOrientation.Negate().
             return true;
         }
 
-        public Transform GetTransform() { return InstanceTransform; }
+        /// <summary>Origin at the insertion point, X along the hand, Y along the facing, Z up.</summary>
+        public Transform GetTransform()
+        {
+            // Pending the geometry family's Transform/LocationPoint: new Transform(point, HandOrientation, FacingOrientation, XYZ.BasisZ).
+            return null;
+        }
 
         public ICollection<ElementId> GetSubComponentIds()
         {

@@ -4,16 +4,9 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>
-    /// A room, space or area. The stand-in's spatial elements are boxes (BoxMin..BoxMax, in model coordinates)
-    /// with boundary loops of segments.
-    /// </summary>
+    /// <summary>A room, space or area. The stand-in's spatial elements are boxes (their model box) with boundary loops.</summary>
     public class SpatialElement : Element
     {
-        internal XYZ BoxMin;
-
-        internal XYZ BoxMax;
-
         /// <summary>Boundary loops, each a list of segments.</summary>
         internal readonly List<List<BoundarySegment>> Boundary = new List<List<BoundarySegment>>();
 
@@ -27,7 +20,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Whether the point lies in the element's box (faces included).</summary>
         internal bool Contains(XYZ point)
         {
-            // Pending the geometry family's XYZ: BoxMin.X <= point.X <= BoxMax.X, and the same for Y and Z.
+            // Pending the geometry family's box: Min.X <= point.X <= Max.X, and the same for Y and Z.
             return false;
         }
     }

@@ -2,15 +2,12 @@
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// A wall. It keeps plain data: its location line (Line), width and orientation (the exterior side's normal);
-    /// its type is the element type (TypeId).
+    /// A wall: its location line is its LocationCurve; it keeps its width, orientation (the exterior side's normal),
+    /// bottom and height; its type is the element type (TypeId).
     /// </summary>
     public class Wall : HostObject
     {
-        /// <summary>The wall's location line, from which the geometry family builds its LocationCurve and box.</summary>
-        internal Curve LocationLine;
-
-        /// <summary>Elevation of the wall's bottom and its height, in feet (for its box).</summary>
+        /// <summary>Elevation of the wall's bottom and its height, in feet (its box around the location line).</summary>
         internal double BaseElevation;
         internal double Height;
 

@@ -1,7 +1,27 @@
 // Stand-in for the host's API, written from the add-in's calls.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Autodesk.Revit.DB
 {
+    /// <summary>A room, space or area. The stand-in's spatial elements are boxes (their model box) with boundary loops.</summary>
     public class SpatialElement : Element
     {
+        /// <summary>Boundary loops, each a list of segments.</summary>
+        internal readonly List<List<BoundarySegment>> Boundary = new List<List<BoundarySegment>>();
+
+        public double Area { get; internal set; }
+
+        public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options)
+        {
+            return Boundary.Select(loop => (IList<BoundarySegment>)loop.ToList()).ToList();
+        }
+
+        /// <summary>Whether the point lies in the element's box (faces included).</summary>
+        internal bool Contains(XYZ point)
+        {
+            // Pending the geometry family's box: Min.X <= point.X <= Max.X, and the same for Y and Z.
+            return false;
+        }
     }
 }

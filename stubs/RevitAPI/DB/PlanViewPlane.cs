@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public enum PlanViewPlane
     {
+        TopClipPlane,
+        CutPlane,
+        BottomClipPlane,
+        ViewDepthPlane,
     }
 }

@@ -3,8 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public enum TagOrientation
     {
-        Horizontal = 0,
-        Vertical = 1,
-        AnyModelDirection = 2,
+        Horizontal,
+        Vertical,
     }
 }

@@ -1,7 +1,33 @@
 // Stand-in for the host's API, written from the add-in's calls.
 namespace Autodesk.Revit.DB
 {
+    /// <summary>A section (or elevation): its frame comes from the crop box it was made with.</summary>
     public class ViewSection : View
     {
+        internal ViewSection()
+        {
+            ViewType = ViewType.Section;
+        }
+
+        /// <summary>
+        /// A section whose crop box is the given box: right along its BasisX, up along BasisY and the view
+        /// direction (towards the viewer) along BasisZ, so it sees the box's negative local Z; used by tests.
+        /// </summary>
+        internal ViewSection(BoundingBoxXYZ sectionBox, string name, ViewType viewType = ViewType.Section) : base(viewType, name)
+        {
+            var transform = sectionBox.Transform ?? Transform.Identity;
+            RightDirection = transform.BasisX.Normalize();
+            UpDirection = transform.BasisY.Normalize();
+            ViewDirection = transform.BasisZ.Normalize();
+            Origin = transform.Origin;
+            CropBox = sectionBox;
+            CropBoxActive = true;
+        }
+
+        public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox)
+        {
+            if (sectionBox == null) throw new Autodesk.Revit.Exceptions.ArgumentException("Не задана область разреза.");
+            return Place(document, new ViewSection(sectionBox, string.Empty), viewFamilyTypeId, "Разрез");
+        }
     }
 }

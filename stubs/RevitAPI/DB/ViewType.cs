@@ -3,5 +3,21 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType
     {
+        Undefined = 0,
+        FloorPlan,
+        CeilingPlan,
+        Elevation,
+        ThreeD,
+        Schedule,
+        DrawingSheet,
+        ProjectBrowser,
+        DraftingView,
+        Legend,
+        SystemBrowser,
+        EngineeringPlan,
+        AreaPlan,
+        Section,
+        Detail,
+        Internal,
     }
 }

@@ -1,0 +1,8 @@
+// Stand-in for the host's API, written from the add-in's calls.
+namespace Autodesk.Revit.DB
+{
+    public enum TagMode
+    {
+        TM_ADDBY_CATEGORY,
+    }
+}

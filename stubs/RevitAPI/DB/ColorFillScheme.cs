@@ -9,6 +9,8 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<ColorFillSchemeEntry> _entries = new List<ColorFillSchemeEntry>();
 
+        internal ColorFillScheme() { }
+
         /// <summary>Adds an entry with a fill pattern; used by tests.</summary>
         internal ColorFillSchemeEntry AddEntry(ElementId fillPatternId)
         {

@@ -8,5 +8,25 @@ namespace Autodesk.Revit.DB
         {
             return null;
         }
+
+        /// <summary>Gives another element this element's own parameters and their values (duplicated views and types).</summary>
+        internal void CopyParametersTo(Element target)
+        {
+            foreach (var parameter in ParameterList)
+            {
+                var copy = target.AddParameter(parameter.Definition.Name, parameter.StorageType, parameter.BuiltIn);
+                if (parameter.HasValue)
+                {
+                    switch (parameter.StorageType)
+                    {
+                        case StorageType.Double: copy.Set(parameter.AsDouble()); break;
+                        case StorageType.Integer: copy.Set(parameter.AsInteger()); break;
+                        case StorageType.String: copy.Set(parameter.AsString()); break;
+                        case StorageType.ElementId: copy.Set(parameter.AsElementId()); break;
+                    }
+                }
+                copy.IsReadOnly = parameter.IsReadOnly;
+            }
+        }
     }
 }

@@ -4,6 +4,8 @@ namespace Autodesk.Revit.DB
     /// <summary>A filled region type: its foreground and background fill patterns.</summary>
     public class FilledRegionType : ElementType
     {
+        internal FilledRegionType() { }
+
         public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
 
         public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;

@@ -7,7 +7,10 @@ namespace Autodesk.Revit.Creation
     /// <summary>The model half of the creation methods.</summary>
     public partial class Document
     {
-        /// <summary>Places an active symbol at the point in the host; the instance takes the symbol's category and name.</summary>
+        /// <summary>
+        /// Places an active symbol at the point in the host; the instance takes the symbol's category and name, faces
+        /// the host wall's orientation (else +Y) and has its hand to the right of the facing.
+        /// </summary>
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType)
         {
             if (symbol == null || !symbol.IsActive)
@@ -18,9 +21,11 @@ namespace Autodesk.Revit.Creation
                 Name = symbol.Name,
                 TypeId = symbol.Id,
                 HostId = host == null ? ElementId.InvalidElementId : host.Id,
+                LevelId = level == null ? ElementId.InvalidElementId : level.Id,
+                Location = new LocationPoint(location),
+                FacingOrientation = (host as Wall)?.Orientation ?? XYZ.BasisY,
             };
-            // Pending the kernel and geometry families: LevelId = level?.Id, Location = new LocationPoint(location),
-            // FacingOrientation = (host as Wall)?.Orientation ?? XYZ.BasisY, HandOrientation = facing x BasisZ.
+            instance.HandOrientation = instance.FacingOrientation.CrossProduct(XYZ.BasisZ);
             return Owner.Add(instance);
         }
     }

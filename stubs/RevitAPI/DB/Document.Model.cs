@@ -14,8 +14,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The parameters of a family document; a project has none.</summary>
         public FamilyManager FamilyManager
         {
-            // Pending the kernel's IsFamilyDocument: IsFamilyDocument ? _familyManager ?? (_familyManager = new FamilyManager()) : null.
-            get { return _familyManager; }
+            get { return IsFamilyDocument ? _familyManager ?? (_familyManager = new FamilyManager()) : null; }
         }
 
         /// <summary>Opens the family for editing: its family document (a new empty one on the first edit).</summary>
@@ -25,8 +24,9 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family is not in this document.");
             if (loadedFamily.IsInPlace || !loadedFamily.IsEditable)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family cannot be edited.");
-            // Pending the kernel: the new document gets IsFamilyDocument = true, Title = the family's name, and joins Application.
-            return loadedFamily.FamilyDocument ?? (loadedFamily.FamilyDocument = new Document { _familyManager = new FamilyManager() });
+            if (loadedFamily.FamilyDocument == null)
+                loadedFamily.FamilyDocument = new Document { IsFamilyDocument = true, Title = loadedFamily.Name };
+            return Application.AddDocument(loadedFamily.FamilyDocument);
         }
 
         public bool LoadFamily(string filename, out Family family)

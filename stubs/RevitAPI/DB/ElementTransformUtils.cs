@@ -12,14 +12,13 @@ namespace Autodesk.Revit.DB
 
         public static void MoveElement(Document document, ElementId elementId, XYZ translation)
         {
-            Find(document, elementId);
-            // Pending the geometry family's XYZ/Location: move the element's location by the translation.
+            Apply(Find(document, elementId), Transform.CreateTranslation(translation));
         }
 
         public static void RotateElement(Document document, ElementId elementId, Line axis, double angle)
         {
-            Find(document, elementId);
-            // Pending the geometry family's XYZ/Transform/Location: rotate the element's location about the axis.
+            var start = axis.GetEndPoint(0);
+            Apply(Find(document, elementId), Transform.CreateRotationAtPoint(axis.GetEndPoint(1) - start, angle, start));
         }
 
         /// <summary>Copies the element (with its parameters) and, for a host, the instances and openings it hosts.</summary>
@@ -43,8 +42,28 @@ namespace Autodesk.Revit.DB
                     copies.Add(openingCopy.Id);
                 }
             }
-            // Pending the geometry family's XYZ/Location: move the copies by the translation.
+            if (translation != null && !translation.IsAlmostEqualTo(XYZ.Zero))
+                foreach (var id in copies) MoveElement(document, id, translation);
             return copies;
+        }
+
+        /// <summary>Moves the element's location, directions and model box (the box around its moved corners) by the transform.</summary>
+        private static void Apply(Element element, Transform transform)
+        {
+            var point = element.Location as LocationPoint;
+            if (point != null) element.Location = new LocationPoint(transform.OfPoint(point.Point));
+            var curve = element.Location as LocationCurve;
+            if (curve != null && curve.Curve != null) curve.Curve = (Curve)curve.Curve.Transformed(transform);
+            if (element.ModelBox != null)
+                element.ModelBox = BoundingBoxXYZ.Around(element.ModelBox.Corners().Select(transform.OfPoint));
+            var instance = element as FamilyInstance;
+            if (instance != null)
+            {
+                if (instance.HandOrientation != null) instance.HandOrientation = transform.OfVector(instance.HandOrientation);
+                if (instance.FacingOrientation != null) instance.FacingOrientation = transform.OfVector(instance.FacingOrientation);
+            }
+            var wall = element as Wall;
+            if (wall != null && wall.Orientation != null) wall.Orientation = transform.OfVector(wall.Orientation);
         }
 
         private static Element Find(Document document, ElementId elementId)
@@ -69,6 +88,10 @@ namespace Autodesk.Revit.DB
                     else if (value != null && value.GetType().Namespace == "System.Collections.Generic") field.SetValue(copy, Activator.CreateInstance(value.GetType(), value));
                 }
             }
+            var point = element.Location as LocationPoint;
+            var curve = element.Location as LocationCurve;
+            copy.Location = point != null ? new LocationPoint(point.Point) : curve != null ? new LocationCurve(curve.Curve) : element.Location;
+            copy.ModelBox = element.ModelBox?.Copy();
             var parameters = copy.ParameterList;
             parameters.Clear();
             foreach (var source in element.ParameterList)

@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
         {
             if (!CanFlipHand) return false;
             HandFlipped = !HandFlipped;
-            // Pending the geometry family's XYZ: HandOrientation = HandOrientation.Negate().
+            HandOrientation = HandOrientation?.Negate();
             return true;
         }
 
@@ -51,15 +51,15 @@ namespace Autodesk.Revit.DB
         {
             if (!CanFlipFacing) return false;
             FacingFlipped = !FacingFlipped;
-            // Pending the geometry family's XYZ: FacingOrientation = FacingOrientation.Negate().
+            FacingOrientation = FacingOrientation?.Negate();
             return true;
         }
 
         /// <summary>Origin at the insertion point, X along the hand, Y along the facing, Z up.</summary>
         public Transform GetTransform()
         {
-            // Pending the geometry family's Transform/LocationPoint: new Transform(point, HandOrientation, FacingOrientation, XYZ.BasisZ).
-            return null;
+            var origin = (Location as LocationPoint)?.Point ?? XYZ.Zero;
+            return new Transform(origin, HandOrientation ?? XYZ.BasisX, FacingOrientation ?? XYZ.BasisY, XYZ.BasisZ);
         }
 
         public ICollection<ElementId> GetSubComponentIds()

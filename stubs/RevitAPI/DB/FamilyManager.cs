@@ -15,12 +15,25 @@ namespace Autodesk.Revit.DB
 
         public IList<FamilyParameter> Parameters { get { return _parameters.ToList(); } }
 
+        public FamilyParameter AddParameter(string parameterName, ForgeTypeId groupTypeId, ForgeTypeId specTypeId, bool isInstance)
+        {
+            return Add(parameterName, isInstance, null, groupTypeId, specTypeId);
+        }
+
+        public FamilyParameter AddParameter(ExternalDefinition familyDefinition, ForgeTypeId groupTypeId, bool isInstance)
+        {
+            return Add(familyDefinition.Name, isInstance, familyDefinition.GUID, groupTypeId, familyDefinition.GetDataType());
+        }
+
         /// <summary>Adds a family parameter (shared when a GUID is given); the name must be new.</summary>
-        internal FamilyParameter Add(string name, bool isInstance, Guid? guid = null)
+        internal FamilyParameter Add(string name, bool isInstance, Guid? guid = null, ForgeTypeId groupTypeId = null, ForgeTypeId specTypeId = null)
         {
             if (_parameters.Any(p => string.Equals(p.Definition.Name, name, StringComparison.OrdinalIgnoreCase)))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The parameter name is already in use.");
-            var parameter = new FamilyParameter(new ElementId(_nextId++), new Definition(name), isInstance, guid);
+            var definition = new Definition(name);
+            if (groupTypeId != null) definition.GroupType = groupTypeId;
+            if (specTypeId != null) definition.DataType = specTypeId;
+            var parameter = new FamilyParameter(new ElementId(_nextId++), definition, isInstance, guid);
             _parameters.Add(parameter);
             return parameter;
         }

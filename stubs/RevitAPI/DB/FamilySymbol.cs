@@ -8,6 +8,9 @@ namespace Autodesk.Revit.DB
 
         public Family Family { get { return Document?.GetElement(FamilyId) as Family; } }
 
+        /// <summary>The family's name (the type's own FamilyName when it has no family).</summary>
+        public override string FamilyName { get { return Family?.Name ?? base.FamilyName; } }
+
         public bool IsActive { get; internal set; }
 
         public void Activate() { IsActive = true; }

@@ -1,5 +1,6 @@
 // Stand-in for the host's API, written from the add-in's calls.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -10,8 +11,8 @@ namespace Autodesk.Revit.DB
 
         public IList<ElementId> GetMemberIds()
         {
-            // Pending the kernel's Element.GroupId: Document.Elements.Where(e => e.GroupId == Id).Select(e => e.Id).ToList().
-            return new List<ElementId>();
+            return Document == null ? new List<ElementId>()
+                : Document.Elements.Where(e => e.GroupId == Id).Select(e => e.Id).ToList();
         }
     }
 }

@@ -10,6 +10,11 @@ namespace Autodesk.Revit.DB
 
         public Document GetLinkDocument() { return LinkDocument; }
 
-        public Transform GetTotalTransform() { return TotalTransform; }
+        /// <summary>A copy of the link's placement (identity when none was given).</summary>
+        public Transform GetTotalTransform() { return (TotalTransform ?? Transform.Identity).Multiply(Transform.Identity); }
+
+        internal override Document GeometryLinkDocument { get { return LinkDocument; } }
+
+        internal override Transform GeometryLinkTransform { get { return GetTotalTransform(); } }
     }
 }

@@ -20,8 +20,13 @@ namespace Autodesk.Revit.DB
         /// <summary>Whether the point lies in the element's box (faces included).</summary>
         internal bool Contains(XYZ point)
         {
-            // Pending the geometry family's box: Min.X <= point.X <= Max.X, and the same for Y and Z.
-            return false;
+            var box = get_BoundingBox(null);
+            if (box == null || point == null) return false;
+            var p = box.Transform == null ? point : box.Transform.Inverse.OfPoint(point);
+            const double tolerance = 1e-9;
+            return p.X >= box.Min.X - tolerance && p.X <= box.Max.X + tolerance
+                && p.Y >= box.Min.Y - tolerance && p.Y <= box.Max.Y + tolerance
+                && p.Z >= box.Min.Z - tolerance && p.Z <= box.Max.Z + tolerance;
         }
     }
 }

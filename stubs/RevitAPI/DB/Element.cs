@@ -43,6 +43,8 @@ namespace Autodesk.Revit.DB
 
         public ElementId GroupId { get; internal set; } = ElementId.InvalidElementId;
 
+        public ElementId AssemblyInstanceId { get; internal set; } = ElementId.InvalidElementId;
+
         public WorksetId WorksetId { get; internal set; } = new WorksetId(0);
 
         public DesignOption DesignOption { get; internal set; }

@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
 {
     /// <summary>
     /// A linear dimension along a line through references. It is measured when created: each reference gives
-    /// a point (its GlobalPoint, the start of a detail curve or grid line, or the centre of the element's box)
+    /// a point (its GlobalPoint, a point of its face or curve, the start of a detail curve or grid line, or the centre of the element's box)
     /// projected on the line. Two references make one value and no Segments; more make one segment per gap.
     /// </summary>
     public class Dimension : Element
@@ -106,6 +106,12 @@ namespace Autodesk.Revit.DB
         private static double? Project(Document document, Reference reference, XYZ origin, XYZ along)
         {
             var point = reference?.GlobalPoint;
+            var onGeometry = (reference?.GeometryObject as PlanarFace)?.Origin ?? (reference?.GeometryObject as Curve)?.GetEndPoint(0);
+            if (point == null && onGeometry != null)
+            {
+                var link = document?.GetElement(reference.ElementId) as RevitLinkInstance;
+                point = link == null ? onGeometry : link.GetTotalTransform().OfPoint(onGeometry);
+            }
             if (point == null && reference != null && document != null)
             {
                 var element = document.GetElement(reference.ElementId);

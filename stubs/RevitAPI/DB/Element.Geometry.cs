@@ -34,9 +34,10 @@ namespace Autodesk.Revit.DB
         {
         }
 
-        /// <summary>A copy of the element's box (null when it has none).</summary>
+        /// <summary>A copy of the element's box (null when it has none, or when the given view does not show it).</summary>
         public BoundingBoxXYZ get_BoundingBox(View view)
         {
+            if (view != null && !view.Shows(this)) return null;
             var box = ComputeBoundingBox(view);
             return box == null ? null : box.Copy();
         }

@@ -13,6 +13,16 @@ namespace Autodesk.Revit.DB
         internal readonly List<Reference> ExteriorFaces = new List<Reference>();
         internal readonly List<Reference> InteriorFaces = new List<Reference>();
 
+        /// <summary>The references of its planar faces (its geometry read with references) whose normal points along the direction.</summary>
+        internal List<Reference> FacesAlong(XYZ direction)
+        {
+            var geometry = get_Geometry(new Options { ComputeReferences = true });
+            if (geometry == null) return new List<Reference>();
+            var unit = direction.Normalize();
+            return geometry.OfType<Solid>().SelectMany(s => s.Faces.OfType<PlanarFace>())
+                .Where(f => f.FaceNormal.Normalize().DotProduct(unit) > 1 - 1e-9).Select(f => f.Reference).ToList();
+        }
+
         /// <summary>Ids of the family instances hosted by this element, and of its openings when asked for.</summary>
         public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts)
         {

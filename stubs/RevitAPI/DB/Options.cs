@@ -8,6 +8,8 @@ namespace Autodesk.Revit.DB
 
         public bool IncludeNonVisibleObjects { get; set; }
 
+        public ViewDetailLevel DetailLevel { get; set; }
+
         public View View { get; set; }
     }
 }

@@ -7,12 +7,11 @@ namespace Autodesk.Revit.UI
 {
     /// <summary>
     /// A document open in the session: its selection, active view and open view windows.
-    /// Setting ActiveView (or RequestViewChange) opens that view's window and raises ViewActivated.
+    /// ActiveView is the document's; setting it (or RequestViewChange) opens that view's window and raises ViewActivated.
     /// </summary>
     public class UIDocument
     {
         private readonly List<UIView> _openViews = new List<UIView>();
-        private View _activeView;
 
         /// <summary>A document on its own, outside any session.</summary>
         internal UIDocument(Document document) : this(document, null)
@@ -34,15 +33,15 @@ namespace Autodesk.Revit.UI
 
         public View ActiveView
         {
-            get { return _activeView; }
+            get { return Document?.ActiveView; }
             set
             {
                 if (value == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The view is null.");
                 if (value.Document != null && value.Document != Document)
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The view belongs to another document.");
                 if (!_openViews.Any(item => item.ViewId == value.Id)) _openViews.Add(new UIView(value.Id));
-                var changed = _activeView == null || _activeView.Id != value.Id;
-                _activeView = value;
+                var changed = Document.ActiveView == null || Document.ActiveView.Id != value.Id;
+                Document.ActiveView = value;
                 if (changed) Application?.RaiseViewActivated(Document);
             }
         }

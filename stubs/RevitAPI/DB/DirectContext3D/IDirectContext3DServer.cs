@@ -1,21 +1,9 @@
 // Stand-in for the host's API, written from the add-in's calls.
-using System;
-
 namespace Autodesk.Revit.DB.DirectContext3D
 {
     /// <summary>A server that draws into views; the host asks it whether and what to draw.</summary>
-    public interface IDirectContext3DServer
+    public interface IDirectContext3DServer : Autodesk.Revit.DB.ExternalService.IExternalServer
     {
-        Guid GetServerId();
-
-        Autodesk.Revit.DB.ExternalService.ExternalServiceId GetServiceId();
-
-        string GetName();
-
-        string GetVendorId();
-
-        string GetDescription();
-
         string GetApplicationId();
 
         string GetSourceId();

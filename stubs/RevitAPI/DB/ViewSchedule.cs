@@ -23,6 +23,17 @@ namespace Autodesk.Revit.DB
 
         internal override bool ShowsModel { get { return false; } }
 
+        /// <summary>
+        /// A schedule lists the model elements of its category (any category when multi-category), except those a
+        /// test hides in it (standing for its filters).
+        /// </summary>
+        internal override bool Shows(Element element)
+        {
+            if (element == null || element is View || element is ElementType || element.ViewSpecific || element.Category == null) return false;
+            if (element.IsHidden(this)) return false;
+            return Definition.CategoryId == ElementId.InvalidElementId || Definition.CategoryId == element.Category.Id;
+        }
+
         internal override void CopyFrom(View source)
         {
             base.CopyFrom(source);

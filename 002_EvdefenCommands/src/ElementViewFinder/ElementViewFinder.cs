@@ -11,40 +11,6 @@ using Autodesk.Revit.UI;
 
 namespace Evdefen.Commands.ElementViewFinder
 {
-    internal enum FinderAction
-    {
-        StartSearch,
-        ContinueSearch,
-        OpenView
-    }
-
-    internal sealed class FinderRequest
-    {
-        public FinderAction Action { get; set; }
-        public HashSet<string> Groups { get; set; }
-        public PlacementMode Placement { get; set; }
-        public ElementId ViewId { get; set; }
-    }
-
-    internal sealed class FoundView
-    {
-        public ElementId Id { get; set; }
-        public string Name { get; set; }
-        public string Kind { get; set; }
-        public string Sheets { get; set; }
-    }
-
-    internal sealed class FinderResponse
-    {
-        public List<FoundView> Views { get; set; } = new List<FoundView>();
-        public string Message { get; set; }
-        public string ElementDescription { get; set; }
-        public bool Reset { get; set; }
-        public bool HasMore { get; set; }
-        public int Processed { get; set; }
-        public int Total { get; set; }
-    }
-
     internal sealed class ElementViewFinderHandler : IExternalEventHandler
     {
         private const int BatchSize = 6;
@@ -92,7 +58,7 @@ namespace Evdefen.Commands.ElementViewFinder
             if (request.Action == FinderAction.OpenView)
             {
                 View view = doc.GetElement(request.ViewId) as View;
-                if (view == null || view.IsTemplate) throw new InvalidOperationException("Вид больше не существует.");
+                if (view == null || view.IsTemplate) throw new System.InvalidOperationException("Вид больше не существует.");
                 uiDoc.ActiveView = view;
                 return new FinderResponse { Message = "Открыт вид «" + view.Name + "»." };
             }
@@ -104,7 +70,7 @@ namespace Evdefen.Commands.ElementViewFinder
             {
                 // Only the first selected id is used; with nothing selected the search stops here.
                 ElementId selected = uiDoc.Selection.GetElementIds().FirstOrDefault();
-                if (selected == null) throw new InvalidOperationException("Сначала выберите элемент в Revit.");
+                if (selected == null) throw new System.InvalidOperationException("Сначала выберите элемент в Revit.");
                 Element selectedElement = doc.GetElement(selected);
                 Stopwatch setupWatch = Stopwatch.StartNew();
                 Dictionary<int, List<string>> sheetsByView = GetSheetPlacements(doc);
@@ -138,7 +104,7 @@ namespace Evdefen.Commands.ElementViewFinder
             // A continuation is refused if the session is gone, its document was closed, or the
             // active document differs by path or title, so batches never mix documents.
             if (_session == null || !_session.Document.IsValidObject || !string.Equals(_session.DocumentKey, DocumentKey(doc), StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException("Сеанс поиска устарел. Запустите поиск заново.");
+                throw new System.InvalidOperationException("Сеанс поиска устарел. Запустите поиск заново.");
             SearchSession session = _session;
             doc = session.Document;
             Element element = session.Element;

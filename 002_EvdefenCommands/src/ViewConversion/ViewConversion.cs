@@ -170,6 +170,27 @@ namespace Evdefen.Commands.ViewConversion
             };
         }
 
+        /// <summary>
+        /// The box in the frame of the given axes, centred on the mean of the points, that holds every
+        /// point; a turned section box built this way still covers the old one.
+        /// </summary>
+        internal static BoundingBoxXYZ FitBox(List<XYZ> points, XYZ basisX, XYZ basisY, XYZ basisZ)
+        {
+            var transform = Transform.Identity;
+            transform.BasisX = basisX;
+            transform.BasisY = basisY;
+            transform.BasisZ = basisZ;
+            transform.Origin = points.Aggregate(XYZ.Zero, (sum, point) => sum + point) / points.Count;
+            List<XYZ> local = points.Select(transform.Inverse.OfPoint).ToList();
+            return new BoundingBoxXYZ
+            {
+                Transform = transform,
+                Min = new XYZ(local.Min(x => x.X), local.Min(x => x.Y), local.Min(x => x.Z)),
+                Max = new XYZ(local.Max(x => x.X), local.Max(x => x.Y), local.Max(x => x.Z)),
+                Enabled = true
+            };
+        }
+
         internal static void DeleteStalePickers(Document doc)
         {
             // Earlier pick shapes are found by exact, case-sensitive name match, so renamed ones
@@ -287,6 +308,140 @@ namespace Evdefen.Commands.ViewConversion
                 TaskDialog.Show("2D в 3D", exception.Message);
                 return Result.Failed;
             }
+        }
+    }
+
+    [Transaction(TransactionMode.Manual)]
+    public sealed class View3DTo2DCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            if (!Licensing.LicenseGate.Allow(GetType())) return Result.Cancelled;
+            UIDocument ui = data.Application.ActiveUIDocument;
+            Document doc = ui?.Document;
+            if (!(doc?.ActiveView is View3D view) || view.IsTemplate || !view.IsSectionBoxActive)
+            {
+                TaskDialog.Show("3D в 2D", "Откройте 3D-вид с включёнными границами 3D-вида.");
+                return Result.Cancelled;
+            }
+            try
+            {
+                View created;
+                // The pick shape lives only inside this transaction: a cancelled pick rolls it back.
+                using (var tx = new Transaction(doc, EvdefenProduct.Name + ": 3D вид в 2D"))
+                {
+                    tx.Start();
+                    ViewConversionService.DeleteStalePickers(doc);
+                    BoundingBoxXYZ box = ViewConversionService.CloneBox(view.GetSectionBox());
+                    DirectShape picker = ViewConversionService.CreatePicker(doc, box);
+                    Reference reference = ui.Selection.PickObject(
+                        ObjectType.Face, new PickerFilter(picker.Id), "Выберите грань границ 3D-вида");
+                    PlanarFace face = picker.GetGeometryObjectFromReference(reference) as PlanarFace;
+                    doc.Delete(picker.Id);
+                    created = FromFace(doc, view.Name, box, face);
+                    tx.Commit();
+                }
+                ui.ActiveView = created;
+                return Result.Succeeded;
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+                return Result.Cancelled;
+            }
+            catch (Exception exception)
+            {
+                message = exception.Message;
+                TaskDialog.Show("3D в 2D", exception.Message);
+                return Result.Failed;
+            }
+        }
+
+        /// <summary>
+        /// A horizontal face gives a floor plan on the nearest level below it, cropped to the box; a
+        /// vertical face gives a section that looks into the box through that face.
+        /// </summary>
+        internal static View FromFace(Document doc, string sourceName, BoundingBoxXYZ box, PlanarFace face)
+        {
+            if (face == null) throw new InvalidOperationException("Выберите плоскую грань границ 3D-вида.");
+            XYZ normal = face.FaceNormal.Normalize();
+            View result;
+            if (Math.Abs(Math.Abs(normal.Z) - 1) < ViewConversionService.Tolerance)
+            {
+                Level level = ViewConversionService.NearestLevelBelow(doc, face.Origin.Z)
+                    ?? throw new InvalidOperationException("Ниже выбранной грани нет уровня.");
+                ViewPlan plan = ViewPlan.Create(doc, ViewConversionService.FindType(doc, ViewFamily.FloorPlan).Id, level.Id);
+                ViewConversionService.SetPlanCrop(plan, ViewConversionService.Corners(box));
+                result = plan;
+            }
+            else if (Math.Abs(normal.Z) < ViewConversionService.Tolerance)
+            {
+                // The view direction points back out of the face, up stays vertical and right
+                // completes a right-handed frame.
+                BoundingBoxXYZ sectionBox = ViewConversionService.FitBox(
+                    ViewConversionService.Corners(box), XYZ.BasisZ.CrossProduct(normal), XYZ.BasisZ, normal);
+                result = ViewSection.CreateSection(doc, ViewConversionService.FindType(doc, ViewFamily.Section).Id, sectionBox);
+            }
+            else throw new InvalidOperationException("Выберите горизонтальную или вертикальную грань.");
+            result.Name = ViewConversionService.UniqueName(doc, sourceName);
+            return result;
+        }
+    }
+
+    [Transaction(TransactionMode.Manual)]
+    public sealed class Align3DSectionBoxCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            if (!Licensing.LicenseGate.Allow(GetType())) return Result.Cancelled;
+            UIDocument ui = data.Application.ActiveUIDocument;
+            Document doc = ui?.Document;
+            if (!(doc?.ActiveView is View3D view) || view.IsTemplate)
+            {
+                TaskDialog.Show("Выровнять 3D-границы", "Откройте 3D-вид и повторите команду.");
+                return Result.Cancelled;
+            }
+            try
+            {
+                Reference reference = ui.Selection.PickObject(ObjectType.Face, "Выберите плоскую грань");
+                if (!(doc.GetElement(reference)?.GetGeometryObjectFromReference(reference) is PlanarFace face))
+                {
+                    TaskDialog.Show("Выровнять 3D-границы", "Выбранная грань не плоская.");
+                    return Result.Cancelled;
+                }
+                using (var tx = new Transaction(doc, EvdefenProduct.Name + ": выравнивание 3D-границ"))
+                {
+                    tx.Start();
+                    view.SetSectionBox(AlignedBox(view.GetSectionBox(), face.FaceNormal));
+                    view.IsSectionBoxActive = true;
+                    tx.Commit();
+                }
+                return Result.Succeeded;
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+                return Result.Cancelled;
+            }
+            catch (Exception exception)
+            {
+                message = exception.Message;
+                TaskDialog.Show("Выровнять 3D-границы", exception.Message);
+                return Result.Failed;
+            }
+        }
+
+        /// <summary>
+        /// The box turned parallel to a face with the given normal, covering the old box's corners: a
+        /// vertical face turns it about the vertical axis, any other face tilts its Z onto the normal and
+        /// keeps its X as near to the old one as the face allows.
+        /// </summary>
+        internal static BoundingBoxXYZ AlignedBox(BoundingBoxXYZ box, XYZ faceNormal)
+        {
+            XYZ normal = faceNormal.Normalize();
+            bool vertical = Math.Abs(normal.Z) < ViewConversionService.Tolerance;
+            XYZ basisZ = vertical ? XYZ.BasisZ : normal.Z > 0 ? normal : -normal;
+            XYZ along = vertical ? XYZ.BasisZ.CrossProduct(normal) : box.Transform.BasisX;
+            XYZ basisX = (along - basisZ * along.DotProduct(basisZ)).Normalize();
+            return ViewConversionService.FitBox(ViewConversionService.Corners(box), basisX, basisZ.CrossProduct(basisX), basisZ);
         }
     }
 

@@ -204,10 +204,16 @@ public sealed class ViewLocationApplyCommand : IExternalCommand
             // at 130.
             double cameraZ = Math.Max(maxElevation, finalZ) + 100.0;
 
-            target3D.SetOrientation(new ViewOrientation3D(
-                new XYZ(centerX, centerY, cameraZ),
-                XYZ.BasisY,
-                -XYZ.BasisZ));
+            // The camera is part of the view element, so the host changes it only in a transaction.
+            using (var transaction = new Transaction(uiDocument.Document, EvdefenProduct.Name + ": то же место"))
+            {
+                transaction.Start();
+                target3D.SetOrientation(new ViewOrientation3D(
+                    new XYZ(centerX, centerY, cameraZ),
+                    XYZ.BasisY,
+                    -XYZ.BasisZ));
+                transaction.Commit();
+            }
             // Refreshing applies the new orientation before the UI view is fetched and zoomed;
             // otherwise the zoom could use the old camera.
             uiDocument.RefreshActiveView();

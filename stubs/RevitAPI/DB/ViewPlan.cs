@@ -27,6 +27,14 @@ namespace Autodesk.Revit.DB
             _viewRange.SetOffset(PlanViewPlane.CutPlane, 4);
         }
 
+        /// <summary>A floor plan of the level, set up as the test constructor does, named after the level.</summary>
+        public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
+        {
+            var level = document.GetElement(levelId) as Level;
+            if (level == null) throw new Autodesk.Revit.Exceptions.ArgumentException("Не задан уровень плана.");
+            return Place(document, new ViewPlan(level, string.Empty), viewFamilyTypeId, level.Name);
+        }
+
         /// <summary>A copy of the view range; change it and give it back with SetViewRange.</summary>
         public PlanViewRange GetViewRange()
         {

@@ -4,6 +4,7 @@ namespace Autodesk.Revit.UI.Selection
     public enum ObjectType
     {
         Element,
-        LinkedElement
+        LinkedElement,
+        Face
     }
 }

@@ -52,6 +52,11 @@ namespace Autodesk.Revit.UI.Selection
             return Next<Reference>();
         }
 
+        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
+        {
+            return Next<Reference>();
+        }
+
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
         {
             return Next<List<Reference>>();

@@ -32,6 +32,8 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string Username { get; internal set; } = Environment.UserName;
 
+        public string VersionNumber { get; internal set; } = "2024";
+
         public string SharedParametersFilename { get; set; } = string.Empty;
 
         /// <summary>The shared parameter file named by SharedParametersFilename; null when there is none.</summary>

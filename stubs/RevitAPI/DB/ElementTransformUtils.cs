@@ -47,7 +47,7 @@ namespace Autodesk.Revit.DB
             return copies;
         }
 
-        /// <summary>Moves the element's location, directions and model box (the box around its moved corners) by the transform.</summary>
+        /// <summary>Moves the element's location, directions, model box (the box around its moved corners) and link placement by the transform.</summary>
         private static void Apply(Element element, Transform transform)
         {
             var point = element.Location as LocationPoint;
@@ -64,6 +64,8 @@ namespace Autodesk.Revit.DB
             }
             var wall = element as Wall;
             if (wall != null && wall.Orientation != null) wall.Orientation = transform.OfVector(wall.Orientation);
+            var link = element as RevitLinkInstance;
+            if (link != null) link.TotalTransform = transform.Multiply(link.GetTotalTransform());
         }
 
         private static Element Find(Document document, ElementId elementId)

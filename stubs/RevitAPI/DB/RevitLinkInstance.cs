@@ -16,5 +16,24 @@ namespace Autodesk.Revit.DB
         internal override Document GeometryLinkDocument { get { return LinkDocument; } }
 
         internal override Transform GeometryLinkTransform { get { return GetTotalTransform(); } }
+
+        /// <summary>
+        /// Places an instance of the link type on the active workset: origin to origin, or where the two models' shared
+        /// coordinates (their project locations) put it.
+        /// </summary>
+        public static RevitLinkInstance Create(Document document, ElementId typeId, ImportPlacement placement)
+        {
+            var type = (RevitLinkType)document.GetElement(typeId);
+            var instance = new RevitLinkInstance { Name = type.Name, TypeId = typeId, LinkDocument = type.LinkDocument };
+            if (placement == ImportPlacement.Shared && type.LinkDocument != null)
+                instance.TotalTransform = Shared(document).Inverse.Multiply(Shared(type.LinkDocument));
+            document.Add(instance).OnActiveWorkset();
+            return instance;
+        }
+
+        private static Transform Shared(Document document)
+        {
+            return document.ActiveProjectLocation.GetTotalTransform() ?? Transform.Identity;
+        }
     }
 }

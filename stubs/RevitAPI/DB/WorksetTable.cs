@@ -26,6 +26,11 @@ namespace Autodesk.Revit.DB
 
         public Workset GetWorkset(WorksetId id) { return Worksets.FirstOrDefault(w => w.Id == id); }
 
+        /// <summary>The workset new elements go on; tests may set it (else the first workset).</summary>
+        internal WorksetId ActiveWorksetId;
+
+        public WorksetId GetActiveWorksetId() { return ActiveWorksetId ?? (Worksets.Count > 0 ? Worksets[0].Id : new WorksetId(0)); }
+
         public static bool IsWorksetNameUnique(Document document, string name)
         {
             return !document.GetWorksetTable().Worksets.Any(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase));

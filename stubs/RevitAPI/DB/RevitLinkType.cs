@@ -33,7 +33,7 @@ namespace Autodesk.Revit.DB
             {
                 if (!text.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase) && !File.Exists(text))
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The file " + text + " does not exist.");
-                linked = document.Application.AddDocument(new Document { PathName = text, Title = Path.GetFileNameWithoutExtension(text.Replace('/', '\\').Split('\\').Last()) });
+                linked = new Document { PathName = text, Title = Path.GetFileNameWithoutExtension(text.Replace('/', '\\').Split('\\').Last()) };
             }
             linked.IsLinked = true;
             var type = document.Add(new RevitLinkType { Name = text.Replace('/', '\\').Split('\\').Last(), LinkDocument = linked, PathName = path });

@@ -31,7 +31,7 @@ namespace Evdefen.Commands.ProjectSync
             {
                 if (_pendingAction == PendingAction.Synchronize)
                 {
-                    ProjectSyncWindow.SyncResult result = _window.SynchronizeSelectedParameters(app);
+                    SyncResult result = _window.SynchronizeSelectedParameters(app);
                     _window.CompleteSynchronization(result);
                     return;
                 }

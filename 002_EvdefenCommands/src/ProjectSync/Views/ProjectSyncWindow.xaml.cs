@@ -62,11 +62,11 @@ namespace Evdefen.Commands.ProjectSync.Views
                 throw new InvalidOperationException("Сначала выберите исходный и целевой проекты.");
 
             var category = ActiveCategory;
-            sourceProject.ReplaceItems(category, ReadCategory(sourceProject.Document, category));
+            sourceProject.ReplaceItems(category, ProjectSyncData.ReadCategory(sourceProject.Document, category));
             // When the same project is chosen on both sides it is read once; RebuildWallMappings
             // then disables synchronization for that pair.
             if (!ReferenceEquals(sourceProject, targetProject))
-                targetProject.ReplaceItems(category, ReadCategory(targetProject.Document, category));
+                targetProject.ReplaceItems(category, ProjectSyncData.ReadCategory(targetProject.Document, category));
             RebuildWallMappings();
         }
 
@@ -110,23 +110,27 @@ namespace Evdefen.Commands.ProjectSync.Views
                 // forward-only synchronization.
                 if (targetProject.Document.IsReadOnly)
                     throw new InvalidOperationException("Проект-приёмник открыт только для чтения.");
-                SynchronizeDirection(sourceProject, targetProject, mappings, false, result);
+                ProjectSyncData.SynchronizeDirection(sourceProject, targetProject, mappings, false, result);
             }
             if (reverseParameters.Count > 0)
             {
                 if (sourceProject.Document.IsReadOnly)
                     throw new InvalidOperationException("Исходный проект открыт только для чтения, поэтому обратная синхронизация невозможна.");
-                SynchronizeDirection(targetProject, sourceProject, mappings, true, result);
+                ProjectSyncData.SynchronizeDirection(targetProject, sourceProject, mappings, true, result);
             }
             // Both projects are re-read after writing so the list shows the new values. This also
             // rebuilds all mappings and so clears every checkbox and direction toggle.
-            sourceProject.ReplaceItems(ActiveCategory, ReadCategory(sourceProject.Document, ActiveCategory));
-            targetProject.ReplaceItems(ActiveCategory, ReadCategory(targetProject.Document, ActiveCategory));
+            sourceProject.ReplaceItems(ActiveCategory, ProjectSyncData.ReadCategory(sourceProject.Document, ActiveCategory));
+            targetProject.ReplaceItems(ActiveCategory, ProjectSyncData.ReadCategory(targetProject.Document, ActiveCategory));
             RebuildWallMappings();
             return result;
         }
+    }
 
-        private static void SynchronizeDirection(
+    // Reading and writing the projects' data names no WPF type, so it also runs without the window.
+    internal static partial class ProjectSyncData
+    {
+        internal static void SynchronizeDirection(
             ProjectItem valueSourceProject,
             ProjectItem writeTargetProject,
             List<WallMapping> mappings,
@@ -221,7 +225,10 @@ namespace Evdefen.Commands.ProjectSync.Views
                 transaction.Commit();
             }
         }
+    }
 
+    public partial class ProjectSyncWindow
+    {
         internal void CompleteSynchronization(SyncResult result)
         {
             LoadingOverlay.Visibility = Visibility.Collapsed;
@@ -237,7 +244,10 @@ namespace Evdefen.Commands.ProjectSync.Views
                 MessageBoxButton.OK,
                 result.Skipped == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);
         }
+    }
 
+    internal static partial class ProjectSyncData
+    {
         private static bool TrySetParameter(Parameter target, ParameterSnapshot source)
         {
             try
@@ -463,7 +473,10 @@ namespace Evdefen.Commands.ProjectSync.Views
                     StringComparison.CurrentCultureIgnoreCase));
             return match?.Id ?? ElementId.InvalidElementId;
         }
+    }
 
+    public partial class ProjectSyncWindow
+    {
         internal void FailLoading(string error)
         {
             LoadingOverlay.Visibility = Visibility.Collapsed;
@@ -482,8 +495,11 @@ namespace Evdefen.Commands.ProjectSync.Views
             System.Windows.MessageBox.Show(error, "Ошибка операции",
                 MessageBoxButton.OK, MessageBoxImage.Error);
         }
+    }
 
-        private static List<WallSnapshot> ReadCategory(Document document, string category)
+    internal static partial class ProjectSyncData
+    {
+        internal static List<WallSnapshot> ReadCategory(Document document, string category)
         {
             // Only materials that some model element uses are listed. The count is the number of
             // elements that use the material, not the number of layers.
@@ -736,7 +752,10 @@ namespace Evdefen.Commands.ProjectSync.Views
                 default: return "—";
             }
         }
+    }
 
+    public partial class ProjectSyncWindow
+    {
         private void RebuildWallMappings()
         {
             var category = ActiveCategory;
@@ -935,6 +954,7 @@ namespace Evdefen.Commands.ProjectSync.Views
             brush.Freeze();
             return brush;
         }
+    }
 
         public sealed class ProjectItem
         {
@@ -1306,5 +1326,4 @@ namespace Evdefen.Commands.ProjectSync.Views
             public int Updated { get; set; }
             public int Skipped { get; set; }
         }
-    }
 }

@@ -161,7 +161,7 @@ namespace Evdefen.Commands.Collisions
             }
         }
 
-        static string Subtitle(ClashExportInfo info)
+        internal static string Subtitle(ClashExportInfo info)
         {
             return Join(" · ",
                 Prefix("Проект ", info.Project),

@@ -318,7 +318,7 @@ namespace Evdefen.Commands.Collisions
             return new XDocument(types);
         }
 
-        private static XDocument RootRelationshipsDocument()
+        internal static XDocument RootRelationshipsDocument()
         {
             return new XDocument(new XElement(PackageRelationships + "Relationships",
                 new XElement(PackageRelationships + "Relationship",
@@ -740,7 +740,7 @@ namespace Evdefen.Commands.Collisions
         }
         #region OOXML primitives
 
-        private static XElement Cell(object value, string reference, int style)
+        internal static XElement Cell(object value, string reference, int style)
         {
             XElement cell = new XElement(Main + "c",
                 new XAttribute("r", reference),
@@ -788,7 +788,7 @@ namespace Evdefen.Commands.Collisions
             return value == null ? "" : value.ToString();
         }
 
-        private static string CellReference(int column, int row)
+        internal static string CellReference(int column, int row)
         {
             return ColumnName(column) + row.ToString();
         }
@@ -810,7 +810,7 @@ namespace Evdefen.Commands.Collisions
             return result.ToString();
         }
 
-        private static void WriteXml(ZipArchive archive, string name, XDocument document)
+        internal static void WriteXml(ZipArchive archive, string name, XDocument document)
         {
             // Each part is UTF-8 without a byte-order mark. CloseOutput is false because the using
             // on the entry stream closes it.
@@ -872,7 +872,7 @@ namespace Evdefen.Commands.Collisions
                 ?? "<Раздел не определён>";
         }
 
-        private static string SafeSheetName(string value)
+        internal static string SafeSheetName(string value)
         {
             // Characters that are not allowed in sheet names become spaces, and the name is cut to
             // 31 characters, the sheet-name limit.
@@ -881,19 +881,19 @@ namespace Evdefen.Commands.Collisions
         }
         #endregion
 
-        private static readonly XNamespace Main =
+        internal static readonly XNamespace Main =
             "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
-        private static readonly XNamespace Relationships =
+        internal static readonly XNamespace Relationships =
             "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-        private static readonly XNamespace PackageRelationships =
+        internal static readonly XNamespace PackageRelationships =
             "http://schemas.openxmlformats.org/package/2006/relationships";
-        private static readonly XNamespace ContentTypes =
+        internal static readonly XNamespace ContentTypes =
             "http://schemas.openxmlformats.org/package/2006/content-types";
         private static readonly XNamespace Chart =
             "http://schemas.openxmlformats.org/drawingml/2006/chart";
-        private static readonly XNamespace Drawing =
+        internal static readonly XNamespace Drawing =
             "http://schemas.openxmlformats.org/drawingml/2006/main";
-        private static readonly XNamespace SpreadsheetDrawing =
+        internal static readonly XNamespace SpreadsheetDrawing =
             "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing";
 
         internal static string NameWithVersion(VersionSummary summary, string name)

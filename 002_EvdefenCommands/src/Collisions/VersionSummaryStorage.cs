@@ -94,7 +94,7 @@ namespace Evdefen.Commands.Collisions
                         continue;
                     }
 
-                    var report = NavisworksReportParser.Parse(file, includeGeometry: false);
+                    var report = NavisworksReportParser.Parse(file, mergeHtmlImages: false);
                     reportIndex.Record(file, report);
                     // Empty reports are recorded in the index but leave no tests, so they add
                     // nothing to the totals.

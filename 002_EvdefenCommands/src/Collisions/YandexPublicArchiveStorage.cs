@@ -28,7 +28,7 @@ namespace Evdefen.Commands.Collisions
         /// </summary>
         private const string ExtractionFormat = "cp866-v2";
 
-        private const string ApiRoot = "https://cloud-api.yandex.net/v1/disk/public/resources";
+        private static string ApiRoot => Environment.GetEnvironmentVariable("EVDEFEN_YANDEX_API") ?? "https://cloud-api.yandex.net/v1/disk/public/resources";
         /// <summary>
         /// The long timeout covers whole-archive downloads through the same client.
         /// </summary>

@@ -1,5 +1,3 @@
-using Evdefen.Commands.Collisions.Reports;
-using Evdefen.Commands.Collisions.Reports.Analytics;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Evdefen.Commands.Collisions.Views.Pages;

@@ -17,7 +17,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Evdefen.Collisions.Controls;
 
 namespace Evdefen.Commands.Collisions.Views.Pages
 {

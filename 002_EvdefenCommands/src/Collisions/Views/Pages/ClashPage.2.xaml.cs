@@ -2,11 +2,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Microsoft.Win32;
-using Evdefen.Commands.Collisions.Core;
-using Evdefen.Commands.Collisions.Services;
-using Evdefen.Commands.Collisions.Views.Windows;
-using Evdefen.Core.Revit;
-using Evdefen.Monitors.Services;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -242,8 +237,7 @@ namespace Evdefen.Commands.Collisions.Views.Pages
                         _summaryCancellation.Token.ThrowIfCancellationRequested();
                         VersionSummaryStorage.LoadOrBuild(
                             directory,
-                            _summaryCancellation.Token,
-                            collectUsers: true);
+                            _summaryCancellation.Token);
                     }
                     catch (OperationCanceledException)
                     {
@@ -462,7 +456,7 @@ namespace Evdefen.Commands.Collisions.Views.Pages
             // When nothing changed, nothing is saved or announced.
             if (!changed) return;
             // Other loaded copies of the changed clashes get the same department.
-            SynchronizeLoadedCopies(targets, assignedDepartment: department);
+            SynchronizeLoadedCopies(targets, null, department);
             AddDepartmentSuggestion(department);
             QueueStatusAndActivitySave(targets);
             ShowActivities(_selectedClash);
@@ -484,6 +478,12 @@ namespace Evdefen.Commands.Collisions.Views.Pages
 
         private void NotifyDashboardOnly()
         {
+            // Status, assignment and comment changes redraw only the dashboard; the analytics and
+            // the current report keep their data.
+            _availableActivityCache = null;
+            DashboardDataChanged?.Invoke(_loadedReportTests.Count > 0
+                ? _loadedReportTests.Values.SelectMany(reportTests => reportTests) : _tests);
+            NotifyRecentActivities();
         }
 
         private void NotifyRecentActivities()
@@ -636,7 +636,7 @@ namespace Evdefen.Commands.Collisions.Views.Pages
             {
                 _statusFilePath = ClashStatusStorage.GetStatusFilePath(_currentReportPath);
                 _activityFilePath = ClashActivityStorage.GetDataFilePath(_currentReportPath);
-                _activities = GetActivitiesForReport(_currentReportPath, usePendingComparison: true);
+                _activities = GetActivitiesForReport(_currentReportPath, loadIfMissing: true);
             }
             else if (_selectedClash != null)
                 ActivateActivityStorage(_selectedClash);

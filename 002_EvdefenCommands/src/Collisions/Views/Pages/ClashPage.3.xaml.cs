@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
-using Evdefen.Commands.Collisions.Models;
 
 namespace Evdefen.Commands.Collisions.Views.Pages
 {

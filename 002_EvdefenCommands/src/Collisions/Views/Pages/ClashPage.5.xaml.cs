@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Evdefen.Commands.Collisions.Models;
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;

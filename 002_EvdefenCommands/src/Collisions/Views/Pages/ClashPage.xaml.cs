@@ -87,7 +87,7 @@ namespace Evdefen.Commands.Collisions.Views.Pages
             ImportSummaryText.Text = $"Все отчёты · Коллизий: {_tests.Sum(test => test.ClashCount)}";
         }
 
-        private async void LoadAnalyticsScopeAsync(IList<string> reportPaths)
+        private async Task LoadAnalyticsScopeAsync(IList<string> reportPaths)
         {
             var cancellation = new CancellationTokenSource();
             _analyticsLoadCancellation = cancellation;
@@ -532,7 +532,7 @@ namespace Evdefen.Commands.Collisions.Views.Pages
                         var statusMatches = statusFilter switch
                         {
                             0 => true,
-                            1 => item.Status == ClashStatus.New,
+                            1 => item.Status == ClashStatus.Active,
                             2 => item.Status == ClashStatus.Checked,
                             3 => item.Status == ClashStatus.Approved,
                             4 => item.Status == ClashStatus.Fixed,

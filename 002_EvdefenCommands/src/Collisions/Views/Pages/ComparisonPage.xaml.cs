@@ -1,4 +1,3 @@
-using Evdefen.Commands.Collisions.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -160,14 +160,16 @@ namespace Evdefen.Commands.Collisions.Views.Pages
         private void OnRefreshRecentClick(object sender, System.Windows.RoutedEventArgs e) { RefreshRequested?.Invoke(); }
 
         /// <summary>
-        /// The third '|'-separated part of the key is shown as the clash name; a key with fewer
-        /// parts, or an empty third part, is shown whole, and a blank key shows a dash.
+        /// The name part of the key is shown as the clash name: part 1 of a "v2" key, part 3 of a
+        /// "v2f" key (ClashIdentity.Create); a key without that part, or with it empty, is shown
+        /// whole, and a blank key shows a dash.
         /// </summary>
         private static string GetClashName(string clashKey)
         {
             if (string.IsNullOrWhiteSpace(clashKey)) return "—";
             var parts = clashKey.Split('|');
-            return parts.Length > 2 && !string.IsNullOrWhiteSpace(parts[2]) ? parts[2] : clashKey;
+            var name = parts[0] == "v2f" ? 3 : 1;
+            return parts.Length > name && !string.IsNullOrWhiteSpace(parts[name]) ? parts[name] : clashKey;
         }
 
         public sealed class RecentActivityItem

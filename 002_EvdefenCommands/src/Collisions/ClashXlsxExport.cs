@@ -31,6 +31,18 @@ namespace Evdefen.Commands.Collisions
 
         public static void Write(string path, IList<ClashItem> clashes, ClashExportInfo info, Func<ClashItem, IList<ClashActivity>> allComments, Func<ClashItem, ClashExportGroup> groupOf)
         {
+            // Статусы окрашены так же, как на экране: фон и текст из ClashPalette.
+            Write(path, clashes, info, allComments, groupOf, ClashStatusValues.All
+                .Select(status => Tuple.Create(Argb(ClashPalette.BackgroundOf(status).Color), Argb(ClashPalette.ForegroundOf(status).Color)))
+                .ToList());
+        }
+
+        /// <summary>
+        /// Writes the workbook with the given ARGB background and text colour of each status, in
+        /// ClashStatusValues order.
+        /// </summary>
+        internal static void Write(string path, IList<ClashItem> clashes, ClashExportInfo info, Func<ClashItem, IList<ClashActivity>> allComments, Func<ClashItem, ClashExportGroup> groupOf, IList<Tuple<string, string>> statusColors)
+        {
             var rows = new List<object[]>
             {
                 new object[] { null, info.Title },
@@ -78,7 +90,7 @@ namespace Evdefen.Commands.Collisions
                 SummarySheet(clashes),
                 CommentSheet(clashes, allComments)
             };
-            Save(path, sheets);
+            Save(path, sheets, statusColors);
         }
 
         static void AddPicture(List<Tuple<int, string>> pictures, int row, string imagePath)
@@ -139,7 +151,7 @@ namespace Evdefen.Commands.Collisions
             return new ClashSheet { Name = "Комментарии", Rows = rows, Styles = styles, Widths = new double[] { 6, 28, 24, 17, 28, 60 }, FrozenRows = 1 };
         }
 
-        static void Save(string path, IList<ClashSheet> sheets)
+        static void Save(string path, IList<ClashSheet> sheets, IList<Tuple<string, string>> statusColors)
         {
             var directory = Path.GetDirectoryName(path);
             if (!string.IsNullOrWhiteSpace(directory))
@@ -166,7 +178,7 @@ namespace Evdefen.Commands.Collisions
                 WriteXml(archive, "xl/_rels/workbook.xml.rels", Relations(
                     sheets.Select((sheet, index) => Relation(index + 1, "worksheet", "worksheets/sheet" + (index + 1) + ".xml"))
                         .Concat(new[] { Relation(sheets.Count + 1, "styles", "styles.xml") })));
-                WriteXml(archive, "xl/styles.xml", StylesDocument());
+                WriteXml(archive, "xl/styles.xml", StylesDocument(statusColors));
                 for (var index = 0; index < sheets.Count; index++)
                 {
                     WriteXml(archive, "xl/worksheets/sheet" + (index + 1) + ".xml", WorksheetDocument(sheets[index]));
@@ -236,22 +248,20 @@ namespace Evdefen.Commands.Collisions
                 new XAttribute("Target", target));
         }
 
-        static XDocument StylesDocument()
+        static XDocument StylesDocument(IList<Tuple<string, string>> statuses)
         {
-            // Статусы окрашены так же, как на экране: фон и текст из ClashPalette.
-            var statuses = ClashStatusValues.All;
             return new XDocument(new XElement(Main + "styleSheet",
                 new XElement(Main + "numFmts", new XAttribute("count", 1),
                     new XElement(Main + "numFmt", new XAttribute("numFmtId", 164), new XAttribute("formatCode", "dd.mm.yyyy hh:mm"))),
                 new XElement(Main + "fonts", new XAttribute("count", 2 + statuses.Count),
                     Font(false, null),
                     Font(true, null),
-                    statuses.Select(status => Font(true, Argb(ClashPalette.ForegroundOf(status).Color)))),
+                    statuses.Select(colors => Font(true, colors.Item2))),
                 new XElement(Main + "fills", new XAttribute("count", 3 + statuses.Count),
                     new XElement(Main + "fill", new XElement(Main + "patternFill", new XAttribute("patternType", "none"))),
                     new XElement(Main + "fill", new XElement(Main + "patternFill", new XAttribute("patternType", "gray125"))),
                     Fill("FFEAF2FF"),
-                    statuses.Select(status => Fill(Argb(ClashPalette.BackgroundOf(status).Color)))),
+                    statuses.Select(colors => Fill(colors.Item1))),
                 new XElement(Main + "borders", new XAttribute("count", 1),
                     new XElement(Main + "border",
                         new XElement(Main + "left"), new XElement(Main + "right"),
@@ -264,7 +274,7 @@ namespace Evdefen.Commands.Collisions
                     Format(0, 0, 164, false),
                     Format(0, 0, 0, true),
                     Format(1, 2, 0, true),
-                    statuses.Select((status, index) => Format(2 + index, 3 + index, 0, false)))));
+                    statuses.Select((colors, index) => Format(2 + index, 3 + index, 0, false)))));
         }
 
         static string Argb(System.Windows.Media.Color color)

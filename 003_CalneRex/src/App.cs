@@ -236,7 +236,11 @@ namespace CalneRex
                 new ToolButton { Id = "EvdefenBatchLinksButton", Text = "Загрузка\nсвязей",
                     Command = "Evdefen.Commands.BatchLinks.BatchLinksCommand",
                     Icon = "batch-links",
-                    ToolTip = "Загрузить сразу несколько Revit-связей с Revit Server или с диска" }
+                    ToolTip = "Загрузить сразу несколько Revit-связей с Revit Server или с диска" },
+                new ToolButton { Id = "EvdefenProjectCleanupButton", Text = "Очистка\nпроекта",
+                    Command = "Evdefen.Commands.ProjectCleanup.ProjectCleanupCommand",
+                    Icon = "project-cleanup",
+                    ToolTip = "Найти и удалить неиспользуемые образцы, стили, семейства, виды, материалы и типы групп" }
             }}
         };
 

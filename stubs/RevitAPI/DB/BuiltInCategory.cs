@@ -19,6 +19,7 @@ namespace Autodesk.Revit.DB
         OST_GenericModel = -2000151,
         OST_Rooms = -2000160,
         OST_WallTags = -2000220,
+        OST_KeynoteTags = -2000400,
         OST_DoorTags = -2000460,
         OST_RoomTags = -2000480,
         OST_StructuralFraming = -2001320,

@@ -77,6 +77,87 @@ namespace Evdefen.Commands.ViewCodes
     internal static class ViewCodeCommandHelpers
     {
         /// <summary>
+        /// The capture the three copy commands share: model, view, crop and section box, level,
+        /// 3D camera, zoom and selection of the active view.
+        /// </summary>
+        public static ViewCodeData Capture(UIDocument uiDocument, View view, UIView uiView)
+        {
+            var data = new ViewCodeData
+            {
+                SourceDocumentGuid = GetDocumentGuid(uiDocument.Document),
+                ViewElementId = view.Id.IntegerValue,
+                ViewType = view.ViewType
+            };
+            CaptureCropState(view, data);
+
+            var level = view.GenLevel;
+            if (level != null)
+            {
+                data.HasLevel = true;
+                data.LevelName = level.Name;
+                data.LevelElevation = level.Elevation;
+            }
+
+            if (view is View3D view3d)
+            {
+                var orientation = view3d.GetOrientation();
+                data.HasOrientation = true;
+                data.IsPerspective = view3d.IsPerspective;
+                data.Eye = orientation.EyePosition;
+                data.Up = orientation.UpDirection;
+                data.Forward = orientation.ForwardDirection;
+            }
+
+            var corners = uiView.GetZoomCorners();
+            data.ZoomCorner1 = corners[0];
+            data.ZoomCorner2 = corners[1];
+            data.SelectedElementIds = uiDocument.Selection.GetElementIds().Select(x => x.IntegerValue).ToList();
+            return data;
+        }
+
+        /// <summary>
+        /// Opens the saved view (or a substitute when it is gone or the code comes from another
+        /// model), restores crop, section box and camera in one transaction, then the selection,
+        /// and leaves the zoom for the next Idling.
+        /// </summary>
+        public static bool Restore(UIApplication application, ViewCodeData data)
+        {
+            var uiDocument = application.ActiveUIDocument;
+            var document = uiDocument.Document;
+            // Ids resolve only in the model the code was made in; elsewhere the view is picked by
+            // level or projection and the selection is skipped.
+            var sameModel = data.SourceDocumentGuid == GetDocumentGuid(document);
+            var view = sameModel ? document.GetElement(new ElementId(data.ViewElementId)) as View : null;
+            if (view == null || view.IsTemplate)
+                view = FindFallbackView(document, data);
+            if (view == null)
+            {
+                TaskDialog.Show("Код вида", "Сохранённый вид не найден, и подходящий вид подобрать не удалось.");
+                return false;
+            }
+
+            if (!TryActivateView(uiDocument, view, out _))
+                return false;
+
+            using (var transaction = new Transaction(document, "Восстановить вид по коду"))
+            {
+                transaction.Start();
+                RestoreCropState(view, data);
+                if (data.HasOrientation && view is View3D view3d)
+                    view3d.SetOrientation(new ViewOrientation3D(data.Eye, data.Up, data.Forward));
+                transaction.Commit();
+            }
+
+            if (sameModel)
+                uiDocument.Selection.SetElementIds(data.SelectedElementIds
+                    .Select(x => new ElementId(x))
+                    .Where(x => document.GetElement(x) != null)
+                    .ToList());
+            DeferredZoomService.Schedule(application, view.Id, data.ZoomCorner1, data.ZoomCorner2);
+            return true;
+        }
+
+        /// <summary>
         /// Each capture block sets its Has...State flag only on success, so restore later skips any
         /// part that could not be read from this view type.
         /// </summary>

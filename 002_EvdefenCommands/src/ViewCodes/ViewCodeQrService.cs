@@ -6,7 +6,6 @@ using BmpBitmapEncoder = System.Windows.Media.Imaging.BmpBitmapEncoder;
 using BitmapFrame = System.Windows.Media.Imaging.BitmapFrame;
 using ZXing;
 using ZXing.QrCode;
-using Evdefen.Core;
 
 namespace Evdefen.Commands.ViewCodes
 {

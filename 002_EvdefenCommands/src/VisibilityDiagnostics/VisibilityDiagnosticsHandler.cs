@@ -26,7 +26,7 @@ namespace Evdefen.Commands.VisibilityDiagnostics
                 // The session key is built from display texts, so two runs match only when
                 // category, label, ID, view type and view name are all equal.
                 var key = full.ElementText + "|" + full.ViewText;
-                if (Mode == DiagnosticRunMode.Restart)
+                if (Mode == DiagnosticRunMode.Full)
                 {
                     _nextIndex = 0;
                     _sessionKey = key;

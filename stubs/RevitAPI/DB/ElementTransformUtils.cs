@@ -64,6 +64,21 @@ namespace Autodesk.Revit.DB
             }
             var wall = element as Wall;
             if (wall != null && wall.Orientation != null) wall.Orientation = transform.OfVector(wall.Orientation);
+            var view = element as View;
+            if (view != null)
+            {
+                // A view (a section) turns its frame and its crop box with it.
+                view.Origin = transform.OfPoint(view.Origin);
+                view.RightDirection = transform.OfVector(view.RightDirection);
+                view.UpDirection = transform.OfVector(view.UpDirection);
+                view.ViewDirection = transform.OfVector(view.ViewDirection);
+                var crop = view.CropBox;
+                if (crop != null)
+                {
+                    crop.Transform = transform.Multiply(crop.Transform);
+                    view.CropBox = crop;
+                }
+            }
         }
 
         private static Element Find(Document document, ElementId elementId)

@@ -30,12 +30,12 @@ namespace Autodesk.Revit.DB
             return _offsets.TryGetValue(planViewPlane, out offset) ? offset : 0;
         }
 
-        internal void SetLevelId(PlanViewPlane planViewPlane, ElementId levelId)
+        public void SetLevelId(PlanViewPlane planViewPlane, ElementId levelId)
         {
             _levels[planViewPlane] = levelId;
         }
 
-        internal void SetOffset(PlanViewPlane planViewPlane, double offset)
+        public void SetOffset(PlanViewPlane planViewPlane, double offset)
         {
             _offsets[planViewPlane] = offset;
         }

@@ -11,9 +11,9 @@ namespace Autodesk.Revit.DB
             ForwardDirection = forwardDirection;
         }
 
-        internal XYZ EyePosition { get; }
+        public XYZ EyePosition { get; }
 
-        internal XYZ UpDirection { get; }
+        public XYZ UpDirection { get; }
 
         public XYZ ForwardDirection { get; }
     }

@@ -33,7 +33,7 @@ namespace Autodesk.Revit.DB
             return _viewRange.Copy();
         }
 
-        internal void SetViewRange(PlanViewRange viewRange)
+        public void SetViewRange(PlanViewRange viewRange)
         {
             _viewRange = viewRange.Copy();
         }

@@ -164,7 +164,11 @@ namespace CalneRex
                 new ToolButton { Id = "EvdefenRailingUnrollButton", Text = "Развёртка\nограждения",
                     Command = "Evdefen.Commands.RailingUnroll.RailingUnrollCommand",
                     Icon = "railing-unroll",
-                    ToolTip = "Развёртка выбранного ограждения: чертёжный вид с длиной вдоль траектории и высотой" }
+                    ToolTip = "Развёртка выбранного ограждения: чертёжный вид с длиной вдоль траектории и высотой" },
+                new ToolButton { Id = "EvdefenRevealPlacementButton", Text = "Откосы",
+                    Command = "Evdefen.Commands.Reveals.RevealPlacementCommand",
+                    Icon = "reveals",
+                    ToolTip = "Разместить или обновить наружные и внутренние откосы у окон и дверей по слоям стен" }
             }},
             new ToolPanel { Title = "Контроль", Section = "АР", Items = new object[] {
                 new ToolButton { Id = "EvdefenAdvancedFilterButton", Text = "Фильтр\nэлементов",
@@ -178,7 +182,11 @@ namespace CalneRex
                 new ToolButton { Id = "EvdefenMonolithCheckButton", Text = "Сверка\nАР–КЖ",
                     Command = "Evdefen.Commands.MonolithCheck.MonolithCheckCommand",
                     Icon = "monolith-check",
-                    ToolTip = "Найти расхождения монолита АР и связи КЖ" }
+                    ToolTip = "Найти расхождения монолита АР и связи КЖ" },
+                new ToolButton { Id = "EvdefenWallAssembliesButton", Text = "Пироги\nстен",
+                    Command = "Evdefen.Commands.WallAssemblies.WallAssemblyCommand",
+                    Icon = "wall-assemblies",
+                    ToolTip = "Группы слоёв стен на активном виде: составы, общие слои, разделение основ" }
             }},
             new ToolPanel { Title = "Координация", Section = "АР", Items = new object[] {
                 new ToolButton { Id = "EvdefenClashesButton", Text = "Менеджер\nколлизий",

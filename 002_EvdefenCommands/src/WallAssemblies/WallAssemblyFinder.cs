@@ -418,7 +418,7 @@ internal static class WallAssemblyFinder
         // The cluster logic can keep a point near an end instead of the end itself, so both ends
         // are pinned exactly.
         bounds[0] = 0;
-        bounds[^1] = anchor.Length;
+        bounds[bounds.Count - 1] = anchor.Length;
         // Any part shorter than 300 mm is removed by deleting its right bound, or its left bound
         // when the right bound is the wall end. The index then steps back so the widened part is
         // checked again. Both ends always remain.
@@ -475,7 +475,7 @@ internal static class WallAssemblyFinder
         var result = new List<double>();
         foreach (var value in values.OrderBy(x => x))
         {
-            if (result.Count == 0 || value - result[^1] > BreakTolerance)
+            if (result.Count == 0 || value - result[result.Count - 1] > BreakTolerance)
             {
                 result.Add(value);
             }

@@ -66,6 +66,21 @@ namespace Autodesk.Revit.DB
             if (wall != null && wall.Orientation != null) wall.Orientation = transform.OfVector(wall.Orientation);
             var link = element as RevitLinkInstance;
             if (link != null) link.TotalTransform = transform.Multiply(link.GetTotalTransform());
+            var view = element as View;
+            if (view != null)
+            {
+                // A view (a section) turns its frame and its crop box with it.
+                view.Origin = transform.OfPoint(view.Origin);
+                view.RightDirection = transform.OfVector(view.RightDirection);
+                view.UpDirection = transform.OfVector(view.UpDirection);
+                view.ViewDirection = transform.OfVector(view.ViewDirection);
+                var crop = view.CropBox;
+                if (crop != null)
+                {
+                    crop.Transform = transform.Multiply(crop.Transform);
+                    view.CropBox = crop;
+                }
+            }
         }
 
         private static Element Find(Document document, ElementId elementId)

@@ -1,7 +1,6 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Evdefen.Licensing;
 
 namespace Evdefen.Commands.WallAssemblies
 {
@@ -17,8 +16,6 @@ namespace Evdefen.Commands.WallAssemblies
         /// </summary>
         public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
-            if (!LicenseGate.Allow(GetType())) return Result.Cancelled;
-
             var uiDocument = data.Application.ActiveUIDocument;
             if (uiDocument == null || uiDocument.Document.IsFamilyDocument)
             {

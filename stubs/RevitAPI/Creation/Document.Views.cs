@@ -41,13 +41,13 @@ namespace Autodesk.Revit.Creation
         public SpatialElementTag NewSpaceTag(Space space, UV point, View view)
         {
             if (space == null || view == null) throw new Autodesk.Revit.Exceptions.ArgumentException("Не заданы пространство или вид.");
-            return Owner.Add(new SpatialElementTag(view.Id, space.Id, At(point, view)));
+            return Owner.Add(new SpaceTag(view.Id, space.Id, At(point, view)));
         }
 
         public SpatialElementTag NewAreaTag(ViewPlan areaView, Area area, UV point)
         {
             if (area == null || areaView == null) throw new Autodesk.Revit.Exceptions.ArgumentException("Не заданы зона или план зонирования.");
-            return Owner.Add(new SpatialElementTag(areaView.Id, area.Id, At(point, areaView)));
+            return Owner.Add(new AreaTag(areaView.Id, area.Id, At(point, areaView)));
         }
 
         /// <summary>A plan point at the height of the view's level.</summary>

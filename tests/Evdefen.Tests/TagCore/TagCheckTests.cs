@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Evdefen.TagManager.Core.Placement;
@@ -31,6 +33,24 @@ namespace Evdefen.Tests.TagCore
             Assert.Equal(1, engine.Delete(model.Document, result.EmptyOrLostIds));
             Assert.Null(model.Document.GetElement(empty.Id));
             Assert.NotNull(model.Document.GetElement(first.Id));
+        }
+
+        [Fact]
+        public void Check_TakesDrawnBodiesRelativeToTheHead_AndKnownFootprintsAsTheyAre()
+        {
+            var model = new TagModel();
+            var wall = model.Wall("Стена А", 0, 0, 30, 0);
+            model.Tag(wall, new XYZ(10, 10, 0));
+            var upper = model.Tag(wall, new XYZ(10, 11.5, 0), "Стена Б");
+            var paper = 100 / 304.8;
+            // Text drawn on a shelf 0.6 to 3.2 paper mm above the head, as a lintel tag is.
+            Func<IndependentTag, double[], double[]> shelf = (tag, body) => tag.Id == upper.Id ? null : new[] { body[0], 0.6 * paper, body[2], 3.2 * paper };
+            var engine = new TagCheckEngine();
+
+            Assert.Equal(0, engine.Check(model.Document, model.Plan).TagTagOverlaps);
+            Assert.Equal(1, engine.Check(model.Document, model.Plan, bodyExtents: shelf).TagTagOverlaps);
+            var moved = new Dictionary<int, double[]> { [upper.Id.IntegerValue] = new[] { 30.0, 30, 32, 31 } };
+            Assert.Equal(0, engine.Check(model.Document, model.Plan, knownFootprints: moved, bodyExtents: shelf).TagTagOverlaps);
         }
 
         [Fact]

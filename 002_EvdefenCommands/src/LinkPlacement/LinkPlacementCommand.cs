@@ -5,7 +5,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Evdefen.Commands.Collisions;
-using Evdefen.Licensing;
 
 namespace Evdefen.Commands.LinkPlacement
 {
@@ -18,9 +17,6 @@ namespace Evdefen.Commands.LinkPlacement
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            if (!LicenseGate.Allow(GetType()))
-                return Result.Cancelled;
-
             Document document = commandData.Application.ActiveUIDocument?.Document;
             if (document == null || document.IsFamilyDocument)
             {

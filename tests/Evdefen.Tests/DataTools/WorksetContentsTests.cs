@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Xml;
 using Autodesk.Revit.DB;
+using Evdefen.Commands.Collisions;
 using Evdefen.Commands.WorksetContents;
 using Evdefen.Tests.Support;
 using Xunit;
@@ -48,37 +49,46 @@ namespace Evdefen.Tests.DataTools
         }
 
         [Fact]
-        public void Reader_ReadsColumnAOfEachSheet_FromInlineNumericAndSharedStrings()
+        public void Reader_ReadsColumnAOfATableTheProjectExports()
         {
             using (var temp = new TempAppData())
             {
-                // The layout ExcelXmlExportService writes (inline strings, numbers), plus a sheet
-                // with shared strings as Excel saves it and a sheet with nothing in column A.
+                var path = Path.Combine(temp.Root, "names.xlsx");
+                ExcelXmlExportService.ExportTable(path, "Корпус 1", new[]
+                {
+                    new object[] { " Стены ", "не имя" }, new object[] { 101 }, new object[] { "" }, new object[] { "Стены" }
+                });
+
+                var sheet = Assert.Single(WorksetNamesReader.Read(path));
+
+                Assert.Equal("Корпус 1", sheet.ToString());
+                Assert.Equal(new[] { "Стены", "101", "Стены" }, sheet.Names);
+            }
+        }
+
+        [Fact]
+        public void Reader_ReadsSharedStringsAsExcelSavesThem_AndLeavesOutSheetsWithoutNames()
+        {
+            using (var temp = new TempAppData())
+            {
                 var path = Path.Combine(temp.Root, "names.xlsx");
                 using (var archive = ZipFile.Open(path, ZipArchiveMode.Create))
                 {
                     Entry(archive, "xl/workbook.xml", "<workbook xmlns=\"" + Main + "\" xmlns:r=\"" + Rel + "\"><sheets>" +
-                        "<sheet name=\"Корпус 1\" sheetId=\"1\" r:id=\"rId1\"/><sheet name=\"Корпус 2\" sheetId=\"2\" r:id=\"rId2\"/>" +
-                        "<sheet name=\"Пусто\" sheetId=\"3\" r:id=\"rId3\"/></sheets></workbook>");
+                        "<sheet name=\"Корпус 2\" sheetId=\"1\" r:id=\"rId1\"/><sheet name=\"Пусто\" sheetId=\"2\" r:id=\"rId2\"/></sheets></workbook>");
                     Entry(archive, "xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" +
-                        "<Relationship Id=\"rId1\" Type=\"" + Rel + "/worksheet\" Target=\"worksheets/sheet1.xml\"/>" +
-                        "<Relationship Id=\"rId2\" Type=\"" + Rel + "/worksheet\" Target=\"/xl/worksheets/sheet2.xml\"/>" +
-                        "<Relationship Id=\"rId3\" Type=\"" + Rel + "/worksheet\" Target=\"worksheets/sheet3.xml\"/>" +
-                        "<Relationship Id=\"rId4\" Type=\"" + Rel + "/sharedStrings\" Target=\"sharedStrings.xml\"/></Relationships>");
+                        "<Relationship Id=\"rId1\" Type=\"" + Rel + "/worksheet\" Target=\"/xl/worksheets/sheet1.xml\"/>" +
+                        "<Relationship Id=\"rId2\" Type=\"" + Rel + "/worksheet\" Target=\"worksheets/sheet2.xml\"/>" +
+                        "<Relationship Id=\"rId3\" Type=\"" + Rel + "/sharedStrings\" Target=\"sharedStrings.xml\"/></Relationships>");
                     Entry(archive, "xl/sharedStrings.xml", "<sst xmlns=\"" + Main + "\"><si><t>Фасад</t></si><si><r><t>Кров</t></r><r><t>ля</t></r></si></sst>");
-                    Entry(archive, "xl/worksheets/sheet1.xml", Sheet(
-                        "<row r=\"1\"><c r=\"A1\" s=\"1\" t=\"inlineStr\"><is><t xml:space=\"preserve\"> Стены </t></is></c><c r=\"B1\" t=\"inlineStr\"><is><t>не имя</t></is></c></row>" +
-                        "<row r=\"2\"><c r=\"A2\" s=\"0\"><v>101</v></c></row><row r=\"3\"><c r=\"A3\" t=\"inlineStr\"><is><t></t></is></c></row>" +
-                        "<row r=\"4\"><c r=\"A4\" t=\"inlineStr\"><is><t>Стены</t></is></c></row>"));
-                    Entry(archive, "xl/worksheets/sheet2.xml", Sheet("<row r=\"1\"><c r=\"A1\" t=\"s\"><v>1</v></c><c r=\"AA1\" t=\"s\"><v>0</v></c></row><row r=\"2\"><c r=\"A2\" t=\"s\"><v>0</v></c></row>"));
-                    Entry(archive, "xl/worksheets/sheet3.xml", Sheet("<row r=\"1\"><c r=\"B1\" t=\"inlineStr\"><is><t>Окна</t></is></c></row>"));
+                    Entry(archive, "xl/worksheets/sheet1.xml", Sheet("<row r=\"1\"><c r=\"A1\" t=\"s\"><v>1</v></c><c r=\"AA1\" t=\"s\"><v>0</v></c></row><row r=\"2\"><c r=\"A2\" t=\"s\"><v>0</v></c></row>"));
+                    Entry(archive, "xl/worksheets/sheet2.xml", Sheet("<row r=\"1\"><c r=\"B1\" t=\"s\"><v>0</v></c></row>"));
                 }
 
-                var sheets = WorksetNamesReader.Read(path);
+                var sheet = Assert.Single(WorksetNamesReader.Read(path));
 
-                Assert.Equal(new[] { "Корпус 1", "Корпус 2" }, sheets.Select(sheet => sheet.ToString()));
-                Assert.Equal(new[] { "Стены", "101", "Стены" }, sheets[0].Names);
-                Assert.Equal(new[] { "Кровля", "Фасад" }, sheets[1].Names);
+                Assert.Equal("Корпус 2", sheet.Name);
+                Assert.Equal(new[] { "Кровля", "Фасад" }, sheet.Names);
             }
         }
 

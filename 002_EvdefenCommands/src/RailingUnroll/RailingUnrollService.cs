@@ -240,7 +240,7 @@ namespace Evdefen.Commands.RailingUnroll
             // drawn without that part.
             try { foreach (ElementId id in railing.GetHandRails()) { Element hand = document.GetElement(id); if (hand != null) elements.Add(hand); } }
             catch { }
-            try { if (railing.TopRail != ElementId.InvalidElementId) { Element top = document.GetElement(railing.TopRail); if (top != null) elements.Add(top); } }
+            try { if (railing.TopRail != ElementId.InvalidElementId) { Element t = document.GetElement(railing.TopRail); if (t != null) elements.Add(t); } }
             catch { }
             List<FamilyInstance> supportInstances = Evdefen.Commands.RailingSupports.RailingSupportsService.Supports(document, railing);
             elements.AddRange(supportInstances);

@@ -438,6 +438,7 @@ namespace Evdefen.Commands.MonolithCheck
         {
             var options = new Options { DetailLevel = ViewDetailLevel.Fine, ComputeReferences = false, IncludeNonVisibleObjects = false };
             var list = candidates.ToList();
+            progress?.Begin(title, list.Count);
             var bodies = new List<Body>();
             for (int i = 0; i < list.Count; i++)
             {
@@ -464,6 +465,7 @@ namespace Evdefen.Commands.MonolithCheck
             var margin = Math.Max(0, _settings.CubeMarginMm) * FeetPerMm;
             var options = new Options { DetailLevel = ViewDetailLevel.Fine, ComputeReferences = false, IncludeNonVisibleObjects = false };
             var list = candidates.ToList();
+            progress?.Begin(title, list.Count);
             var bodies = new List<Body>();
             for (int i = 0; i < list.Count; i++)
             {
@@ -545,6 +547,7 @@ namespace Evdefen.Commands.MonolithCheck
             // 0.1 cm³ is about 3.53e-6 ft³.
             const double minThickness = NoiseThicknessMm * FeetPerMm;
             const double minVolume = NoiseVolumeCm3 * CubicFeetPerCm3;
+            progress?.Begin("Сравнение элементов " + sourceName, sources.Count);
             for (int index = 0; index < sources.Count; index++)
             {
                 progress?.Step(index);

@@ -91,10 +91,10 @@ namespace Evdefen.Commands.MonolithCheck
                 // solid could not be built still stand out by outline alone.
                 items.Add(new Item(
                     r.Mesh,
-                    r.Side == DiffSide.Ar ? ArFace : KrFace,
+                    r.Side == MonolithSide.Ar ? ArFace : KrFace,
                     r.Mesh.Triangles.Count == 0
                         ? FailedEdge
-                        : (r.Side == DiffSide.Ar ? ArEdge : KrEdge)));
+                        : (r.Side == MonolithSide.Ar ? ArEdge : KrEdge)));
             }
             server._document = document;
             server._items = items;

@@ -168,7 +168,15 @@ namespace CalneRex
                 new ToolButton { Id = "EvdefenRevealPlacementButton", Text = "Откосы",
                     Command = "Evdefen.Commands.Reveals.RevealPlacementCommand",
                     Icon = "reveals",
-                    ToolTip = "Разместить или обновить наружные и внутренние откосы у окон и дверей по слоям стен" }
+                    ToolTip = "Разместить или обновить наружные и внутренние откосы у окон и дверей по слоям стен" },
+                new ToolButton { Id = "EvdefenTagManagerButton", Text = "Менеджер\nмарок",
+                    Command = "Evdefen.Commands.TagManager.TagManagerCommand",
+                    Icon = "tag-manager",
+                    ToolTip = "Расставить марки по настройкам категорий и проверить марки на видах" },
+                new ToolButton { Id = "EvdefenMasonryPlanButton", Text = "Кладочный\nплан",
+                    Command = "Evdefen.Commands.PlanPreparation.MasonryPlanCommand",
+                    Icon = "masonry-plan",
+                    ToolTip = "Создать кладочный план из плана этажа: размеры помещений и осей, марки стен, проёмов и помещений" }
             }},
             new ToolPanel { Title = "Контроль", Section = "АР", Items = new object[] {
                 new ToolButton { Id = "EvdefenAdvancedFilterButton", Text = "Фильтр\nэлементов",

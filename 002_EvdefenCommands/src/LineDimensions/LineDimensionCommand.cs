@@ -278,7 +278,7 @@ namespace Evdefen.Commands.LineDimensions
                         proximity, settings.FamilySideMode,
                         settings.FamilyCategories.TryGetValue(
                             instance.Category?.Id.IntegerValue ?? 0, out mode)
-                            ? mode : FamilyDimensionMode.Faces,
+                            ? mode : FamilyDimensionMode.Edges,
                         visibleWalls, hits);
                 }
                 EvdefenLogger.Info("Размеры по линии: выбранных категорий="
@@ -380,7 +380,7 @@ namespace Evdefen.Commands.LineDimensions
                 || centerParameter - halfWidth > dimensionLine.Length
                 + SegmentTolerance) return;
 
-            if (familyMode == FamilyDimensionMode.Faces)
+            if (familyMode == FamilyDimensionMode.Edges)
             {
                 if (acrossOpening)
                 {
@@ -727,7 +727,7 @@ namespace Evdefen.Commands.LineDimensions
             ReferenceHit first = endpoints.OrderBy(hit => hit.Parameter).First();
             ReferenceHit second = endpoints.OrderByDescending(hit => hit.Parameter)
                 .First();
-            if (mode == FamilyDimensionMode.Faces)
+            if (mode == FamilyDimensionMode.Edges)
             {
                 hits.Add(first);
                 // A second face is added only when it is at least 1 mm from the first. In centre

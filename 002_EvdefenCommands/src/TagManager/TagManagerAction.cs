@@ -14,6 +14,7 @@ namespace Evdefen.Commands.TagManager
     internal enum TagManagerAction
     {
         TagActiveView,
+        FullAuto,
         TagSelection,
         TagActiveSheet,
         TagSelectedViews,
@@ -22,6 +23,7 @@ namespace Evdefen.Commands.TagManager
         CheckVisibleTags,
         CheckSelectedTags,
         FindEmptyTags,
+        FindUntaggedElements,
         DeleteEmptyTags,
         RefreshViews,
         ResolveSelectedTags,

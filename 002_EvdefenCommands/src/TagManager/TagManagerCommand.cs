@@ -85,6 +85,8 @@ namespace Evdefen.Commands.TagManager
     {
         public TagManagerAction Action { get; set; }
         public List<ElementId> ViewIds{ get; set; } = new List<ElementId>();
+        /// <summary>The tags "delete found" removes: the ids of the last check.</summary>
+        public List<ElementId> ElementIds{ get; set; } = new List<ElementId>();
         public ElementId TagTypeId{ get; set; } = ElementId.InvalidElementId;
         public bool HasLeader{ get; set; }
         public double OffsetMm{ get; set; }

@@ -301,7 +301,7 @@ namespace Evdefen.Commands.TagManager
                 _status.Text = "Сначала выполните поиск пустых или потерянных марок.";
                 return;
             }
-            _handler.PendingRequest = new TagManagerRequest { Action = TagManagerAction.DeleteEmptyTags, ViewIds = _lastFoundIds.ToList() };
+            _handler.PendingRequest = new TagManagerRequest { Action = TagManagerAction.DeleteEmptyTags, ElementIds = _lastFoundIds.ToList() };
             _status.Text = "Удаление…";
             _externalEvent.Raise();
         }
@@ -343,42 +343,5 @@ namespace Evdefen.Commands.TagManager
         /// returns the fallback.
         /// </summary>
         private static double Parse(string text, double fallback) => double.TryParse((text ?? "").Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : fallback;
-
-        private static System.Collections.Generic.List<Element> ModelElements(Document document) => new FilteredElementCollector(document).WhereElementIsNotElementType().ToElements().ToList();
-        /// <summary>
-        /// Categories come only from placed non-type elements of model categories, so a category
-        /// with no instances is not listed. They are deduplicated by id and sorted by name.
-        /// </summary>
-        private static System.Collections.Generic.IEnumerable<CategoryChoice> LoadCategories(Document document) => ModelElements(document)
-            .Where(x => x.Category != null && x.Category.CategoryType == CategoryType.Model)
-            .Select(x => x.Category).GroupBy(x => x.Id.IntegerValue).Select(x => x.First()).OrderBy(x => x.Name)
-            .Select(x => new CategoryChoice { Id = x.Id, Name = x.Name }).ToList();
-        private static System.Collections.Generic.IEnumerable<TagTypeChoice> LoadTagTypes(Document document)
-        {
-            // The first entry with InvalidElementId stands for automatic choice by category.
-            var result = new System.Collections.Generic.List<TagTypeChoice> { new TagTypeChoice { Id = ElementId.InvalidElementId, Name = "Автоматически по категории" } };
-            // Annotation symbols qualify when the category name contains the Russian or English
-            // substring, case-insensitive.
-            result.AddRange(new FilteredElementCollector(document).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
-                .Where(x => x.Category != null && x.Category.CategoryType == CategoryType.Annotation && ((x.Category.Name ?? "").IndexOf("марк", StringComparison.OrdinalIgnoreCase) >= 0 || (x.Category.Name ?? "").IndexOf("tag", StringComparison.OrdinalIgnoreCase) >= 0))
-                .OrderBy(x => x.Category.Name).ThenBy(x => x.FamilyName).ThenBy(x => x.Name)
-                .Select(x => new TagTypeChoice { Id = x.Id, Name = x.Category.Name + " — " + x.FamilyName + " : " + x.Name }));
-            return result;
-        }
-        private static System.Collections.Generic.IEnumerable<string> LoadParameterNames(Document document)
-        {
-            var names = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
-            var types = new HashSet<int>();
-            foreach (var element in ModelElements(document))
-            {
-                foreach (Parameter p in element.Parameters) if (p.Definition != null) names.Add(p.Definition.Name);
-                // Type parameters are read once per type id; HashSet.Add returns false for an id
-                // already seen.
-                if (!types.Add(element.GetTypeId().IntegerValue)) continue;
-                var type = document.GetElement(element.GetTypeId());
-                if (type != null) foreach (Parameter p in type.Parameters) if (p.Definition != null) names.Add(p.Definition.Name);
-            }
-            return names.OrderBy(x => x).ToList();
-        }
     }
 }

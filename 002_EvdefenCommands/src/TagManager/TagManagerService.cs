@@ -36,7 +36,8 @@ namespace Evdefen.Commands.TagManager
                         .Where(x => !x.IsTemplate && !(x is ViewSheet) && x.CanBePrinted).OrderBy(x => x.Name)
                         .Select(x => new ViewChoice { Id = x.Id, Name = x.Name }));
                     return views;
-                // "Delete found" removes the empty or lost tags, the "check" ids the tags with any problem.
+                // The Core check keeps empty and lost tags as one target, so «пустые» and «потерянные»
+                // both find it; the overlap check returns every tag with a problem.
                 case TagManagerAction.FindEmptyTags:
                     return Check(document, view, request, null, "Пустые и потерянные марки", x => x.EmptyOrLostIds);
                 case TagManagerAction.CheckVisibleTags:

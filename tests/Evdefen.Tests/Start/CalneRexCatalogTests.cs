@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Autodesk.Revit.UI;
+using CalneRex;
+using Evdefen.Tests.Support;
+using Xunit;
+
+namespace Evdefen.Tests.Start
+{
+    public class CalneRexCatalogTests
+    {
+        // Classes of the folders that have not joined the build yet; the issue that brings a folder in deletes its lines.
+        private static readonly string[] NotInBuildYet =
+        {
+            "Evdefen.Commands.ViewCodes.CopyViewScreenshotWithCodeCommand",
+            "Evdefen.Commands.ViewCodes.CopyViewScreenshotCommand",
+            "Evdefen.Commands.ViewCodes.CopyViewCodeCommand",
+            "Evdefen.Commands.ViewCodes.RestoreViewCodeCommand",
+            "Evdefen.Commands.ViewRangeControl.ViewRangeControlCommand",
+            "Evdefen.Commands.VisibilityDiagnostics.VisibilityDiagnosticsCommand",
+            "Evdefen.Commands.FamilyParameters.FamilyParameterInspectorCommand",
+            "Evdefen.Commands.LineDimensions.LineDimensionCommand",
+            "Evdefen.Commands.LineDimensions.LineDimensionSettingsCommand",
+            "Evdefen.Commands.RailingSupports.RailingSupportsCommand",
+            "Evdefen.Commands.RailingUnroll.RailingUnrollCommand",
+            "Evdefen.Commands.MonolithCheck.MonolithCheckCommand",
+            "Evdefen.Commands.AdvancedFilter.AdvancedFilterCommand",
+            "Evdefen.Commands.ProjectSync.ProjectSyncCommand",
+            "Evdefen.Commands.BatchLinks.BatchLinksCommand",
+            "Evdefen.Commands.LinkPlacement.LinkPlacementCommand",
+            "Evdefen.Commands.ScheduleElementFinder.ScheduleElementFinderCommand",
+            "Evdefen.Commands.WorksetContents.WorksetContentsCommand",
+            "Evdefen.Commands.RoomWallParameters.RoomWallParametersCommand",
+            "Evdefen.Commands.Collisions.CollisionsCommand",
+            "Evdefen.Commands.Collisions.CollisionsCommandAvailability",
+            "Evdefen.Commands.Openings.CubeFileCheckCommand",
+            "Evdefen.Commands.Openings.CubeWallSectionsCommand",
+            "Evdefen.Commands.Openings.CubeRequirementsCheckCommand",
+            "Evdefen.Commands.Openings.MainModelOpeningCheckCommand",
+            "Evdefen.Commands.Openings.OpeningCoordinationSettingsCommand"
+        };
+
+        [Fact]
+        public void EveryCatalogCommandAndAvailability_IsAPublicClassOfTheModuleTheButtonLoads()
+        {
+            var faults = new List<string>();
+            foreach (var button in CalneRexRibbon.AllButtons())
+            {
+                var module = Assembly.Load(button.Module);
+                Check(module, button.Command, typeof(IExternalCommand), faults);
+                if (button.Availability != null) Check(module, button.Availability, typeof(IExternalCommandAvailability), faults);
+            }
+            Assert.Empty(faults);
+        }
+
+        // GetInterfaces, not IsAssignableFrom: under Mono the latter loads the class's fields, and some name WPF windows.
+        private static void Check(Assembly module, string className, Type contract, List<string> faults)
+        {
+            if (NotInBuildYet.Contains(className)) return;
+            var type = module.GetType(className);
+            if (type == null || !type.IsPublic || !type.GetInterfaces().Contains(contract))
+                faults.Add(className + " in " + module.GetName().Name);
+        }
+
+        [Fact]
+        public void AllButtons_GivesEachButtonOnce_AndTheProductNamesItAlikeByIdAndByCommand()
+        {
+            var buttons = CalneRexRibbon.AllButtons().ToList();
+            Assert.Equal(buttons.Count, buttons.Select(b => b.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count());
+            Assert.Contains(buttons, b => b.Id == "EvdefenProfileButton");
+            Assert.Contains(buttons, b => b.Id == "EvdefenViewLocationApplyButton");
+
+            // Register's first half; its second (ConfigureShell) names System.Windows.Window, which Mono can't load.
+            try
+            {
+                typeof(CalneRexRibbon).Assembly.GetType("CalneRex.CalneRexCatalog")
+                    .GetMethod("ConfigureProduct", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                Assert.Equal("CalneRex", EvdefenProduct.Name);
+                Assert.Equal("Скопировать код вида", EvdefenProduct.ToolNames["EvdefenCopyViewCodeButton"]);
+                Assert.Equal("Скопировать код вида", EvdefenProduct.ToolNames["Evdefen.Commands.ViewCodes.CopyViewCodeCommand"]);
+                Assert.All(buttons, b => Assert.Equal(EvdefenProduct.ToolNames[b.Id], EvdefenProduct.ToolNames[b.Command]));
+            }
+            finally
+            {
+                TestProduct.Configure();
+            }
+        }
+    }
+}

@@ -47,7 +47,7 @@ namespace Autodesk.Revit.DB
             return copies;
         }
 
-        /// <summary>Moves the element's location, directions and model box (the box around its moved corners) by the transform.</summary>
+        /// <summary>Moves the element's location, directions, model box (the box around its moved corners) and link placement by the transform.</summary>
         private static void Apply(Element element, Transform transform)
         {
             var point = element.Location as LocationPoint;
@@ -64,6 +64,23 @@ namespace Autodesk.Revit.DB
             }
             var wall = element as Wall;
             if (wall != null && wall.Orientation != null) wall.Orientation = transform.OfVector(wall.Orientation);
+            var link = element as RevitLinkInstance;
+            if (link != null) link.TotalTransform = transform.Multiply(link.GetTotalTransform());
+            var view = element as View;
+            if (view != null)
+            {
+                // A view (a section) turns its frame and its crop box with it.
+                view.Origin = transform.OfPoint(view.Origin);
+                view.RightDirection = transform.OfVector(view.RightDirection);
+                view.UpDirection = transform.OfVector(view.UpDirection);
+                view.ViewDirection = transform.OfVector(view.ViewDirection);
+                var crop = view.CropBox;
+                if (crop != null)
+                {
+                    crop.Transform = transform.Multiply(crop.Transform);
+                    view.CropBox = crop;
+                }
+            }
         }
 
         private static Element Find(Document document, ElementId elementId)

@@ -31,15 +31,15 @@ namespace Autodesk.Revit.DB
         /// <summary>The document a subcategory was made in (null for built-in categories, which all documents share).</summary>
         internal Document Owner { get; set; }
 
-        /// <summary>The one category object of a built-in category (names are the enum names unless a test gives one).</summary>
-        internal static Category Of(BuiltInCategory builtIn, string name = null)
+        /// <summary>The one category object of a built-in category.</summary>
+        internal static Category Of(BuiltInCategory builtIn)
         {
             Category category;
             lock (BuiltIns)
             {
                 if (!BuiltIns.TryGetValue(builtIn, out category))
                 {
-                    BuiltIns[builtIn] = category = new Category(new ElementId(builtIn), name ?? builtIn.ToString().Replace("OST_", ""));
+                    BuiltIns[builtIn] = category = new Category(new ElementId(builtIn), builtIn.ToString().Replace("OST_", ""));
                     if (builtIn.ToString().EndsWith("Tags", StringComparison.Ordinal))
                     {
                         category.CategoryType = CategoryType.Annotation;

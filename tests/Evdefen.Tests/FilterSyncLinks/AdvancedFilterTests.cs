@@ -12,7 +12,7 @@ namespace Evdefen.Tests.FilterSyncLinks
     {
         private readonly Document _doc = new Document();
         private readonly UIApplication _app;
-        private readonly Category _walls = Category.Of(BuiltInCategory.OST_Walls, "Стены"), _doors = Category.Of(BuiltInCategory.OST_Doors, "Двери");
+        private readonly Category _walls = Category.Of(BuiltInCategory.OST_Walls), _doors = Category.Of(BuiltInCategory.OST_Doors);
         private readonly Element _wallA, _wallB, _wallBlank, _door;
 
         public AdvancedFilterTests()

@@ -48,9 +48,12 @@ namespace Evdefen.Tests.Storage
         [Fact]
         public void StoragePaths_FallBackToUserFolder_WhenAddinFolderIsNotWritable()
         {
-            // The add-in folder must lie outside the temporary folder, where the test runner's
-            // shadow copies live, so the add-in is a copy loaded from beside the tests.
-            string addin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "addin-" + Guid.NewGuid().ToString("N"));
+            // The add-in folder must lie outside the temporary folder (the code treats an add-in there as a
+            // shadow copy), so the add-in is a copy loaded from beside the tests, or from the home folder
+            // when the checkout itself sits in the temporary folder.
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            if (root.StartsWith(Path.GetTempPath(), StringComparison.Ordinal)) root = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            string addin = Path.Combine(root, "addin-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(addin);
             string dll = Path.Combine(addin, "CalneRex.dll");
             File.Copy(typeof(StorageTests).Assembly.Location, dll);

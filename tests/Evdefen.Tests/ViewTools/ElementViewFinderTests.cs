@@ -14,7 +14,7 @@ namespace Evdefen.Tests.ViewTools
         {
             var doc = new Document();
             var level = doc.Add(new Level { Name = "Уровень 1" });
-            var wall = doc.Add(new Element { Category = Category.Of(BuiltInCategory.OST_Walls, "Стены"), ModelBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(10, 1, 3) } });
+            var wall = doc.Add(new Element { Category = Category.Of(BuiltInCategory.OST_Walls), ModelBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(10, 1, 3) } });
             var plans = Enumerable.Range(1, 7).Select(i => doc.Add(new ViewPlan(level, "План " + i))).ToList();
             doc.Add(new ViewPlan(level, "Без стены")).HideElements(new[] { wall.Id });
             doc.Add(new View3D("3D"));
@@ -58,7 +58,7 @@ namespace Evdefen.Tests.ViewTools
         public void Search_WithoutSelection_OrContinuedInAnotherDocument_IsRefused()
         {
             var doc = new Document();
-            var wall = doc.Add(new Element { Category = Category.Of(BuiltInCategory.OST_Walls, "Стены") });
+            var wall = doc.Add(new Element { Category = Category.Of(BuiltInCategory.OST_Walls) });
             var app = new UIApplication(doc);
             var handler = new ElementViewFinderHandler();
             FinderResponse response = null;

@@ -45,6 +45,30 @@ namespace Evdefen.Commands.Openings
             using (var t = new Transaction(_doc, TransactionName)) { t.Start(); _doc.Delete(_rayViewId); t.Commit(); }
             _rayViewId = ElementId.InvalidElementId;
         }
+        /// <summary>
+        /// Picks the section and dimension types for Create, and makes the service 3D view whose ray
+        /// search sees the links; DeleteRayView removes it.
+        /// </summary>
+        public void CreateRayView()
+        {
+            var types = new FilteredElementCollector(_doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().ToList();
+            var sectionType = types.FirstOrDefault(IsViewType)
+                ?? throw new InvalidOperationException(string.IsNullOrWhiteSpace(_s.SectionTypeName) ? "В проекте нет типа разреза." : "Не найден тип разреза «" + _s.SectionTypeName + "».");
+            var view3DType = types.FirstOrDefault(x => x.ViewFamily == ViewFamily.ThreeDimensional)
+                ?? throw new InvalidOperationException("В проекте нет типа 3D-вида.");
+            _sectionTypeId = sectionType.Id;
+            // A blank or unknown dimension type leaves the id invalid, and Create uses the default type.
+            _dimensionTypeId = new FilteredElementCollector(_doc).OfClass(typeof(DimensionType)).Cast<DimensionType>().FirstOrDefault(IsDimensionType)?.Id ?? ElementId.InvalidElementId;
+            using (var t = new Transaction(_doc, TransactionName))
+            {
+                t.Start();
+                var view = View3D.CreateIsometric(_doc, view3DType.Id);
+                view.Name = UniqueName(EvdefenProduct.Name + " — поиск граней кубиков");
+                _rayViewId = view.Id;
+                t.Commit();
+                _ray = new ReferenceIntersector(view) { FindReferencesInRevitLinks = true };
+            }
+        }
         private void Note(CubeModelItem cube, string text) => _output(_audit.Row(cube, "Проверить", "Разрезы", text));
         public void Add(CubeModelItem cube)
         {

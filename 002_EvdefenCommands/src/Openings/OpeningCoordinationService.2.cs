@@ -535,7 +535,7 @@ namespace Evdefen.Commands.Openings
             { string value; return cube.Parameters.TryGetValue("$" + name, out value) && string.Equals(value?.Trim(), "1", StringComparison.Ordinal); });
         }
 
-        private static bool IsDeleted(string status)
+        internal static bool IsDeleted(string status)
         {
             // Any status containing "удал", in any letter case, counts as deleted.
             return !string.IsNullOrWhiteSpace(status) && status.IndexOf("удал", StringComparison.OrdinalIgnoreCase) >= 0;

@@ -11,5 +11,6 @@ namespace Autodesk.Revit.DB
         Back,
         Bottom,
         Top,
+        CenterElevation,
     }
 }

@@ -13,10 +13,13 @@ namespace Autodesk.Revit.DB
     {
         private readonly View3D _view;
 
-        internal ReferenceIntersector(View3D view)
+        public ReferenceIntersector(View3D view)
         {
             _view = view;
         }
+
+        /// <summary>Kept as set; the stand-in's rays always meet the elements of links.</summary>
+        public bool FindReferencesInRevitLinks { get; set; }
 
         /// <summary>Every face the ray from origin along direction crosses (entry and exit), nearest first.</summary>
         public IList<ReferenceWithContext> Find(XYZ origin, XYZ direction)

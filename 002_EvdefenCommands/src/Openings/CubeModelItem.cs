@@ -78,15 +78,22 @@ namespace Evdefen.Commands.Openings
         }
     }
 
-    /// <summary>The items of one kind of element, looked up by box overlap.</summary>
+    /// <summary>The items of one kind of element, looked up by their place in plan.</summary>
     internal sealed class CubeSpatialIndex
     {
         private readonly List<CubeModelItem> _items = new List<CubeModelItem>();
 
         public void Add(CubeModelItem item) { _items.Add(item); }
 
-        /// <summary>Items whose box overlaps the given box grown by pad.</summary>
-        public IEnumerable<CubeModelItem> Near(CubeBounds box, double pad = 0) { return _items.Where(x => x.Box.Overlaps(box, pad)); }
+        /// <summary>
+        /// Items whose plan extent overlaps the box's plan extent grown by pad, at any height, so the
+        /// slabs above and below a cube are near it; callers check heights themselves.
+        /// </summary>
+        public IEnumerable<CubeModelItem> Near(CubeBounds box, double pad = 0)
+        {
+            return _items.Where(x => x.Box.Min.X <= box.Max.X + pad && box.Min.X - pad <= x.Box.Max.X
+                && x.Box.Min.Y <= box.Max.Y + pad && box.Min.Y - pad <= x.Box.Max.Y);
+        }
 
         public IEnumerable<CubeModelItem> All() { return _items; }
     }

@@ -85,7 +85,8 @@ namespace Autodesk.Revit.DB
         private bool Store(StorageType type, object value)
         {
             if (IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
-            if (type != StorageType) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter's storage type is " + StorageType + ".");
+            // A value of another storage type is not set: Set answers false (an int for a length, say).
+            if (type != StorageType) return false;
             Value = value;
             return true;
         }

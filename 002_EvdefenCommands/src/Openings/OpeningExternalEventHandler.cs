@@ -62,7 +62,7 @@ namespace Evdefen.Commands.Openings
                     case OpeningRevitRequest.CreateDocument: Create(ui, OpeningCreationScope.WholeDocument); break;
                 }
                 List<OpeningCheckRow> rows = Compare(ui, ResultsScope, null);
-                _dispatcher.BeginInvoke((Action)(() => _updateRows(rows)));
+                _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => _updateRows(rows)));
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { }
             catch (Exception ex)

@@ -205,7 +205,7 @@ namespace Evdefen.Commands.Openings
             // The host is the wall or slab of the model whose box holds the cube's centre; the level is
             // the highest one at or below the placement point.
             Element host = new FilteredElementCollector(doc).OfClass(wall ? typeof(Wall) : typeof(Floor)).WhereElementIsNotElementType()
-                .FirstOrDefault(x => x.get_BoundingBox(null) is BoundingBoxXYZ b && new CubeBounds { Min = b.Min, Max = b.Max }.In(b.Transform).Overlaps(new CubeBounds { Min = cube.Center, Max = cube.Center }));
+                .FirstOrDefault(x => x.get_BoundingBox(null) is BoundingBoxXYZ b && new CubeBounds { Min = b.Min, Max = b.Max }.Overlaps(new CubeBounds { Min = cube.Center, Max = cube.Center }));
             List<Level> levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(x => x.Elevation).ToList();
             Level level = levels.LastOrDefault(x => x.Elevation <= cube.PlacementPoint.Z + 1e-6) ?? levels.FirstOrDefault();
             FamilyInstance opening = doc.Create.NewFamilyInstance(cube.PlacementPoint, symbol, host, level, StructuralType.NonStructural);

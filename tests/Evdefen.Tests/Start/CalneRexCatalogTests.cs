@@ -16,12 +16,7 @@ namespace Evdefen.Tests.Start
         {
             "Evdefen.Commands.RailingSupports.RailingSupportsCommand",
             "Evdefen.Commands.RailingUnroll.RailingUnrollCommand",
-            "Evdefen.Commands.MonolithCheck.MonolithCheckCommand",
-            "Evdefen.Commands.Openings.CubeFileCheckCommand",
-            "Evdefen.Commands.Openings.CubeWallSectionsCommand",
-            "Evdefen.Commands.Openings.CubeRequirementsCheckCommand",
-            "Evdefen.Commands.Openings.MainModelOpeningCheckCommand",
-            "Evdefen.Commands.Openings.OpeningCoordinationSettingsCommand"
+            "Evdefen.Commands.MonolithCheck.MonolithCheckCommand"
         };
 
         [Fact]

@@ -42,7 +42,7 @@ namespace Evdefen.Tests.Openings
             {
                 Location = new LocationCurve(Line.CreateBound(Mm(0, 0, 0), Mm(length, 0, 0))),
                 Width = Ft(200), BaseElevation = 0, Height = Ft(3000), Orientation = XYZ.BasisY.Negate(),
-                Category = Category.Of(BuiltInCategory.OST_Walls, "Стены")
+                Category = Category.Of(BuiltInCategory.OST_Walls)
             });
             wall.AddParameter("Группа модели", StorageType.String).Set(group);
             return wall;
@@ -54,7 +54,7 @@ namespace Evdefen.Tests.Openings
             var floor = doc.Add(new Floor
             {
                 ModelBox = new BoundingBoxXYZ { Min = Mm(-1000, -1000, bottom), Max = Mm(length + 1000, 1000, top) },
-                Category = Category.Of(BuiltInCategory.OST_Floors, "Перекрытия")
+                Category = Category.Of(BuiltInCategory.OST_Floors)
             });
             floor.AddParameter("Группа модели", StorageType.String).Set("Монолит");
             return floor;

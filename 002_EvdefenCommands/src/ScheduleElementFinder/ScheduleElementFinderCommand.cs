@@ -1,7 +1,6 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Evdefen.Licensing;
 
 namespace Evdefen.Commands.ScheduleElementFinder
 {
@@ -15,8 +14,6 @@ namespace Evdefen.Commands.ScheduleElementFinder
         private static ScheduleElementFinderWindow _window;
         public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
-            if (!LicenseGate.Allow(GetType()))
-                return Result.Cancelled;
             if (_window != null && _window.IsLoaded)
             {
                 _window.Activate();

@@ -1,7 +1,6 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Evdefen.Licensing;
 
 namespace Evdefen.Commands.ViewRangeControl
 {
@@ -15,9 +14,6 @@ namespace Evdefen.Commands.ViewRangeControl
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            if (!LicenseGate.Allow(GetType()))
-                return Result.Cancelled;
-
             // One window per session; a repeated run brings it to the front.
             if (_window != null && _window.IsLoaded)
             {

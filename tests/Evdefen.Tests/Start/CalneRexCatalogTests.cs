@@ -14,12 +14,7 @@ namespace Evdefen.Tests.Start
         // Classes of the folders that have not joined the build yet; the issue that brings a folder in deletes its lines.
         private static readonly string[] NotInBuildYet =
         {
-            "Evdefen.Commands.MonolithCheck.MonolithCheckCommand",
-            "Evdefen.Commands.Openings.CubeFileCheckCommand",
-            "Evdefen.Commands.Openings.CubeWallSectionsCommand",
-            "Evdefen.Commands.Openings.CubeRequirementsCheckCommand",
-            "Evdefen.Commands.Openings.MainModelOpeningCheckCommand",
-            "Evdefen.Commands.Openings.OpeningCoordinationSettingsCommand"
+            "Evdefen.Commands.MonolithCheck.MonolithCheckCommand"
         };
 
         [Fact]

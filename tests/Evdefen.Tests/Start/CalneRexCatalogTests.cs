@@ -14,7 +14,6 @@ namespace Evdefen.Tests.Start
         // Classes of the folders that have not joined the build yet; the issue that brings a folder in deletes its lines.
         private static readonly string[] NotInBuildYet =
         {
-            "Evdefen.Commands.MonolithCheck.MonolithCheckCommand"
         };
 
         [Fact]

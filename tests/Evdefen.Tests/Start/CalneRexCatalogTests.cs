@@ -11,11 +11,6 @@ namespace Evdefen.Tests.Start
 {
     public class CalneRexCatalogTests
     {
-        // Classes of the folders that have not joined the build yet; the issue that brings a folder in deletes its lines.
-        private static readonly string[] NotInBuildYet =
-        {
-        };
-
         [Fact]
         public void EveryCatalogCommandAndAvailability_IsAPublicClassOfTheModuleTheButtonLoads()
         {
@@ -32,7 +27,6 @@ namespace Evdefen.Tests.Start
         // GetInterfaces, not IsAssignableFrom: under Mono the latter loads the class's fields, and some name WPF windows.
         private static void Check(Assembly module, string className, Type contract, List<string> faults)
         {
-            if (NotInBuildYet.Contains(className)) return;
             var type = module.GetType(className);
             if (type == null || !type.IsPublic || !type.GetInterfaces().Contains(contract))
                 faults.Add(className + " in " + module.GetName().Name);

@@ -151,28 +151,12 @@ namespace Evdefen.Commands.ViewConversion
             // Up crossed with right gives the depth axis, so right, depth and up form a
             // right-handed frame and the section's vertical stays Z in the box's local space.
             XYZ depth = up.CrossProduct(right).Normalize();
-            var transform = Transform.Identity;
-            transform.BasisX = right;
-            transform.BasisY = depth;
-            transform.BasisZ = up;
-            // The box is centred on the mean of the eight crop corners, so its local extents are
-            // symmetric about the crop centre.
-            transform.Origin = points.Aggregate(XYZ.Zero, (sum, point) => sum + point) / points.Count;
-            // Corners are re-expressed in the new frame before taking min and max, so the box fits
-            // the rotated crop rather than its world-axis bounds.
-            List<XYZ> local = points.Select(transform.Inverse.OfPoint).ToList();
-            return new BoundingBoxXYZ
-            {
-                Transform = transform,
-                Min = new XYZ(local.Min(x => x.X), local.Min(x => x.Y), local.Min(x => x.Z)),
-                Max = new XYZ(local.Max(x => x.X), local.Max(x => x.Y), local.Max(x => x.Z)),
-                Enabled = true
-            };
+            return FitBox(points, right, depth, up);
         }
 
         /// <summary>
-        /// The box in the frame of the given axes, centred on the mean of the points, that holds every
-        /// point; a turned section box built this way still covers the old one.
+        /// The box in the frame of the given axes that holds every point; a turned section box built
+        /// this way still covers the old one.
         /// </summary>
         internal static BoundingBoxXYZ FitBox(List<XYZ> points, XYZ basisX, XYZ basisY, XYZ basisZ)
         {
@@ -180,7 +164,11 @@ namespace Evdefen.Commands.ViewConversion
             transform.BasisX = basisX;
             transform.BasisY = basisY;
             transform.BasisZ = basisZ;
+            // The box is centred on the mean of the points (the eight crop corners of a section), so
+            // its local extents are symmetric about their centre.
             transform.Origin = points.Aggregate(XYZ.Zero, (sum, point) => sum + point) / points.Count;
+            // Points are re-expressed in the new frame before taking min and max, so the box fits
+            // the rotated crop rather than its world-axis bounds.
             List<XYZ> local = points.Select(transform.Inverse.OfPoint).ToList();
             return new BoundingBoxXYZ
             {

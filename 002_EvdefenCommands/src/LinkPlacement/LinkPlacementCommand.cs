@@ -17,6 +17,7 @@ namespace Evdefen.Commands.LinkPlacement
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
+            if (!Evdefen.Licensing.LicenseGate.Allow(GetType())) return Result.Cancelled;
             Document document = commandData.Application.ActiveUIDocument?.Document;
             if (document == null || document.IsFamilyDocument)
             {

@@ -14,6 +14,7 @@ namespace Evdefen.Commands.ScheduleElementFinder
         private static ScheduleElementFinderWindow _window;
         public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
+            if (!Evdefen.Licensing.LicenseGate.Allow(GetType())) return Result.Cancelled;
             if (_window != null && _window.IsLoaded)
             {
                 _window.Activate();

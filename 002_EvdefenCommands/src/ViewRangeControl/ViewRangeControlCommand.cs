@@ -14,6 +14,7 @@ namespace Evdefen.Commands.ViewRangeControl
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
+            if (!Evdefen.Licensing.LicenseGate.Allow(GetType())) return Result.Cancelled;
             // One window per session; a repeated run brings it to the front.
             if (_window != null && _window.IsLoaded)
             {

@@ -16,6 +16,7 @@ namespace Evdefen.Commands.WallAssemblies
         /// </summary>
         public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
+            if (!Evdefen.Licensing.LicenseGate.Allow(GetType())) return Result.Cancelled;
             var uiDocument = data.Application.ActiveUIDocument;
             if (uiDocument == null || uiDocument.Document.IsFamilyDocument)
             {

@@ -123,7 +123,7 @@ namespace Evdefen.Commands.ViewCodes
                     return d;
                 }
             }
-            catch (Exception ex) when (ex is FormatException || ex is EndOfStreamException || ex is InvalidDataException)
+            catch (Exception ex) when (ex is FormatException || ex is EndOfStreamException || ex is InvalidDataException || ex is ArgumentException)
             {
                 throw new FormatException("Код вида повреждён или имеет неподдерживаемый формат.", ex);
             }

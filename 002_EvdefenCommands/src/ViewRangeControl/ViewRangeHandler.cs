@@ -39,9 +39,10 @@ namespace Evdefen.Commands.ViewRangeControl
         public void Execute(UIApplication app)
         {
             ViewRangeState state;
+            View view = null;
             try
             {
-                var view = app.ActiveUIDocument?.Document.ActiveView;
+                view = app.ActiveUIDocument?.Document.ActiveView;
                 if (view == null)
                     throw new InvalidOperationException("Нет активного вида.");
                 var message = "Открыт вид «" + view.Name + "».";
@@ -57,7 +58,7 @@ namespace Evdefen.Commands.ViewRangeControl
                 state = Read(view);
                 state.Message = state.IsPlan || state.IsSection ? message : "Откройте план или разрез и нажмите «Обновить».";
             }
-            catch (Exception ex) { state = new ViewRangeState { Message = "Ошибка: " + ex.Message }; }
+            catch (Exception ex) { state = view == null ? new ViewRangeState() : Read(view); state.Message = "Ошибка: " + ex.Message; }
             Completed?.Invoke(state);
         }
 

@@ -50,6 +50,11 @@ namespace Evdefen.Tests.ViewRangeControl
             Assert.True(state.IsPlan);
             Assert.Equal(1524, state.PlanOffsets[1]);
             Assert.Equal("Диапазон плана изменён.", state.Message);
+
+            var refused = Run(plan, ViewRangeRequestKind.ApplySection, new ViewRangeState());
+            Assert.True(refused.IsPlan);
+            Assert.Equal(1524, refused.PlanOffsets[1]);
+            Assert.Equal("Ошибка: Активный вид не является разрезом.", refused.Message);
         }
 
         [Fact]

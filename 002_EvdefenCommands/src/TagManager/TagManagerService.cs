@@ -194,7 +194,7 @@ namespace Evdefen.Commands.TagManager
             GroupStyle = source.GroupStyle,
             OptionsCount = source.OptionCount,
             IncludeLinkedUnderlays = source.IncludeLinkedUnderlays,
-            UnderlayCategoryIds = source.UnderlayCategoryIds
+            UnderlayCategoryIds = source.UnderlayCategoryIds?.Count > 0 ? source.UnderlayCategoryIds : null
         };
 
         private static System.Collections.Generic.List<Element> ModelElements(Document document) => new FilteredElementCollector(document).WhereElementIsNotElementType().ToElements().ToList();

@@ -34,6 +34,7 @@ namespace Evdefen.Tests.TagsDimsPlans
             var symbol = Open(model);
             var north = model.Wall("Стена С", 0, 20, 30, 20);
             var south = model.Wall("Стена Ю", 0, 0, 30, 0);
+            model.Document.Add(new FamilyInstance { Category = Category.Of(BuiltInCategory.OST_Columns), ModelBox = new BoundingBoxXYZ { Min = new XYZ(13, -1, 0), Max = new XYZ(17, 3, 10) } });
             var profile = new TagHostProfile { CategoryId = (int)BuiltInCategory.OST_Walls };
             profile.TagTypes.Add(new Evdefen.Commands.TagManager.TagTypeRule { TagTypeName = TypeName });
             var request = new TagManagerRequest { Action = TagManagerAction.TagActiveView, Profiles = { profile } };
@@ -45,6 +46,7 @@ namespace Evdefen.Tests.TagsDimsPlans
             Assert.Equal(new[] { north.Id, south.Id }.OrderBy(x => x.IntegerValue), tags.Select(x => x.GetTaggedLocalElementIds().Single()).OrderBy(x => x.IntegerValue));
             Assert.All(tags, x => Assert.Equal(symbol.Id, x.GetTypeId()));
             Assert.All(tags, x => Assert.Equal(model.Plan.Id, x.OwnerViewId));
+            Assert.Equal(0, Run(TagManagerAction.CheckVisibleTags).TagElementOverlaps);
         }
 
         [Fact]

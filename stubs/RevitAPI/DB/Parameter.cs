@@ -88,6 +88,7 @@ namespace Autodesk.Revit.DB
             // A value of another storage type is not set: Set answers false (an int for a length, say).
             if (type != StorageType) return false;
             Value = value;
+            if (BuiltIn == BuiltInParameter.ELEM_PARTITION_PARAM) Element.WorksetId = new WorksetId((int)value);
             return true;
         }
     }

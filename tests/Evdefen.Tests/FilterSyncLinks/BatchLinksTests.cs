@@ -64,6 +64,7 @@ namespace Evdefen.Tests.FilterSyncLinks
 
                     Assert.False(_doc.IsModifiable);
                     Assert.Same(ar, Instance("АР.rvt").GetLinkDocument());
+                    Assert.Equal(_worksets.Single(w => w.Name == "Общие").Id, Instance("АР.rvt").WorksetId);
                     Assert.True(Instance("АР.rvt").GetTotalTransform().Origin.IsAlmostEqualTo(new XYZ(10, 0, 0), 1e-9));
                     Assert.True(Instance("КР.rvt").GetTotalTransform().Origin.IsAlmostEqualTo(new XYZ(10, 5, 1.5), 1e-9));
                     Assert.Equal(new[] { "АР.rvt|" + file + "|True|1|Связи|Общие", "КР.rvt|RSN://" + server.Host + "/Корпус 1/КР.rvt|True|1|Связи|Общие" },

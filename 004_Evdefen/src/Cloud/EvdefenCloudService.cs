@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Evdefen.Commands.Collisions;
+using Evdefen.Commands.Updates;
 
 namespace Evdefen.Cloud
 {
@@ -135,19 +136,35 @@ namespace Evdefen.Cloud
         }
 
         /// <summary>
-        /// Sends the queued tool runs in batches of 100 and a queued achievement reset. Syncs run
-        /// one after another, so a run queued during a sync goes out with the next one; a failure
-        /// keeps the rest queued.
+        /// Applies a reset made on the site after this computer's basis, then sends the queued tool
+        /// runs in batches of 100, a queued achievement reset and the achievements that changed.
+        /// Syncs run one after another, so a run queued during a sync goes out with the next one; a
+        /// failure keeps the rest queued.
         /// </summary>
-        private static async Task SyncAsync()
+        internal static async Task SyncAsync()
         {
             await SyncGate.WaitAsync().ConfigureAwait(false);
             try
             {
                 CloudConnectionData connection = CachedConnection;
                 if (connection == null || !connection.IsValid) return;
+                Func<List<CloudAchievementSnapshot>> achievements = () => EvdefenUsageTracker.Achievements().Select(row => new CloudAchievementSnapshot
+                {
+                    Id = row.Name, Title = row.Name, Description = row.Description, Icon = row.IconGlyph, Source = row.SourceText,
+                    RarityName = row.RarityName, Secret = row.Secret, Earned = row.Earned, CurrentValue = row.CurrentValue, TargetValue = row.TargetValue
+                }).ToList();
                 using (var client = new EvdefenCloudClient(Origin))
                 {
+                    CloudProfile profile = await client.GetProfileAsync(connection.Token).ConfigureAwait(false);
+                    CloudSyncStore.PrepareAchievementOwner(profile?.User?.Email);
+                    DateTime remoteReset, basis;
+                    if (DateTime.TryParse(profile?.AchievementResetAt, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out remoteReset)
+                        && (!DateTime.TryParse(CloudSyncStore.AchievementResetBasis(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out basis) || remoteReset > basis))
+                    {
+                        CloudSyncStore.ApplyRemoteAchievementReset(remoteReset, achievements());
+                        EvdefenUsageTracker.Reset();
+                        RevitAchievementTracker.Reset(remoteReset);
+                    }
                     List<CloudPendingToolRun> runs;
                     while ((runs = CloudSyncStore.PendingToolRuns(100)).Count > 0)
                     {
@@ -155,11 +172,15 @@ namespace Evdefen.Cloud
                         CloudSyncStore.RemoveToolRuns(runs.Select(run => run.Id));
                     }
                     CloudPendingAchievementReset reset = CloudSyncStore.PendingAchievementReset();
+                    List<CloudAchievementSnapshot> snapshots = achievements();
                     if (reset != null)
                     {
                         await client.ResetAchievementsAsync(connection.Token, reset).ConfigureAwait(false);
-                        CloudSyncStore.MarkAchievementResetSynced(reset.Id, null);
+                        CloudSyncStore.MarkAchievementResetSynced(reset.Id, snapshots);
                     }
+                    List<CloudAchievementSnapshot> changed = CloudSyncStore.ChangedAchievements(snapshots);
+                    await client.SyncAchievementProgressAsync(connection.Token, changed, CloudSyncStore.AchievementResetBasis()).ConfigureAwait(false);
+                    CloudSyncStore.MarkAchievementsSynced(changed);
                     CloudSyncStore.MarkSuccessfulSync();
                 }
             }

@@ -26,6 +26,8 @@ namespace Evdefen.Commands.Updates
         public string SourceText { get; set; }
         public bool Secret { get; set; }
         public bool Earned { get; set; }
+        public int CurrentValue { get; set; }
+        public int TargetValue { get; set; }
         /// <summary>
         /// Secret rows and " · III" names rank highest; the " · III" check must come before " · II"
         /// and " · I", because " · III" also ends with those shorter suffixes.
@@ -227,7 +229,7 @@ namespace Evdefen.Commands.Updates
         {
             // Progress text and percentage are capped at the target, e.g. 30 runs against 25 shows
             // "25 / 25" and 100; a target of zero or less gives 0 percent.
-            return new AchievementRow { Name = name, Description = description, IconGlyph = iconGlyph, Earned = value >= target, ProgressText = Math.Min(value, target) + " / " + target, ProgressValue = target <= 0 ? 0 : Math.Min(100.0, value * 100.0 / target) };
+            return new AchievementRow { Name = name, Description = description, IconGlyph = iconGlyph, Earned = value >= target, CurrentValue = value, TargetValue = target, ProgressText = Math.Min(value, target) + " / " + target, ProgressValue = target <= 0 ? 0 : Math.Min(100.0, value * 100.0 / target) };
         }
 
         private static List<EvdefenLaunch> Load()

@@ -138,7 +138,7 @@ namespace Evdefen.Commands.Updates
             return new AchievementRow
             {
                 Name = name, Description = description, IconGlyph = glyph, Secret = secret, SourceText = "Revit",
-                Earned = value >= target, ProgressText = Math.Min(value, target) + " / " + target,
+                Earned = value >= target, CurrentValue = value, TargetValue = target, ProgressText = Math.Min(value, target) + " / " + target,
                 ProgressValue = Math.Min(100.0, value * 100.0 / target)
             };
         }

@@ -31,7 +31,7 @@ namespace Autodesk.Revit.UI
             set { _largeImage = value; }
         }
 
-        internal RecordedItem ToRecord()
+        internal virtual RecordedItem ToRecord()
         {
             return new RecordedItem { Kind = "PulldownButton", Name = Name, Text = Text };
         }

@@ -1,37 +1,13 @@
 // Stand-in for the host's API, written from the add-in's calls.
-using System.Windows.Media;
-
 namespace Autodesk.Revit.UI
 {
-    public class SplitButtonData
+    public class SplitButtonData : PulldownButtonData
     {
-        // Images are kept as object so the class loads where WPF does not exist.
-        private object _image;
-        private object _largeImage;
-
-        public SplitButtonData(string name, string text)
+        public SplitButtonData(string name, string text) : base(name, text)
         {
-            Name = name;
-            Text = text;
         }
 
-        internal string Name { get; }
-
-        internal string Text { get; }
-
-        public ImageSource Image
-        {
-            get { return (ImageSource)_image; }
-            set { _image = value; }
-        }
-
-        public ImageSource LargeImage
-        {
-            get { return (ImageSource)_largeImage; }
-            set { _largeImage = value; }
-        }
-
-        internal RecordedItem ToRecord()
+        internal override RecordedItem ToRecord()
         {
             return new RecordedItem { Kind = "SplitButton", Name = Name, Text = Text };
         }

@@ -523,12 +523,11 @@ namespace Evdefen.TagManager.Core.Placement
         {
             try
             {
-                if (TagText.IsEmpty(tag.TagText)) return true;
                 var link = TagApi.TaggedLinkId(tag);
                 if (link == null) return true;
                 if (link.LinkInstanceId != ElementId.InvalidElementId)
-                    return !(document.GetElement(link.LinkInstanceId) is RevitLinkInstance instance && instance.GetLinkDocument()?.GetElement(link.LinkedElementId) != null);
-                return document.GetElement(TagApi.TaggedHostId(tag)) == null;
+                    return !(document.GetElement(link.LinkInstanceId) is RevitLinkInstance instance) || (instance.GetLinkDocument() is Document linkDocument && (TagText.IsEmpty(tag.TagText) || linkDocument.GetElement(link.LinkedElementId) == null));
+                return TagText.IsEmpty(tag.TagText) || document.GetElement(TagApi.TaggedHostId(tag)) == null;
             }
             catch { return true; }
         }

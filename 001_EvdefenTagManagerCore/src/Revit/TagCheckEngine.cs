@@ -55,6 +55,8 @@ namespace Evdefen.TagManager.Core.Revit
 
             foreach (var tag in tags)
             {
+                // A tag of an element in an unloaded link is neither empty nor lost: it comes back with the link.
+                if (InUnloadedLink(document, tag)) continue;
                 if (TagText.IsEmpty(tag.TagText))
                 {
                     result.EmptyTags++;
@@ -223,7 +225,7 @@ namespace Evdefen.TagManager.Core.Revit
 
         /// <summary>
         /// A tag counts as lost when its target cannot be resolved: no reference, a missing link
-        /// instance or unloaded link document, a missing linked or local element, or any exception.
+        /// instance, a missing linked or local element, or any exception.
         /// </summary>
         private static bool IsLost(Document document, IndependentTag tag)
         {
@@ -237,6 +239,17 @@ namespace Evdefen.TagManager.Core.Revit
                 return document.GetElement(tag.TaggedHostId()) == null;
             }
             catch { return true; }
+        }
+
+        private static bool InUnloadedLink(Document document, IndependentTag tag)
+        {
+            try
+            {
+                var link = tag.TaggedLinkId();
+                return link != null && link.LinkInstanceId != ElementId.InvalidElementId
+                    && document.GetElement(link.LinkInstanceId) is RevitLinkInstance instance && instance.GetLinkDocument() == null;
+            }
+            catch { return false; }
         }
     }
 }

@@ -33,6 +33,12 @@ namespace Evdefen.Tests.TagCore
             Assert.Equal(1, engine.Delete(model.Document, result.EmptyOrLostIds));
             Assert.Null(model.Document.GetElement(empty.Id));
             Assert.NotNull(model.Document.GetElement(first.Id));
+
+            var linked = new TagModel();
+            var link = model.Document.Add(new RevitLinkInstance { Name = "АР.rvt", LinkDocument = linked.Document });
+            IndependentTag.Create(model.Document, model.Plan.Id, new Reference(linked.Wall("Стена связи", 0, 40, 30, 40)).CreateLinkReference(link), false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, new XYZ(15, 42, 0));
+            link.LinkDocument = null;
+            Assert.Empty(engine.Check(model.Document, model.Plan).EmptyOrLostIds);
         }
 
         [Fact]

@@ -116,7 +116,7 @@ namespace Evdefen.Commands.Collisions
 
         public static void Save(string statusFilePath, IEnumerable<ClashTest> tests)
         {
-            SaveDocument(statusFilePath, CreateDocument(tests));
+            MergeAndSaveDocument(statusFilePath, CreateDocument(tests), null);
         }
 
         internal static XDocument CreateDocument(IEnumerable<ClashTest> tests)

@@ -38,6 +38,9 @@ namespace Evdefen.Tests.Collisions
                 Assert.Equal(ClashStatus.Checked, ClashReports.Clash(reloaded, "Конфликт2").Status);
                 Assert.Equal(new[] { "v2|чужая|b-2|дом_кр:1|дом_вк:2", ClashReports.Key(tests, "Конфликт1") },
                     XDocument.Load(statusFile).Root.Elements("Clash").Select(element => (string)element.Attribute("Key")));
+                // A full save keeps the colleague's entry too.
+                ClashStatusStorage.Save(statusFile, reloaded);
+                Assert.Contains("v2|чужая|b-2|дом_кр:1|дом_вк:2", XDocument.Load(statusFile).Root.Elements("Clash").Select(element => (string)element.Attribute("Key")));
             }
         }
 

@@ -672,7 +672,7 @@ namespace Evdefen.Commands.Collisions
 
             if (spec.Kind == ChartKind.Line)
             {
-                series.Add(new XElement(Chart + "marker",
+                series.Element(Chart + "tx").AddAfterSelf(new XElement(Chart + "marker",
                     ValueElement("symbol", "circle"), ValueElement("size", 5)));
                 series.Add(ValueElement("smooth", 0));
             }

@@ -72,7 +72,8 @@ namespace Evdefen.Tests.Collisions
                 {
                     Assert.Equal(new[] { "Общая", "Проверки", "Разделы" }, Xml(zip, "xl/workbook.xml").Descendants(Main + "sheet").Select(sheet => (string)sheet.Attribute("name")));
                     Assert.Equal(new[] { "АР x ОВ", "1", "1", "0", "1", "3" }, Rows(Xml(zip, "xl/worksheets/sheet2.xml"))[1].Skip(1));
-                    Assert.NotNull(zip.GetEntry("xl/charts/chart1.xml"));
+                    Assert.Equal("idx order tx marker cat val smooth", string.Join(" ", Xml(zip, "xl/charts/chart1.xml").Descendants()
+                        .First(element => element.Name.LocalName == "ser").Elements().Select(element => element.Name.LocalName)));
                 }
                 using (var zip = ZipFile.OpenRead(analytics))
                 {

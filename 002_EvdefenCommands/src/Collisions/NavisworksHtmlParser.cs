@@ -298,9 +298,9 @@ namespace Evdefen.Commands.Collisions
             if (modelIndex >= 0)
             {
                 result.ModelName = segments[modelIndex];
-                // A level taken from its own column wins over the one in the path, because
-                // CleanLevel never returns an empty string.
-                if (string.IsNullOrWhiteSpace(result.Level) && segments.Count > modelIndex + 1)
+                // A level taken from its own column wins over the one in the path; the path
+                // level is used only when the level cell is missing or empty.
+                if (string.IsNullOrWhiteSpace(levelText) && segments.Count > modelIndex + 1)
                     result.Level = CleanLevel(segments[modelIndex + 1]);
                 if (segments.Count > modelIndex + 2)
                     result.Category = segments[modelIndex + 2];

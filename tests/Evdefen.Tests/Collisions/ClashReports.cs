@@ -45,7 +45,7 @@ namespace Evdefen.Tests.Collisions
  <th class=""item1Header"">Слой</th><th class=""item2Header"">Идентификатор элемента</th><th class=""item2Header"">Путь</th><th class=""item2Header"">Слой</th></tr>
 <tr><td><a href=""c1.jpg"">c1</a></td><td>Конфликт1</td><td>Создать</td><td>-0,05</td><td>A-1 : Этаж 1</td><td>2024/3/14 10:20</td>
  <td>X: 10,5 Y: 20,25 Z: 3,1</td><td>ID элемента: 123456</td><td>Файл &gt; Дом_АР.nwc &gt; Этаж 1 &gt; Стены &gt; Стена 200 &gt; Базовая стена</td><td>Этаж 1</td>
- <td>654321</td><td>Дом_ОВ.nwc &gt; Этаж 1 &gt; Воздуховоды</td><td>Этаж 1</td></tr>
+ <td>654321</td><td>Дом_ОВ.nwc &gt; Этаж 1 &gt; Воздуховоды</td><td></td></tr>
 <tr class=""clashGroupRow""><td><a href=""g1.jpg"">g1</a></td><td>Группа 1</td><td></td><td></td><td></td><td></td><td></td><td></td><td></td><td></td><td></td><td></td><td></td></tr>
 <tr class=""childRow""><td><a href=""c2.jpg"">c2</a></td><td>Конфликт2</td><td>Проанализировано</td><td></td><td></td><td></td><td></td>
  <td>2001</td><td>Дом_АР.nwc</td><td></td><td>2002</td><td>Дом_ОВ.nwc</td><td></td></tr>

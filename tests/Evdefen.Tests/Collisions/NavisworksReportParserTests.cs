@@ -61,8 +61,9 @@ namespace Evdefen.Tests.Collisions
                 Assert.Equal(Path.Combine(appData.Root, "c1.jpg"), clash.ImagePath);
                 Assert.Equal(new object[] { 123456, "Дом_АР.nwc", "Этаж 1", "Стены", "Стена 200", "Базовая стена" },
                     new object[] { clash.Element1.ElementId, clash.Element1.ModelName, clash.Element1.Level, clash.Element1.Category, clash.Element1.Type, clash.Element1.Family });
-                Assert.Equal(new object[] { 654321, "Дом_ОВ.nwc", "Воздуховоды" },
-                    new object[] { clash.Element2.ElementId, clash.Element2.ModelName, clash.Element2.Category });
+                // An empty level cell leaves the level of the path.
+                Assert.Equal(new object[] { 654321, "Дом_ОВ.nwc", "Этаж 1", "Воздуховоды" },
+                    new object[] { clash.Element2.ElementId, clash.Element2.ModelName, clash.Element2.Level, clash.Element2.Category });
                 // Both formats give the same clash key, so statuses saved from one apply to the other.
                 string xmlKey = ClashReports.Key(NavisworksReportParser.Parse(ClashReports.Write(appData.Root, "other.xml", ClashReports.Xml)), "Конфликт1");
                 Assert.Equal(xmlKey, ClashReports.Key(tests, "Конфликт1"));

@@ -148,7 +148,7 @@ namespace Evdefen.Commands.Collisions.Views.Pages
                     // Shift-click applies the clicked item's new checked state to every item
                     // between it and the last clicked one, inclusive. reportItems and reports
                     // share indexes because both are filled in the same order within this loop.
-                    if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0 && _lastReportSelectionIndex >= 0)
+                    if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0 && _lastReportSelectionIndex >= 0 && _lastReportSelectionIndex < reports.Count)
                     {
                         int firstIndex = Math.Min(_lastReportSelectionIndex, currentIndex);
                         int lastIndex = Math.Max(_lastReportSelectionIndex, currentIndex);

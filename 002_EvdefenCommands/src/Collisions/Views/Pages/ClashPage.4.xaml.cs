@@ -436,8 +436,8 @@ namespace Evdefen.Commands.Collisions.Views.Pages
                         }
 
                         // The intersection box is taken with an identity transform, unlike element
-                        // boxes. Solids from linked elements are therefore not moved by the model
-                        // transform here.
+                        // boxes. The solids are already in host coordinates, so no model transform
+                        // is applied here.
                         AddBox(result, intersection.GetBoundingBox(), Transform.Identity);
                     }
                     catch
@@ -477,8 +477,14 @@ namespace Evdefen.Commands.Collisions.Views.Pages
 
             if (geometry == null) yield break;
 
+            // Solids are moved by the element's model transform, so linked solids land in host
+            // coordinates.
+            var modelTransform = locatedElement.ModelTransform;
+
             foreach (var solid in EnumerateSolids(geometry))
-                yield return solid;
+                yield return modelTransform.IsIdentity
+                    ? solid
+                    : SolidUtils.CreateTransformed(solid, modelTransform);
         }
 
         private static IEnumerable<Solid> EnumerateSolids(GeometryElement geometry)

@@ -180,6 +180,10 @@ namespace Evdefen.Commands.Collisions.Views.Pages
                 // never overwrites the page state on the UI thread.
                 cancellation.Token.ThrowIfCancellationRequested();
 
+                var currentReportTests = !string.IsNullOrWhiteSpace(_currentReportPath)
+                    && _loadedReportTests.TryGetValue(_currentReportPath, out var cachedReportTests)
+                    ? cachedReportTests
+                    : _tests;
                 _loadedReportTests.Clear();
                 foreach (var report in result.Reports)
                 {
@@ -199,7 +203,7 @@ namespace Evdefen.Commands.Collisions.Views.Pages
                 // statuses even when it was skipped as empty or failed to parse.
                 if (!string.IsNullOrWhiteSpace(_currentReportPath) && _tests != null && _tests.Count > 0)
                 {
-                    _loadedReportTests[_currentReportPath] = _tests;
+                    _loadedReportTests[_currentReportPath] = currentReportTests;
                 }
 
                 RebuildClashIndexes();
@@ -321,7 +325,10 @@ namespace Evdefen.Commands.Collisions.Views.Pages
                 _tests = result.Tests;
                 _currentReportPath = filePath;
                 _loadedReportTests[filePath] = result.AllTests;
-                _activityCache[filePath] = result.Activities;
+                if (!_pendingActivityReports.Contains(filePath) || !_activityCache.ContainsKey(filePath))
+                {
+                    _activityCache[filePath] = result.Activities;
+                }
                 RebuildClashIndexes();
                 _selectedClashes.Clear();
                 _selectedClash = null;
@@ -331,7 +338,7 @@ namespace Evdefen.Commands.Collisions.Views.Pages
                 // The flag is raised while activities are assigned so handlers that react to the
                 // change do not treat the load as a user edit.
                 _isLoadingStatuses = true;
-                _activities = result.Activities;
+                _activities = _activityCache[filePath];
                 _isLoadingStatuses = false;
                 RefreshDepartmentSuggestions();
                 SetVisibleClashes(_tests.SelectMany(test => test.Groups).SelectMany(group => group.Items));

@@ -199,7 +199,16 @@ namespace Evdefen.Commands.Collisions.Views.Pages
             };
             if (dialog.ShowDialog() != true)
                 return;
-            ExcelXmlExportService.ExportAnalytics(dialog.FileName, clashes);
+            try
+            {
+                ExcelXmlExportService.ExportAnalytics(dialog.FileName, clashes);
+            }
+            catch (Exception exception)
+            {
+                EvdefenLogger.Error("Не удалось выгрузить аналитику Excel.", exception);
+                MessageBox.Show(exception.Message, "Ошибка аналитики", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             MessageBox.Show("Аналитика Excel сохранена:\n" + dialog.FileName);
         }
 

@@ -126,13 +126,23 @@ public partial class ReportsPage : System.Windows.Controls.UserControl, IDisposa
         }
         var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Книга Excel (*.xlsx)|*.xlsx", FileName = "Evdefen_Динамика_коллизий.xlsx" };
         if (dialog.ShowDialog() != true) return;
-        ExcelXmlExportService.ExportReports(dialog.FileName, _summaries);
+        try
+        {
+            ExcelXmlExportService.ExportReports(dialog.FileName, _summaries);
+        }
+        catch (Exception exception)
+        {
+            EvdefenLogger.Error("Не удалось выгрузить отчёт Excel.", exception);
+            MessageBox.Show(exception.Message, "Ошибка отчётов", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         MessageBox.Show("Отчёт Excel сохранён:\n" + dialog.FileName);
     }
     private async void LoadProjectAsync(bool forceRebuild = false)
     {
         if (ProjectCombo.SelectedItem is not ProjectSourceSetting source || !System.IO.Directory.Exists(source.RootPath))
         {
+            _cancellation?.Cancel();
             _summaries.Clear();
             TrendGrid.ItemsSource = null;
             Caption.Text = "Выберите проект с доступной папкой";

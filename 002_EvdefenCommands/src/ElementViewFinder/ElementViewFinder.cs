@@ -226,7 +226,7 @@ namespace Evdefen.Commands.ElementViewFinder
             if (view.ViewType == ViewType.Section || view.ViewType == ViewType.Elevation)
             {
                 if (view.CropBoxActive)
-                    try { return Overlaps(elementBox, view.CropBox, true); }
+                    try { return Overlaps(elementBox, view.CropBox, view.get_Parameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING)?.AsInteger() != 0); }
                     catch { return true; }
             }
             return true;

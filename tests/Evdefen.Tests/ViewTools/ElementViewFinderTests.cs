@@ -48,6 +48,13 @@ namespace Evdefen.Tests.ViewTools
             Assert.Equal(new[] { "План 1" }, Search(PlacementMode.Placed).Select(v => v.Name));
             Assert.Equal(6, Search(PlacementMode.Unplaced).Count);
 
+            // Far clipping off: the wall behind the crop's depth still shows in the section.
+            var section = doc.Add(new ViewSection(new BoundingBoxXYZ { Min = new XYZ(-20, -5, 5), Max = new XYZ(20, 5, 10) }, "Разрез"));
+            section.get_Parameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING).Set(0);
+            handler.Request = new FinderRequest { Action = FinderAction.StartSearch, Groups = { "Sections" } };
+            handler.Execute(app);
+            Assert.Equal(new[] { "Разрез" }, responses.Last().Views.Select(v => v.Name));
+
             handler.Request = new FinderRequest { Action = FinderAction.OpenView, ViewId = plans[3].Id };
             handler.Execute(app);
             Assert.Same(plans[3], doc.ActiveView);

@@ -224,7 +224,7 @@ namespace Evdefen.TagManager.Core.Placement
                         var level = linkedDocument.GetElement(host.LevelId) as Level;
                         // The linked level elevation is shifted by the link transform before it is
                         // compared with the view level. The 0.001 tolerance is in internal feet.
-                        if (level != null && Math.Abs(transform.OfPoint(new XYZ(0, 0, level.Elevation)).Z - view.GenLevel.Elevation) > 0.001) continue;
+                        if (level != null && Math.Abs(transform.OfPoint(new XYZ(0, 0, level.ProjectElevation)).Z - view.GenLevel.ProjectElevation) > 0.001) continue;
                     }
                     result.Processed++;
                     try
@@ -248,7 +248,7 @@ namespace Evdefen.TagManager.Core.Placement
         {
             // On a plan the point is moved to the view level elevation, so tag heads sit on the
             // view plane and not at the element's mid height.
-            if (view is ViewPlan planView && planView.GenLevel != null) center = new XYZ(center.X, center.Y, planView.GenLevel.Elevation);
+            if (view is ViewPlan planView && planView.GenLevel != null) center = new XYZ(center.X, center.Y, planView.GenLevel.ProjectElevation);
             var typeId = PlacementCandidateGenerator.PrimaryType(profile);
             var symbol = typeId == ElementId.InvalidElementId ? null : document.GetElement(typeId) as FamilySymbol;
             // A family symbol must be active before instances can be created from it.
@@ -298,7 +298,7 @@ namespace Evdefen.TagManager.Core.Placement
                     // If the plane's level cannot be resolved, the view's own level is used as the
                     // base for the offset.
                     var level = view.Document.GetElement(id) as Level ?? plan.GenLevel;
-                    return level == null ? (double?)null : level.Elevation + range.GetOffset(plane);
+                    return level == null ? (double?)null : level.ProjectElevation + range.GetOffset(plane);
                 }
                 var low = Elevation(PlanViewPlane.ViewDepthPlane) ?? Elevation(PlanViewPlane.BottomClipPlane) ?? double.NegativeInfinity;
                 var high = Elevation(PlanViewPlane.CutPlane) ?? double.PositiveInfinity;

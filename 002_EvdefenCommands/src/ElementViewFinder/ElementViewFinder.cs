@@ -206,7 +206,7 @@ namespace Evdefen.Commands.ElementViewFinder
                     foreach (PlanViewPlane plane in new[] { PlanViewPlane.TopClipPlane, PlanViewPlane.CutPlane, PlanViewPlane.BottomClipPlane, PlanViewPlane.ViewDepthPlane })
                     {
                         Level level = plan.Document.GetElement(range.GetLevelId(plane)) as Level;
-                        if (level != null) elevations.Add(level.Elevation + range.GetOffset(plane));
+                        if (level != null) elevations.Add(level.ProjectElevation + range.GetOffset(plane));
                     }
                     // At least two resolved planes are needed to form a range; planes on an
                     // unresolvable level are skipped.

@@ -55,8 +55,8 @@ namespace Evdefen.Commands.LevelSection
                     return Result.Cancelled;
                 }
 
-                double lowestElevation = levels.Min(level => level.Elevation);
-                double highestElevation = levels.Max(level => level.Elevation);
+                double lowestElevation = levels.Min(level => level.ProjectElevation);
+                double highestElevation = levels.Max(level => level.ProjectElevation);
 
                 using (var transaction = new Transaction(document, "Обрезка 3D-вида по уровням"))
                 {

@@ -90,7 +90,7 @@ namespace Evdefen.Commands.Openings
         /// Maps the level elevation through the cube's transform, so levels and a linked cube's box
         /// are compared in the same coordinates.
         /// </summary>
-        private static double Elev(CubeModelItem cube, Level level) { return cube.Transform.OfPoint(new XYZ(0, 0, level.Elevation)).Z; }
+        private static double Elev(CubeModelItem cube, Level level) { return cube.Transform.OfPoint(new XYZ(0, 0, level.ProjectElevation)).Z; }
         public void Check(CubeModelItem cube)
         {
             string modelStatus = CubeGeometry.ParameterText(cube.Element, _settings.StatusParameterName);
@@ -124,7 +124,7 @@ namespace Evdefen.Commands.Openings
         {
             // Levels are read once, from the first checked cube's document, and reused for every
             // later cube.
-            if (_levels == null) _levels = new FilteredElementCollector(cube.Element.Document).OfClass(typeof(Level)).Cast<Level>().OrderBy(x => x.Elevation).ToList();
+            if (_levels == null) _levels = new FilteredElementCollector(cube.Element.Document).OfClass(typeof(Level)).Cast<Level>().OrderBy(x => x.ProjectElevation).ToList();
             double reference = floor ? cube.Box.Max.Z + CubeGeometry.Ft(300) : cube.Box.Min.Z + CubeGeometry.Ft(_s.NumericTolerance);
             // Levels are sorted by ascending elevation, so this takes the highest level at or
             // below the reference. For a floor cube the reference is its top plus 300 mm, which

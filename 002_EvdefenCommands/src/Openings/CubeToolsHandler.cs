@@ -335,11 +335,11 @@ namespace Evdefen.Commands.Openings
             // 0.000001 offset keeps the level itself from being taken as the one above.
             if (view is ViewPlan plan && plan.GenLevel != null)
             {
-                double lower = plan.GenLevel.Elevation;
+                double lower = plan.GenLevel.ProjectElevation;
                 Level upper = new FilteredElementCollector(_doc).OfClass(typeof(Level)).Cast<Level>()
-                    .Where(x => x.Elevation > lower + 0.000001).OrderBy(x => x.Elevation).FirstOrDefault();
+                    .Where(x => x.ProjectElevation > lower + 0.000001).OrderBy(x => x.ProjectElevation).FirstOrDefault();
                 min = new XYZ(min.X, min.Y, lower - CubeGeometry.Ft(500));
-                max = new XYZ(max.X, max.Y, upper?.Elevation ?? lower + CubeGeometry.Ft(4000));
+                max = new XYZ(max.X, max.Y, upper?.ProjectElevation ?? lower + CubeGeometry.Ft(4000));
                 cropped = true;
             }
             // A view with neither an active crop nor a plan level sets no bounds, and is treated

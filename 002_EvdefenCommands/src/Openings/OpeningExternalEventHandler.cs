@@ -206,8 +206,8 @@ namespace Evdefen.Commands.Openings
             // the highest one at or below the placement point.
             Element host = new FilteredElementCollector(doc).OfClass(wall ? typeof(Wall) : typeof(Floor)).WhereElementIsNotElementType()
                 .FirstOrDefault(x => x.get_BoundingBox(null) is BoundingBoxXYZ b && new CubeBounds { Min = b.Min, Max = b.Max }.Overlaps(new CubeBounds { Min = cube.Center, Max = cube.Center }));
-            List<Level> levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(x => x.Elevation).ToList();
-            Level level = levels.LastOrDefault(x => x.Elevation <= cube.PlacementPoint.Z + 1e-6) ?? levels.FirstOrDefault();
+            List<Level> levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(x => x.ProjectElevation).ToList();
+            Level level = levels.LastOrDefault(x => x.ProjectElevation <= cube.PlacementPoint.Z + 1e-6) ?? levels.FirstOrDefault();
             FamilyInstance opening = doc.Create.NewFamilyInstance(cube.PlacementPoint, symbol, host, level, StructuralType.NonStructural);
             // A slab opening turns in plan to the cube's width axis; a wall opening follows its wall.
             XYZ hand = opening.HandOrientation;

@@ -121,7 +121,7 @@ namespace Evdefen.Commands.PlanPreparation
         {
             XYZ right = plan.RightDirection.Normalize();
             XYZ up = plan.UpDirection.Normalize();
-            double z = plan.GenLevel.Elevation;
+            double z = plan.GenLevel.ProjectElevation;
             DimensionType axisType = StyleDimensionType(document, _style.AxisDimensionTypeId, AxisDimensionTypeName);
             // paper converts millimetres on the sheet to feet in the model. At 1:100, 1 mm of
             // paper is 100 mm of model, about 0.328 ft.
@@ -231,7 +231,7 @@ namespace Evdefen.Commands.PlanPreparation
             XYZ right = plan.RightDirection.Normalize();
             XYZ up = plan.UpDirection.Normalize();
             double paper = plan.Scale * Mm;
-            double z = plan.GenLevel.Elevation;
+            double z = plan.GenLevel.ProjectElevation;
             int numbers = 0, areas = 0, units = 0;
 
             using (var tx = new Transaction(document, "Evdefen — кладочный план: помещения"))
@@ -378,7 +378,7 @@ namespace Evdefen.Commands.PlanPreparation
             double paper = plan.Scale * Mm;
             double pad = 0.3 * paper;
             double flowStep = paper;
-            double z = plan.GenLevel.Elevation;
+            double z = plan.GenLevel.ProjectElevation;
             // Overlap areas within 0.05 mm² of paper count as equal. At 1:100 that is about 0.05
             // m² of model area.
             double proximity = 0.05 * paper * paper;
@@ -682,7 +682,7 @@ namespace Evdefen.Commands.PlanPreparation
         private static string TagLintels(Document document, ViewPlan plan, List<ElementId> created)
         {
             double paper = plan.Scale * Mm;
-            double z = plan.GenLevel.Elevation;
+            double z = plan.GenLevel.ProjectElevation;
             XYZ up = plan.UpDirection.Normalize();
 
             var walls = new FilteredElementCollector(document, plan.Id).OfClass(typeof(Wall))
@@ -784,7 +784,7 @@ namespace Evdefen.Commands.PlanPreparation
         private static string TagDoors(Document document, ViewPlan plan, List<ElementId> created)
         {
             double paper = plan.Scale * Mm;
-            double z = plan.GenLevel.Elevation;
+            double z = plan.GenLevel.ProjectElevation;
             var candidates = new Dictionary<int, IReadOnlyList<XYZ>>();
             foreach (FamilyInstance door in new FilteredElementCollector(document, plan.Id)
                          .OfCategory(BuiltInCategory.OST_Doors).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
@@ -888,7 +888,7 @@ namespace Evdefen.Commands.PlanPreparation
         private static string TagOpenings(Document document, ViewPlan plan, List<ElementId> created)
         {
             double paper = plan.Scale * Mm;
-            double z = plan.GenLevel.Elevation;
+            double z = plan.GenLevel.ProjectElevation;
             XYZ right = plan.RightDirection.Normalize();
             XYZ up = plan.UpDirection.Normalize();
 
@@ -1130,7 +1130,7 @@ namespace Evdefen.Commands.PlanPreparation
             var chain = ChainSettings(plan);
             XYZ right = plan.RightDirection.Normalize();
             XYZ up = plan.UpDirection.Normalize();
-            double z = plan.GenLevel.Elevation;
+            double z = plan.GenLevel.ProjectElevation;
             XYZ P(double u, double v) => right * u + up * v + new XYZ(0, 0, z);
 
             int created = 0;
@@ -1704,7 +1704,7 @@ namespace Evdefen.Commands.PlanPreparation
         private static string TagWalls(Document document, ViewPlan plan, List<ElementId> created)
         {
             var candidates = new Dictionary<int, IReadOnlyList<XYZ>>();
-            double z = plan.GenLevel.Elevation;
+            double z = plan.GenLevel.ProjectElevation;
             double paper = plan.Scale * Mm;
             var boundary = new SpatialElementBoundaryOptions
             {

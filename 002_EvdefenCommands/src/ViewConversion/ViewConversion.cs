@@ -91,7 +91,7 @@ namespace Evdefen.Commands.ViewConversion
             List<XYZ> points = Corners(plan.CropBox);
             // With no associated level, the lowest crop corner serves as the floor; the default
             // height above it is 4000 mm in internal feet, about 13.12.
-            double lower = plan.GenLevel?.Elevation ?? points.Min(x => x.Z);
+            double lower = plan.GenLevel?.ProjectElevation ?? points.Min(x => x.Z);
             double upper = lower + UnitUtils.ConvertToInternalUnits(4000, UnitTypeId.Millimeters);
             try
             {
@@ -109,7 +109,7 @@ namespace Evdefen.Commands.ViewConversion
                     // Planes tied to no level, such as an unlimited depth, resolve to no Level and
                     // are skipped.
                     if (plan.Document.GetElement(id) is Level level)
-                        elevations.Add(level.Elevation + range.GetOffset(plane));
+                        elevations.Add(level.ProjectElevation + range.GetOffset(plane));
                 }
                 // At least two resolved planes are needed to form a height range; with fewer, the
                 // level-based default is kept.
@@ -233,8 +233,8 @@ namespace Evdefen.Commands.ViewConversion
             new FilteredElementCollector(doc)
             .OfClass(typeof(Level))
             .Cast<Level>()
-            .Where(x => x.Elevation <= elevation + Tolerance)
-            .OrderByDescending(x => x.Elevation)
+            .Where(x => x.ProjectElevation <= elevation + Tolerance)
+            .OrderByDescending(x => x.ProjectElevation)
             .FirstOrDefault();
 
         internal static void SetPlanCrop(ViewPlan view, IEnumerable<XYZ> worldPoints)

@@ -188,7 +188,7 @@ public sealed class ViewLocationApplyCommand : IExternalCommand
         // Plans take the Z of their associated level so the zoom rectangle lies on the plan's cut
         // plane instead of the source view's height.
         if (view is ViewPlan viewPlan && viewPlan.GenLevel != null)
-            finalZ = viewPlan.GenLevel.Elevation;
+            finalZ = viewPlan.GenLevel.ProjectElevation;
 
         if (view is View3D target3D)
         {
@@ -196,7 +196,7 @@ public sealed class ViewLocationApplyCommand : IExternalCommand
             double maxElevation = new FilteredElementCollector(uiDocument.Document)
                 .OfClass(typeof(Level))
                 .Cast<Level>()
-                .Select(level => level.Elevation)
+                .Select(level => level.ProjectElevation)
                 .DefaultIfEmpty(finalZ)
                 .Max();
             // The camera is placed 100 feet above both the highest level and finalZ so it looks

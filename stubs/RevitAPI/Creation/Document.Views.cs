@@ -53,7 +53,7 @@ namespace Autodesk.Revit.Creation
         /// <summary>A plan point at the height of the view's level.</summary>
         private static XYZ At(UV point, View view)
         {
-            return new XYZ(point.U, point.V, view?.GenLevel?.Elevation ?? 0);
+            return new XYZ(point.U, point.V, view?.GenLevel?.ProjectElevation ?? 0);
         }
     }
 }

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Level : Element
     {
-        /// <summary>The elevation from the project base point, when a test gives one other than Elevation.</summary>
+        /// <summary>The elevation from the internal origin, when a test gives one other than Elevation (which is from the level type's elevation base).</summary>
         internal double? ProjectElevationValue;
 
         public double Elevation { get; internal set; }

@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
         internal ViewPlan(Level level, string name, ViewType viewType = ViewType.FloorPlan) : base(viewType, name)
         {
             GenLevel = level;
-            var z = level == null ? 0 : level.Elevation;
+            var z = level == null ? 0 : level.ProjectElevation;
             Origin = new XYZ(0, 0, z);
             CropBox = new BoundingBoxXYZ { Min = new XYZ(-50, -50, z), Max = new XYZ(50, 50, z) };
             var levelId = level == null ? PlanViewRange.Current : level.Id;
@@ -80,7 +80,7 @@ namespace Autodesk.Revit.DB
                     ? levels.Where(x => x.Elevation > GenLevel.Elevation).OrderBy(x => x.Elevation).FirstOrDefault()
                     : levels.Where(x => x.Elevation < GenLevel.Elevation).OrderByDescending(x => x.Elevation).FirstOrDefault();
             }
-            return level == null ? unlimited : level.Elevation + _viewRange.GetOffset(plane);
+            return level == null ? unlimited : level.ProjectElevation + _viewRange.GetOffset(plane);
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Evdefen.Tests.ViewTools
         public void Search_ListsViewsShowingTheElement_InBatches_ByPlacement_AndOpensAView()
         {
             var doc = new Document();
-            var level = doc.Add(new Level { Name = "Уровень 1" });
+            var level = doc.Add(new Level { Name = "Уровень 1", Elevation = -10, ProjectElevationValue = 0 });
             var wall = doc.Add(new Element { Category = Category.Of(BuiltInCategory.OST_Walls), ModelBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(10, 1, 3) } });
             var plans = Enumerable.Range(1, 7).Select(i => doc.Add(new ViewPlan(level, "План " + i))).ToList();
             doc.Add(new ViewPlan(level, "Без стены")).HideElements(new[] { wall.Id });

@@ -29,7 +29,11 @@ namespace Evdefen.Commands.MonolithCheck
         /// saved file carries the choice in LinkNames only.
         /// </summary>
         public string LinkName { get; set; }           // устаревшее поле однократного выбора
+        [XmlIgnore]
         public List<string> Categories { get; set; } = DefaultCategories.Select(c => c.ToString()).ToList();
+        /// <summary>Категории в файле настроек; при загрузке заменяют список целиком.</summary>
+        [XmlArray("Categories")]
+        public string[] CategoriesXml { get => Categories?.ToArray(); set => Categories = value?.ToList(); }
         public bool CheckActiveView { get; set; }
         public IEnumerable<BuiltInCategory> SelectedCategories()
         {

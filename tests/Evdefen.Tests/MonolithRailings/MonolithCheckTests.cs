@@ -112,6 +112,7 @@ namespace Evdefen.Tests.MonolithRailings
                     withoutType.Rows.Where(r => r.Key == Key(service, ar[1]) || r.Key == Key(service, ar[0])).Select(r => r.Status + " " + r.VolumeM3).OrderBy(x => x));
                 Assert.DoesNotContain(withoutType.Rows, r => r.Key == Key(service, kr[1]));
                 Assert.Equal(new[] { "КЖ_Стена 200 (2)" }, MonolithCheckSettings.Load().ExcludedTypesExact);
+                Assert.Equal(new[] { "OST_Walls" }, MonolithCheckSettings.Load().Categories);
             }
         }
 

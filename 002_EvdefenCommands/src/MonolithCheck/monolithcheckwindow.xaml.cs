@@ -377,7 +377,15 @@ namespace Evdefen.Commands.MonolithCheck
                 }.Select(Csv)));
             }
             // The UTF-8 byte order mark lets Excel read the Cyrillic headers and values correctly.
-            File.WriteAllText(dialog.FileName, builder.ToString(), new UTF8Encoding(true));
+            try
+            {
+                File.WriteAllText(dialog.FileName, builder.ToString(), new UTF8Encoding(true));
+            }
+            catch (IOException ex)
+            {
+                MessageBox.Show(this, "Не удалось сохранить отчёт: " + ex.Message, Title);
+                return;
+            }
             MessageBox.Show(this, "Отчёт сохранён.", Title);
         }
 

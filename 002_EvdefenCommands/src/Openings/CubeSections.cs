@@ -244,9 +244,9 @@ namespace Evdefen.Commands.Openings
                     view.Name = UniqueName(_s.SectionPrefix + " — стена " + group.Wall.Element.Id + " — " + CubeGeometry.LevelName(group.Cubes[0]));
                     view.Scale = _s.Scale; view.DetailLevel = ViewDetailLevel.Fine; view.CropBoxActive = true;
                     var farClip = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR);
-                    // The far clip offset starts at zero and is set to 99999 after the view is
-                    // duplicated in FinalizeView.
-                    if (farClip != null && !farClip.IsReadOnly) farClip.Set(0);
+                    // The far clip offset is set to the computed view depth; the far clipping
+                    // mode is set after the view is duplicated in FinalizeView.
+                    if (farClip != null && !farClip.IsReadOnly) farClip.Set(maxU - minU);
                 }
                 finished = view.Id; _doc.Regenerate();
                 var offset = CubeGeometry.Ft(_s.DimensionOffset);
@@ -302,7 +302,7 @@ namespace Evdefen.Commands.Openings
                 _doc.Delete(viewId); _doc.Regenerate();
                 finished.Name = name; finished.CropBoxActive = true; finished.CropBoxVisible = true;
                 var p = finished.get_Parameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING);
-                if (p != null && !p.IsReadOnly && p.StorageType == StorageType.Integer) p.Set(99999);
+                if (p != null && !p.IsReadOnly && p.StorageType == StorageType.Integer) p.Set(1);
                 if (t.Commit() != TransactionStatus.Committed)
                     throw new InvalidOperationException("Revit не завершил инициализацию разреза.");
             }

@@ -107,6 +107,12 @@ namespace Evdefen.Commands.Openings
             if (_closeCompleted != null)
             {
                 Action completed = _closeCompleted;
+                if (_sectionsMode && _sections != null && _doc.IsValidObject)
+                {
+                    try { _ownWrite = true; _sections.DeleteRayView(); }
+                    catch (Exception ex) { EvdefenLogger.Error("Cube tools: service 3D view cleanup failed", ex); }
+                    finally { _ownWrite = false; }
+                }
                 try { Dispose(); }
                 catch (Exception ex) { EvdefenLogger.Error("Cube tools: close failed", ex); }
                 finally { _closeCompleted = null; completed(); }
@@ -124,7 +130,8 @@ namespace Evdefen.Commands.Openings
                 // untouched.
                 if (_select != null)
                 {
-                    Select(app.ActiveUIDocument);
+                    try { Select(app.ActiveUIDocument); }
+                    catch (Exception ex) { _step(ex.Message, 0, 1, false); return; }
                     _step(_crop ? "3D-вид обрезан по кубику." : "Выбор обновлён.", 0, 1, false);
                     return;
                 }

@@ -107,7 +107,7 @@ namespace Evdefen.Commands.Openings
         {
             List<CubeRecord> cubeList = cubes.ToList();
             List<CubeRecord> openingList = openings.ToList();
-            Dictionary<string, CubeRecord> byId = cubeList.ToDictionary(x => x.UniqueId ?? "", StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, CubeRecord> byId = cubeList.GroupBy(x => x.UniqueId ?? "", StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var rows = new List<OpeningCheckRow>();
             foreach (CubeRecord opening in openingList)

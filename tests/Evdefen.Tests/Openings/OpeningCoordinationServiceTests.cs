@@ -29,14 +29,17 @@ namespace Evdefen.Tests.Openings
                     .AddParameter("ID_Кубика", StorageType.String).Set(pair.Item1.UniqueId);
             var settings = OpeningCoordinationSettings.CreateDefault();
 
-            var rows = OpeningCoordinationService.CompareOpenings(OpeningCoordinationService.CollectLinkedCubes(main, settings),
-                OpeningCoordinationService.CollectLocal(main, settings, true), settings);
+            var linked = OpeningCoordinationService.CollectLinkedCubes(main, settings);
+            var openings = OpeningCoordinationService.CollectLocal(main, settings, true);
+            var rows = OpeningCoordinationService.CompareOpenings(linked, openings, settings);
 
             Assert.Equal(4, rows.Count);
             Assert.Equal("Соответствует", rows.Single(x => x.CubeId == same.UniqueId).State);
             Assert.Equal("Перенести", rows.Single(x => x.CubeId == moved.UniqueId).State);
             Assert.Equal("Изменить габариты", rows.Single(x => x.CubeId == resized.UniqueId).State);
             Assert.Equal("Нет отверстия", rows.Single(x => x.CubeId == missing.UniqueId).State);
+            // The same link placed twice gives each cube twice.
+            Assert.Equal("Соответствует", OpeningCoordinationService.CompareOpenings(linked.Concat(linked), openings, settings).Single(x => x.CubeId == same.UniqueId).State);
         }
 
         [Fact]

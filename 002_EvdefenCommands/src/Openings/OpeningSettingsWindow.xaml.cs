@@ -18,6 +18,7 @@ internal sealed partial class OpeningSettingsWindow : Window
     private readonly ExternalEvent _catalogEvent;
     private readonly OpeningModelCheckExternalEventHandler _modelCheckHandler;
     private readonly ExternalEvent _modelCheckEvent;
+    private bool _applyingMapping;
     public OpeningSettingsWindow(string modelKey,string modelTitle,OpeningModelCatalog catalog)
     {
         InitializeComponent();
@@ -35,9 +36,9 @@ internal sealed partial class OpeningSettingsWindow : Window
         // that scheme's defaults, so names typed for the previous scheme are lost.
         _mapScheme.SelectionChanged+=(_,_)=>
         {
-            if(_editingMapping is not null)
+            if(_editingMapping is not null && !_applyingMapping)
             {
-                _editingMapping.GeometryScheme=SchemeCode(_mapScheme.Text);
+                _editingMapping.GeometryScheme=SchemeCode(SelectedText(_mapScheme));
                 ApplySchemeParameterDefaults(_editingMapping);
                 ApplyMappingFields(_editingMapping);
             }
@@ -243,7 +244,8 @@ internal sealed partial class OpeningSettingsWindow : Window
     private void ProfileChanged(object sender, SelectionChangedEventArgs e)
     {
         // This returns early if the form fields do not exist yet.
-        if(_cubeId==null)return; string profile=SelectedProfile();
+        if(_cubeId==null)return; string selected=SelectedText(_profile).Trim();
+        string profile=string.Equals(selected,"Общие настройки",StringComparison.OrdinalIgnoreCase)?"":selected;
         if(string.IsNullOrWhiteSpace(profile))
             _settings=OpeningCoordinationSettings.Load(null);
         else
@@ -331,7 +333,7 @@ internal sealed partial class OpeningSettingsWindow : Window
 
     private void ApplyMappingFields(OpeningFamilyMapping m)
     {
-        _mapScheme.Text=SchemeDisplay(m.GeometryScheme);_mapCubeWidth.Text=m.CubeWidthParameter;_mapCubeHeight.Text=m.CubeHeightParameter;_mapCubeDepth.Text=m.CubeDepthParameter;_mapCubeDiameter.Text=m.CubeDiameterParameter;
+        _applyingMapping=true;_mapScheme.Text=SchemeDisplay(m.GeometryScheme);_applyingMapping=false;_mapCubeWidth.Text=m.CubeWidthParameter;_mapCubeHeight.Text=m.CubeHeightParameter;_mapCubeDepth.Text=m.CubeDepthParameter;_mapCubeDiameter.Text=m.CubeDiameterParameter;
         _mapOpeningWidth.Text=m.OpeningWidthParameter;_mapOpeningHeight.Text=m.OpeningHeightParameter;_mapOpeningDepth.Text=m.OpeningDepthParameter;_mapOpeningDiameter.Text=m.OpeningDiameterParameter;_mapCubeOffset1.Text=m.CubeOffset1Parameter;
         _mapCubeOffset2.Text=m.CubeOffset2Parameter;_mapOpeningOffset1.Text=m.OpeningOffset1Parameter;_mapOpeningOffset2.Text=m.OpeningOffset2Parameter;
     }
@@ -392,6 +394,12 @@ internal sealed partial class OpeningSettingsWindow : Window
     /// empty name.
     /// </summary>
     private static string ParameterName(ComboBox box)=>box.SelectedItem is OpeningParameterChoice p?p.Name:(box.Text??"").Trim();
+    private static string SelectedText(ComboBox box)=>box.SelectedItem switch
+    {
+        ComboBoxItem i => i.Content?.ToString()??"",
+        string s => s,
+        _ => box.Text??""
+    };
     private void DeleteProfileClick(object sender,RoutedEventArgs e)
     { string profile=SelectedProfile();if(string.IsNullOrWhiteSpace(profile)) { MessageBox.Show(this,"Общие настройки удалить нельзя.",EvdefenProduct.Name);return; }
       if(MessageBox.Show(this,$"Удалить профиль «{profile}»?",EvdefenProduct.Name,MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return;

@@ -134,7 +134,7 @@ namespace Evdefen.Commands.ProjectCleanup
 
         private static void ScanViews(Document doc, PatternScan scan, List<ElementId> categoryIds, HashSet<int> relevant)
         {
-            // проверяются только размещённые виды и их шаблоны; вид с назначенным шаблоном берёт переопределения из шаблона
+            // проверяются только размещённые виды и их шаблоны; вид, чьими переопределениями управляет шаблон, берёт их из шаблона
             foreach (View view in new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>())
             {
                 try
@@ -143,9 +143,9 @@ namespace Evdefen.Commands.ProjectCleanup
                     if (view is ViewSheet || view.ViewType == ViewType.ProjectBrowser || view.ViewType == ViewType.SystemBrowser ||
                         view.ViewType == ViewType.Internal)
                         continue;
-                    // A non-template view with a template assigned is skipped, because its
-                    // overrides come from the template, which is scanned through RelevantViews.
-                    if (!view.IsTemplate && view.ViewTemplateId != ElementId.InvalidElementId) continue;
+                    // A non-template view is skipped when its template controls the visibility/graphics
+                    // overrides, because they come from the template, which is scanned through RelevantViews.
+                    if (!view.IsTemplate && view.ViewTemplateId != ElementId.InvalidElementId && TemplateControlsOverrides(doc, view)) continue;
                     // GetCategoryOverrides and SetCategoryOverrides are not usable on views that
                     // disallow graphics overrides.
                     if (!view.AreGraphicsOverridesAllowed()) continue;
@@ -173,6 +173,14 @@ namespace Evdefen.Commands.ProjectCleanup
                 catch { continue; }
                 finally { view.Dispose(); }
             }
+        }
+
+        private static bool TemplateControlsOverrides(Document doc, View view)
+        {
+            if (!(doc.GetElement(view.ViewTemplateId) is View template)) return false;
+            var free = template.GetNonControlledTemplateParameterIds();
+            return new[] { BuiltInParameter.VIS_GRAPHICS_MODEL, BuiltInParameter.VIS_GRAPHICS_ANNOTATION, BuiltInParameter.VIS_GRAPHICS_FILTERS }
+                .All(p => !free.Contains(new ElementId(p)));
         }
 
         private static void AddOverrides(PatternScan scan, OverrideGraphicSettings settings, ElementId viewId, ElementId target, bool filter)

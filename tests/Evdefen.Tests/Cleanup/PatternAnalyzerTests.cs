@@ -15,8 +15,15 @@ namespace Evdefen.Tests.Cleanup
             var dash = LinePattern(doc, "Штрих 6-3", 6, 3);
             LinePattern(doc, "IMPORT-Штрих", 6, 3);
             var dots = LinePattern(doc, "Редкий штрих", 2, 10);
+            var dashDot = LinePattern(doc, "Штрихпунктир", 6, 2, 1, 2);
             var walls = new ElementId(BuiltInCategory.OST_Walls);
             PlacedPlan(doc, "План 1", "А1").SetCategoryOverrides(walls, new OverrideGraphicSettings().SetProjectionLinePatternId(dash.Id));
+            // A placed view keeps its own model overrides when its template leaves them to it.
+            var template = doc.Add(new ViewPlan(doc.Elements.OfType<Level>().First(), "Шаблон") { IsTemplate = true });
+            template.SetNonControlledTemplateParameterIds(new[] { new ElementId(BuiltInParameter.VIS_GRAPHICS_MODEL) });
+            var second = PlacedPlan(doc, "План 2", "А2");
+            second.ViewTemplateId = template.Id;
+            second.SetCategoryOverrides(walls, new OverrideGraphicSettings().SetProjectionLinePatternId(dashDot.Id));
             // A view on no sheet is not looked at.
             doc.Add(new ViewPlan(doc.Elements.OfType<Level>().First(), "Черновик"))
                 .SetCategoryOverrides(walls, new OverrideGraphicSettings().SetProjectionLinePatternId(dots.Id));
@@ -33,6 +40,7 @@ namespace Evdefen.Tests.Cleanup
             Assert.Equal(dash.Id, copy.ReplaceWith.Id);
             Assert.Equal("Не используется", copy.Verdict);
             Assert.Equal(0, rows.Single(r => r.Name == "Редкий штрих").Uses);
+            Assert.Equal("Используется", rows.Single(r => r.Name == "Штрихпунктир").Verdict);
         }
 
         [Fact]

@@ -52,6 +52,8 @@ namespace Evdefen.Commands.ProjectCleanup
                     // use.
                     foreach (ElementId materialId in element.GetMaterialIds(true))
                         Mark(materialId);
+                    foreach (ElementId materialId in element.GetMaterialIds(false))
+                        Mark(materialId);
                 }
                 catch { }
                 finally { element.Dispose(); }

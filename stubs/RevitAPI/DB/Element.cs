@@ -56,10 +56,11 @@ namespace Autodesk.Revit.DB
 
         public bool IsHidden(View view) { return view != null && HiddenInViews.Contains(view.Id); }
 
-        /// <summary>Materials the element reports (GetMaterialIds answers from it).</summary>
+        /// <summary>Materials of the element's geometry and those painted on its faces (GetMaterialIds answers from them).</summary>
         internal readonly List<ElementId> MaterialIds = new List<ElementId>();
+        internal readonly List<ElementId> PaintMaterialIds = new List<ElementId>();
 
-        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) { return MaterialIds.ToList(); }
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) { return (returnPaintMaterials ? PaintMaterialIds : MaterialIds).ToList(); }
 
         /// <summary>Whether deleting the element with this id deletes this one too (its type, its owner view, its group).</summary>
         internal virtual bool DependsOn(ElementId id)

@@ -38,9 +38,11 @@ namespace Evdefen.Tests.Cleanup
             var brick = doc.Add(new Material { Name = "Кирпич" });
             var plaster = doc.Add(new Material { Name = "Штукатурка" });
             doc.Add(new Material { Name = "Стекло" });
+            var concrete = doc.Add(new Material { Name = "Бетон" });
             doc.Add(new WallType { Name = "Кирпич 250", Structure = new CompoundStructure(new[] { new CompoundStructureLayer(0.8, brick.Id) }) });
             var wall = doc.Add(new Wall { Category = Category.Of(BuiltInCategory.OST_Walls) });
-            wall.MaterialIds.Add(plaster.Id);
+            wall.PaintMaterialIds.Add(plaster.Id);
+            wall.MaterialIds.Add(concrete.Id);
             var group = doc.Add(new GroupType { Name = "Санузел" });
             doc.Add(new GroupType { Name = "Кухня" });
             doc.Add(new Group { TypeId = group.Id });
@@ -52,7 +54,7 @@ namespace Evdefen.Tests.Cleanup
 
             Assert.Equal(new[] { ("Линейный", 0, "Не используется"), ("2.5 мм", 1, "Используется") },
                 types.Select(r => (r.Name, r.Uses, r.Verdict)));
-            Assert.Equal(new[] { ("Кирпич", 1), ("Стекло", 0), ("Штукатурка", 1) }, materials.Select(r => (r.Name, r.Uses)));
+            Assert.Equal(new[] { ("Бетон", 1), ("Кирпич", 1), ("Стекло", 0), ("Штукатурка", 1) }, materials.Select(r => (r.Name, r.Uses)));
             Assert.Equal(new[] { ("Кухня", 0), ("Санузел", 1) }, groups.Select(r => (r.Name, r.Uses)));
         }
     }

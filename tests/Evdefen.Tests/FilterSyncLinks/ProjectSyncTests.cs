@@ -59,6 +59,8 @@ namespace Evdefen.Tests.FilterSyncLinks
             Assert.Equal(new[] { "Кирпич", "Утеплитель" }, targetType.GetCompoundStructure().GetLayers().Select(l => targetDoc.GetElement(l.MaterialId).Name));
             Assert.False(sourceDoc.IsModifiable || targetDoc.IsModifiable);
             Assert.Equal(new[] { "Код" }, Load(source, target)[0].Parameters.Where(p => !p.ValuesMatch).Select(p => p.SourceName));
+            sourceDoc.Add(new Element { Category = Category.Of(BuiltInCategory.OST_Walls) }).PaintMaterialIds.Add(sourceDoc.Add(new Material { Name = "Краска" }).Id);
+            Assert.Contains("Краска", ProjectSyncData.ReadCategory(sourceDoc, "Материалы").Select(m => m.Name));
         }
     }
 }

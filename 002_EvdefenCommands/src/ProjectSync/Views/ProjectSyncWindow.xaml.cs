@@ -610,8 +610,8 @@ namespace Evdefen.Commands.ProjectSync.Views
         private static void AddGeometryMaterialIds(Element element, HashSet<int> target)
         {
             // GetMaterialIds can throw for elements without usable geometry; such elements then
-            // add only their type and parameter materials.
-            try { foreach (var id in element.GetMaterialIds(false)) if (id != ElementId.InvalidElementId) target.Add(id.IntegerValue); }
+            // add only their type and parameter materials. Paint materials count as used too.
+            try { foreach (var id in element.GetMaterialIds(false).Concat(element.GetMaterialIds(true))) if (id != ElementId.InvalidElementId) target.Add(id.IntegerValue); }
             catch (Autodesk.Revit.Exceptions.InvalidOperationException) { }
         }
 

@@ -466,7 +466,10 @@ namespace Evdefen.Commands.ProjectSync.Views
             if (sourceElement == null) return ElementId.InvalidElementId;
             // Scans every element in the target document on each call, so this cost grows with
             // model size. The first element with the same runtime type and name is used.
-            var candidates = new FilteredElementCollector(targetDocument);
+            var candidates = new FilteredElementCollector(targetDocument)
+                .WherePasses(new LogicalOrFilter(
+                    new ElementIsElementTypeFilter(false),
+                    new ElementIsElementTypeFilter(true)));
             var match = candidates.FirstOrDefault(element =>
                 element.GetType() == sourceElement.GetType()
                 && string.Equals(element.Name, sourceElement.Name,

@@ -25,10 +25,11 @@ namespace Evdefen.Commands.RoomWallParameters
             _window = new RoomWallParametersWindow();
             // Clearing the field on close lets the next run create a new window.
             _window.Closed += delegate { _window = null; };
+            var window = _window;
+            // Requested once the window has loaded, so the parameter lists are filled
+            // after the window already exists.
+            window.Loaded += delegate { window.InitializeParameters(); };
             _window.Show();
-            // Called after Show, so the window already exists and is loaded when the parameter
-            // lists are requested.
-            _window.InitializeParameters();
             return Result.Succeeded;
         }
     }

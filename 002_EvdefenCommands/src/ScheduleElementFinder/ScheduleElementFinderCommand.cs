@@ -23,9 +23,10 @@ namespace Evdefen.Commands.ScheduleElementFinder
             _window = new ScheduleElementFinderWindow();
             // Clearing the field on close lets the next run create a new window.
             _window.Closed += delegate { _window = null; };
+            var window = _window;
+            // Started once the window has loaded, as a search raised before that is dropped.
+            window.Loaded += delegate { window.Start(); };
             _window.Show();
-            // Called after Show, so the window is loaded when the first search is raised.
-            _window.Start();
             return Result.Succeeded;
         }
     }

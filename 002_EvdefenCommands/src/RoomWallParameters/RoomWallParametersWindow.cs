@@ -25,6 +25,7 @@ namespace Evdefen.Commands.RoomWallParameters
         private List<RoomWallParameterOption> _targets = new List<RoomWallParameterOption>();
         private bool _scanning;
         private bool _scanReady;
+        private bool _requestPending;
 
         public RoomWallParametersWindow()
         {
@@ -94,10 +95,17 @@ namespace Evdefen.Commands.RoomWallParameters
         {
             // Requests raised before the window is loaded, or after it closes, are dropped.
             if (!IsLoaded) return;
-            _handler.Action = action;
-            // Revit may refuse the request. The scan state is then reset so the user can retry
-            // with Refresh.
-            if (_event.Raise() != ExternalEventRequest.Accepted)
+            // A request already queued in Revit keeps its action; a new one is refused until it
+            // completes.
+            bool accepted = false;
+            if (!_requestPending)
+            {
+                _handler.Action = action;
+                _requestPending = accepted = _event.Raise() == ExternalEventRequest.Accepted;
+            }
+            // Revit may refuse the request, or it is refused while another one is queued. The scan
+            // state is then reset so the user can retry with Refresh.
+            if (!accepted)
             {
                 _scanning = false;
                 RefreshButton.IsEnabled = true;
@@ -108,6 +116,7 @@ namespace Evdefen.Commands.RoomWallParameters
 
         private void OnCompleted(RoomWallResponse response)
         {
+            _requestPending = false;
             if (!IsLoaded) return;
             StatusText.Text = response.Message ?? "";
             if (response.WallFilterParameters != null)
@@ -208,7 +217,7 @@ namespace Evdefen.Commands.RoomWallParameters
 
         private void ApplyButton_Click(object sender, RoutedEventArgs e)
         {
-            if (!_scanReady || _mappings.Count == 0) return;
+            if (!_scanReady || _mappings.Count == 0 || _requestPending) return;
             // A snapshot is handed over, so later edits to the pair list do not affect a request
             // already raised.
             _handler.Mappings = _mappings.ToList();
@@ -221,7 +230,7 @@ namespace Evdefen.Commands.RoomWallParameters
 
         private void ApplySelectedButton_Click(object sender, RoutedEventArgs e)
         {
-            if (!_scanReady || _mappings.Count == 0) return;
+            if (!_scanReady || _mappings.Count == 0 || _requestPending) return;
             _handler.Mappings = _mappings.ToList();
             _handler.OverwriteParameters = OverwriteParametersBox.IsChecked == true;
             _handler.FillAmbiguous = FillAmbiguousBox.IsChecked == true;
@@ -244,6 +253,8 @@ namespace Evdefen.Commands.RoomWallParameters
 
         private void SelectionTimer_Tick(object sender, EventArgs e)
         {
+            // While a request is queued the timer keeps ticking, so the selection is sent later.
+            if (_requestPending) return;
             _selectionTimer.Stop();
             _handler.SelectedWallIds = ResultsGrid.SelectedItems.Cast<RoomWallRow>().Select(row => row.WallId).Distinct().ToList();
             Raise(RoomWallAction.Select);

@@ -341,7 +341,7 @@ namespace Evdefen.Commands.VisibilityDiagnostics
             Level baseLevel = document.GetElement(baseParameter?.AsElementId()) as Level;
             if (baseLevel == null) return null;
             double offset = wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0d;
-            return baseLevel.Elevation + offset;
+            return baseLevel.ProjectElevation + offset;
         }
 
         private static string SignedMillimeters(double feet)
@@ -360,13 +360,14 @@ namespace Evdefen.Commands.VisibilityDiagnostics
             // A view set to a specific option that differs from the element's option hides it; an
             // invalid ID means the automatic setting.
             bool namedViewOption = viewOptionId != null && viewOptionId != ElementId.InvalidElementId && viewOptionId != option.Id;
+            bool viewShowsOption = viewOptionId != null && viewOptionId == option.Id;
             bool activeOption = Safe(() => DesignOption.GetActiveDesignOptionId(doc) == option.Id);
             if (namedViewOption)
                 items.Add(Row(DiagnosticState.Problem, "Вариант конструкции", "Элемент принадлежит варианту «" + option.Name + "», а вид настроен на другой вариант."));
-            else if (!option.IsPrimary && !activeOption)
+            else if (!option.IsPrimary && !activeOption && !viewShowsOption)
                 items.Add(Row(DiagnosticState.Problem, "Вариант конструкции", "Элемент в неосновном варианте «" + option.Name + "». Виды с настройкой «Автоматически» показывают только основной вариант: выберите этот вариант в «Видимость/Графика → Варианты конструкции»."));
             else
-                items.Add(Row(DiagnosticState.Passed, "Вариант конструкции", "Элемент в " + (option.IsPrimary ? "основном" : "активном") + " варианте «" + option.Name + "»."));
+                items.Add(Row(DiagnosticState.Passed, "Вариант конструкции", "Элемент в " + (option.IsPrimary ? "основном" : activeOption ? "активном" : "выбранном для вида") + " варианте «" + option.Name + "»."));
         }
 
         private static void CheckPhase(Document doc, View view, Element element, List<VisibilityDiagnostic> items)
@@ -551,7 +552,7 @@ namespace Evdefen.Commands.VisibilityDiagnostics
             /// Elevation is the level's elevation plus the plane offset: a level at 10 ft with a 4
             /// ft offset gives 14 ft.
             /// </summary>
-            public double Elevation { get { return Level.Elevation + Offset; } }
+            public double Elevation { get { return Level.ProjectElevation + Offset; } }
         }
     }
 }

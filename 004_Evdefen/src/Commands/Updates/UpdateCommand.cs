@@ -94,7 +94,8 @@ namespace Evdefen.Commands.Updates
                     // user answers.
                     dispatcher.Invoke(() => install = AskToInstall(update));
                     if (install)
-                        PluginUpdateService.TrySchedule(update, out _, timeout.Token);
+                        using (var download = new CancellationTokenSource(TimeSpan.FromMinutes(5)))
+                            PluginUpdateService.TrySchedule(update, out _, download.Token);
                 }
             }
             catch (Exception ex)
@@ -117,8 +118,7 @@ namespace Evdefen.Commands.Updates
                 using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
                 {
                     // Blocking wait: at shutdown the check must finish before returning, bounded
-                    // by the 15-second token; the same token also limits scheduling, so a slow
-                    // check leaves less time for the download.
+                    // by the 15-second token; the download agreed to gets its own limit.
                     var update = PluginUpdateService
                         .CheckAsync(timeout.Token)
                         .GetAwaiter()
@@ -127,7 +127,8 @@ namespace Evdefen.Commands.Updates
                         && update.Version > PluginUpdateService.CurrentVersion
                         && AskToInstall(update))
                     {
-                        PluginUpdateService.TrySchedule(update, out _, timeout.Token);
+                        using (var download = new CancellationTokenSource(TimeSpan.FromMinutes(5)))
+                            PluginUpdateService.TrySchedule(update, out _, download.Token);
                     }
                 }
             }

@@ -33,6 +33,7 @@ namespace FenmeTix
    catch
    {
     // Повторный поиск выполняется ниже только при наличии резервного источника.
+    if(string.IsNullOrEmpty(GoogleFolderId)||token.IsCancellationRequested)throw;
    }
    if(info==null&&!string.IsNullOrEmpty(GoogleFolderId))
    {

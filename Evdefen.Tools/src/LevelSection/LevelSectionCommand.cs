@@ -63,8 +63,8 @@ namespace Evdefen.Commands.LevelSection
                     transaction.Start();
                     // The section box is read and written in its own coordinates, so level
                     // elevations are mapped through the inverse of its transform.
-                    BoundingBoxXYZ boxUnderground = view.GetSectionBox();
-                    Transform inverse = boxUnderground.Transform.Inverse;
+                    BoundingBoxXYZ sectionBox = view.GetSectionBox();
+                    Transform inverse = sectionBox.Transform.Inverse;
 
                     // Only the Z of the mapped point is used; for a rotated box the X and Y of
                     // these points are ignored.
@@ -77,26 +77,26 @@ namespace Evdefen.Commands.LevelSection
                     // The margin is converted to internal feet: 1000 mm is about 3.28 ft added on
                     // each side.
                     double margin = UnitUtils.ConvertToInternalUnits(HorizontalMarginMillimeters, UnitTypeId.Millimeters);
-                    double min_Levels_X = (footprintPoints.Count == 0) ? boxUnderground.Min.X : (footprintPoints.Min(point => point.X) - margin);
-                    double min_Levels_Y = (footprintPoints.Count == 0) ? boxUnderground.Min.Y : (footprintPoints.Min(point => point.Y) - margin);
-                    double max_Levels_X = (footprintPoints.Count == 0) ? boxUnderground.Max.X : (footprintPoints.Max(point => point.X) + margin);
-                    double max_Levels_Y = (footprintPoints.Count == 0) ? boxUnderground.Max.Y : (footprintPoints.Max(point => point.Y) + margin);
+                    double minX = (footprintPoints.Count == 0) ? sectionBox.Min.X : (footprintPoints.Min(point => point.X) - margin);
+                    double minY = (footprintPoints.Count == 0) ? sectionBox.Min.Y : (footprintPoints.Min(point => point.Y) - margin);
+                    double maxX = (footprintPoints.Count == 0) ? sectionBox.Max.X : (footprintPoints.Max(point => point.X) + margin);
+                    double maxY = (footprintPoints.Count == 0) ? sectionBox.Max.Y : (footprintPoints.Max(point => point.Y) + margin);
 
                     // Min and Max are taken pairwise so a transform that flips an axis still gives
                     // Min below Max.
-                    boxUnderground.Min = new XYZ(
-                        Math.Min(min_Levels_X, max_Levels_X),
-                        Math.Min(min_Levels_Y, max_Levels_Y),
+                    sectionBox.Min = new XYZ(
+                        Math.Min(minX, maxX),
+                        Math.Min(minY, maxY),
                         Math.Min(lowerHeight, upperHeight));
-                    boxUnderground.Max = new XYZ(
-                        Math.Max(min_Levels_X, max_Levels_X),
-                        Math.Max(min_Levels_Y, max_Levels_Y),
+                    sectionBox.Max = new XYZ(
+                        Math.Max(minX, maxX),
+                        Math.Max(minY, maxY),
                         Math.Max(lowerHeight, upperHeight));
 
                     // The box is switched on before being set, so a view with no active box still
                     // shows the crop.
                     view.IsSectionBoxActive = true;
-                    view.SetSectionBox(boxUnderground);
+                    view.SetSectionBox(sectionBox);
                     transaction.Commit();
                 }
 

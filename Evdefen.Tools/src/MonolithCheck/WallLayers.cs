@@ -61,7 +61,7 @@ namespace Evdefen.Commands.MonolithCheck
 
             // Диапазоны монолитных слоёв по удалению от наружной грани (попутный
             // сосед с той же отметкой учитывается как часть такого же бетона).
-            var bands = new List<(double Low, double High, bool Interior, bool River)>();
+            var bands = new List<(double Low, double High, bool AtExteriorFace, bool AtInteriorFace)>();
             // Offsets run inward from the exterior face, decreasing by each layer width: with the
             // face at 10 and layers 0.2 and 0.5, the first spans 10 to 9.8 and the second 9.8 to
             // 9.3.
@@ -81,7 +81,7 @@ namespace Evdefen.Commands.MonolithCheck
                 if (bands.Count > 0 && Math.Abs(bands[bands.Count - 1].Low - high) < 1e-9)
                 {
                     bands[bands.Count - 1] = (low, bands[bands.Count - 1].High,
-                        bands[bands.Count - 1].Interior, i == layers.Count - 1);
+                        bands[bands.Count - 1].AtExteriorFace, i == layers.Count - 1);
                 }
                 else
                 {
@@ -96,10 +96,10 @@ namespace Evdefen.Commands.MonolithCheck
                 var result = new List<Solid>();
                 foreach (Solid whole in solids)
                 {
-                    foreach ((double bandLow, double bandHigh, bool interior, bool river) in bands)
+                    foreach ((double bandLow, double bandHigh, bool atExteriorFace, bool atInteriorFace) in bands)
                     {
                         Solid solid = whole;
-                        if (!river)
+                        if (!atInteriorFace)
                         {
                             // Keeps the part lying beyond the band's inner offset, measured along
                             // the outward normal.
@@ -113,7 +113,7 @@ namespace Evdefen.Commands.MonolithCheck
                             continue;
                         }
 
-                        if (!interior)
+                        if (!atExteriorFace)
                         {
                             // Cutting with the reversed normal at the negated offset keeps the
                             // part on the inner side of the band's outer boundary.

@@ -128,7 +128,7 @@ namespace Evdefen.Commands.MonolithCheck
             bool crop = section.CropBoxActive;
             // Дальняя граница обрезки включена не всегда.
             Parameter farClip = section.get_Parameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING);
-            bool farClip2 = farClip != null && farClip.AsInteger() != 0;
+            bool farClipActive = farClip != null && farClip.AsInteger() != 0;
             return (min, max) =>
             {
                 var points = new List<XYZ>();
@@ -148,7 +148,7 @@ namespace Evdefen.Commands.MonolithCheck
 
                 // Depth is limited only when far clipping is switched on; otherwise everything
                 // behind the cut plane is included.
-                if (farClip2 && points.Max(p => p.Z) < box.Min.Z - 1e-6)
+                if (farClipActive && points.Max(p => p.Z) < box.Min.Z - 1e-6)
                 {
                     return false;
                 }

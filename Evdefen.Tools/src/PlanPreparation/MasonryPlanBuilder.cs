@@ -1165,11 +1165,11 @@ namespace Evdefen.Commands.PlanPreparation
                     double uc = (l + r) * 0.5, vc = (b + t) * 0.5;
                     double margin = 0.6561679790026247; // 200 мм
                     // Дверь у верхней стены и дверь у левой.
-                    double[] left = openings.FirstOrDefault(o =>
+                    double[] topDoor = openings.FirstOrDefault(o =>
                         o[5] > 0.5 && o[4] < 0.5 && o[0] > l && o[0] < r && o[1] > t - 0.32808398950131235 && o[1] < t + 1.3123359580052494);
                     // A door in a vertical wall within 100 mm inside to 400 mm outside the left
                     // edge of the box.
-                    double[] right2 = openings.FirstOrDefault(o =>
+                    double[] leftDoor = openings.FirstOrDefault(o =>
                         o[5] > 0.5 && o[4] > 0.5 && o[1] > b && o[1] < t && o[0] < l + 0.32808398950131235 && o[0] > l - 1.3123359580052494);
 
                     // Top chain record, {position, start, end, primary low, primary high, fallback
@@ -1177,23 +1177,23 @@ namespace Evdefen.Commands.PlanPreparation
                     // clamped 200 mm inside the room. Without such a door it sits 450 mm below the
                     // top wall, or at mid-height in rooms under 900 mm. The span runs 450 mm past
                     // each side wall.
-                    chains.Add(new[] { left != null ? Clamp(left[1] - doorDeep, b + margin, t - margin) : t - Math.Min(1.4763779527559056, (t - b) * 0.5), l - 1.4763779527559056, r + 1.4763779527559056, vc, t - margin, b + margin, t - margin });
+                    chains.Add(new[] { topDoor != null ? Clamp(topDoor[1] - doorDeep, b + margin, t - margin) : t - Math.Min(1.4763779527559056, (t - b) * 0.5), l - 1.4763779527559056, r + 1.4763779527559056, vc, t - margin, b + margin, t - margin });
                     // Left chain record, built the same way: DoorChainMm to the right of a door in
                     // the left wall, otherwise 450 mm in from the left wall.
-                    sides.Add(new[] { right2 != null ? Clamp(right2[0] + doorDeep, l + margin, r - margin) : l + Math.Min(1.4763779527559056, (r - l) * 0.5), b - 1.4763779527559056, t + 1.4763779527559056, l + margin, uc, l + margin, r - margin });
+                    sides.Add(new[] { leftDoor != null ? Clamp(leftDoor[0] + doorDeep, l + margin, r - margin) : l + Math.Min(1.4763779527559056, (r - l) * 0.5), b - 1.4763779527559056, t + 1.4763779527559056, l + margin, uc, l + margin, r - margin });
 
                     if (!_style.ChainsWindows) continue;
 
                     // Окно у нижней стены и окно у правой.
-                    double[] bottom = openings.FirstOrDefault(o =>
+                    double[] bottomWindow = openings.FirstOrDefault(o =>
                         o[5] < 0.5 && o[4] < 0.5 && o[0] > l && o[0] < r && o[1] < b + 0.32808398950131235 && o[1] > b - 1.3123359580052494);
-                    double[] toRight = openings.FirstOrDefault(o =>
+                    double[] rightWindow = openings.FirstOrDefault(o =>
                         o[5] < 0.5 && o[4] > 0.5 && o[1] > b && o[1] < t && o[0] > r - 0.32808398950131235 && o[0] < r + 1.3123359580052494);
                     // Window chains sit DoorChainMm inside the window wall and may range only over
                     // the half of the room next to that wall, so they do not collide with the door
                     // chains at the opposite walls.
-                    if (bottom != null) chains.Add(new[] { Clamp(bottom[1] + doorDeep, b + margin, t - margin), l - 1.4763779527559056, r + 1.4763779527559056, b + margin, vc, b + margin, vc });
-                    if (toRight != null) sides.Add(new[] { Clamp(toRight[0] - doorDeep, l + margin, r - margin), b - 1.4763779527559056, t + 1.4763779527559056, uc, r - margin, uc, r - margin });
+                    if (bottomWindow != null) chains.Add(new[] { Clamp(bottomWindow[1] + doorDeep, b + margin, t - margin), l - 1.4763779527559056, r + 1.4763779527559056, b + margin, vc, b + margin, vc });
+                    if (rightWindow != null) sides.Add(new[] { Clamp(rightWindow[0] - doorDeep, l + margin, r - margin), b - 1.4763779527559056, t + 1.4763779527559056, uc, r - margin, uc, r - margin });
                 }
 
                 foreach (double[] x in ChainLines(chains, openings, paper))
@@ -1490,7 +1490,7 @@ namespace Evdefen.Commands.PlanPreparation
                 // Placements for a text that does not fit, tried in order: centred above, centred
                 // below, then shifted past the segment end by one text half width plus 0.3 mm,
                 // then by three, on each side and each end.
-                var hanger = new List<double[]>
+                var textPlacements = new List<double[]>
                 {
                     new[] { centre, 1.0 }, new[] { centre, -1.0 },
                     new[] { centre + value + reach, 1.0 }, new[] { centre - value - reach, 1.0 },
@@ -1500,7 +1500,7 @@ namespace Evdefen.Commands.PlanPreparation
                 };
 
                 double[] spot = null, rect = null;
-                foreach (double[] q in hanger)
+                foreach (double[] q in textPlacements)
                 {
                     double[] candidate = Rect(segment, q[0], q[1]);
                     if (own.Any(p => Hit(candidate, p))) continue;
@@ -1511,7 +1511,7 @@ namespace Evdefen.Commands.PlanPreparation
 
                 // When every placement collides, the text goes to the first candidate anyway. Its
                 // rectangle is still recorded so later texts avoid it.
-                if (spot == null) { spot = hanger[0]; rect = Rect(segment, spot[0], spot[1]); }
+                if (spot == null) { spot = textPlacements[0]; rect = Rect(segment, spot[0], spot[1]); }
 
                 XYZ target = line.Origin + along * spot[0] + across * (V(segment.Origin) + spot[1] * up * gap)
                              + (spot[1] < 0 ? across * (-up * height) : XYZ.Zero);

@@ -1177,10 +1177,10 @@ namespace Evdefen.Commands.PlanPreparation
                     // clamped 200 mm inside the room. Without such a door it sits 450 mm below the
                     // top wall, or at mid-height in rooms under 900 mm. The span runs 450 mm past
                     // each side wall.
-                    chains.Add(new[] { topDoor != null ? Clamp(topDoor[1] - doorDeep, b + margin, t - margin) : t - Math.Min(1.4763779527559056, (t - b) * 0.5), l - 1.4763779527559056, r + 1.4763779527559056, vc, t - margin, b + margin, t - margin });
+                    chains.Add(new[] { topDoor != null ? Clamp(topDoor[1] - doorDeep, b + margin, t - margin) : t - Math.Min(ChainOffset, (t - b) * 0.5), l - ChainOverrun, r + ChainOverrun, vc, t - margin, b + margin, t - margin });
                     // Left chain record, built the same way: DoorChainMm to the right of a door in
                     // the left wall, otherwise 450 mm in from the left wall.
-                    sides.Add(new[] { leftDoor != null ? Clamp(leftDoor[0] + doorDeep, l + margin, r - margin) : l + Math.Min(1.4763779527559056, (r - l) * 0.5), b - 1.4763779527559056, t + 1.4763779527559056, l + margin, uc, l + margin, r - margin });
+                    sides.Add(new[] { leftDoor != null ? Clamp(leftDoor[0] + doorDeep, l + margin, r - margin) : l + Math.Min(ChainOffset, (r - l) * 0.5), b - ChainOverrun, t + ChainOverrun, l + margin, uc, l + margin, r - margin });
 
                     if (!_style.ChainsWindows) continue;
 
@@ -1192,8 +1192,8 @@ namespace Evdefen.Commands.PlanPreparation
                     // Window chains sit DoorChainMm inside the window wall and may range only over
                     // the half of the room next to that wall, so they do not collide with the door
                     // chains at the opposite walls.
-                    if (bottomWindow != null) chains.Add(new[] { Clamp(bottomWindow[1] + doorDeep, b + margin, t - margin), l - 1.4763779527559056, r + 1.4763779527559056, b + margin, vc, b + margin, vc });
-                    if (rightWindow != null) sides.Add(new[] { Clamp(rightWindow[0] - doorDeep, l + margin, r - margin), b - 1.4763779527559056, t + 1.4763779527559056, uc, r - margin, uc, r - margin });
+                    if (bottomWindow != null) chains.Add(new[] { Clamp(bottomWindow[1] + doorDeep, b + margin, t - margin), l - ChainOverrun, r + ChainOverrun, b + margin, vc, b + margin, vc });
+                    if (rightWindow != null) sides.Add(new[] { Clamp(rightWindow[0] - doorDeep, l + margin, r - margin), b - ChainOverrun, t + ChainOverrun, uc, r - margin, uc, r - margin });
                 }
 
                 foreach (double[] x in ChainLines(chains, openings, paper))
@@ -1343,7 +1343,7 @@ namespace Evdefen.Commands.PlanPreparation
         private static bool IsClear(double[] line, double v, IEnumerable<double[]> openings, double paper,
                                     bool alongside = true)
         {
-            double margin = 3 * paper, door = DoorChainMm * paper;
+            double margin = CrossingMarginMm * paper, door = DoorChainMm * paper;
             foreach (double[] o in openings)
             {
                 bool on = o[0] >= line[1] && o[0] <= line[2];

@@ -158,17 +158,17 @@ namespace Evdefen.Commands.RailingUnroll
                 string patternName = name;
                 while (patterns.Any(p => p.Name == patternName)) patternName += "_";
                 // 3 mm dash, then 1.5 mm space.
-                using (LinePattern made = new LinePattern(patternName))
+                using (LinePattern linePattern = new LinePattern(patternName))
                 {
-                    made.SetSegments(new List<LinePatternSegment> { new LinePatternSegment(LinePatternSegmentType.Dash, 3 * Mm), new LinePatternSegment(LinePatternSegmentType.Space, 1.5 * Mm) });
-                    pattern = LinePatternElement.Create(document, made);
+                    linePattern.SetSegments(new List<LinePatternSegment> { new LinePatternSegment(LinePatternSegmentType.Dash, 3 * Mm), new LinePatternSegment(LinePatternSegmentType.Space, 1.5 * Mm) });
+                    pattern = LinePatternElement.Create(document, linePattern);
                 }
             }
-            Category made2 = document.Settings.Categories.NewSubcategory(lines, name);
-            made2.LineColor = new Color(255, 0, 0);
-            made2.SetLineWeight(1, GraphicsStyleType.Projection);
-            made2.SetLinePatternId(pattern.Id, GraphicsStyleType.Projection);
-            return made2.GetGraphicsStyle(GraphicsStyleType.Projection);
+            Category subcategory = document.Settings.Categories.NewSubcategory(lines, name);
+            subcategory.LineColor = new Color(255, 0, 0);
+            subcategory.SetLineWeight(1, GraphicsStyleType.Projection);
+            subcategory.SetLinePatternId(pattern.Id, GraphicsStyleType.Projection);
+            return subcategory.GetGraphicsStyle(GraphicsStyleType.Projection);
         }
 
         private static bool IsRed(Color color) { return color.IsValid && color.Red == 255 && color.Green == 0 && color.Blue == 0; }
@@ -281,7 +281,7 @@ namespace Evdefen.Commands.RailingUnroll
 
             // Silhouettes of curved faces are only added when the path has an arc. On straight
             // runs, the tessellated edges already outline the parts.
-            bool sloped = path.HasArc;
+            bool hasArc = path.HasArc;
             Autodesk.Revit.DB.Options geometryOptions = new Autodesk.Revit.DB.Options
             {
                 DetailLevel = ViewDetailLevel.Fine,
@@ -296,7 +296,7 @@ namespace Evdefen.Commands.RailingUnroll
                 foreach (Solid solid in Solids(geometry))
                 {
                     // A tall upright solid of the railing body counts as a post.
-                    if (sourceElement == (Element)railing)
+                    if (sourceElement == railing)
                     {
                         BoundingBoxXYZ bounds = solid.GetBoundingBox();
                         XYZ size = bounds.Max - bounds.Min;
@@ -323,7 +323,7 @@ namespace Evdefen.Commands.RailingUnroll
                         if (truncated) break;
                     }
 
-                    if (sloped && !truncated)
+                    if (hasArc && !truncated)
                     {
                         foreach (Face face in solid.Faces)
                         {

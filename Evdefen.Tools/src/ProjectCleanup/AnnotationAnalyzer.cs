@@ -10,7 +10,7 @@ namespace Evdefen.Commands.ProjectCleanup
     internal static class AnnotationAnalyzer
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-        private const double Foot = 304.8;
+        private const double MmPerFoot = 304.8;
 
         // ------------------------------------------------------------------ где назначены образцы
 
@@ -246,7 +246,7 @@ namespace Evdefen.Commands.ProjectCleanup
 
         // ------------------------------------------------------------------ образцы линий и штриховки
 
-        private sealed class Seg
+        private sealed class PatternSegment
         {
             public int Type;       // Autodesk.Revit.DB.LinePatternSegmentType
             public double Length;  // мм
@@ -254,14 +254,14 @@ namespace Evdefen.Commands.ProjectCleanup
 
         public static List<ReplaceRow> LinePatterns(Document doc, PatternScan scan)
         {
-            var all = new List<(LinePatternElement Element, List<Seg> Segs)>();
+            var all = new List<(LinePatternElement Element, List<PatternSegment> Segs)>();
             foreach (LinePatternElement lp in new FilteredElementCollector(doc).OfClass(typeof(LinePatternElement)))
             {
-                var segs = new List<Seg>();
+                var segs = new List<PatternSegment>();
                 try
                 {
                     foreach (LinePatternSegment seg in lp.GetLinePattern().GetSegments())
-                        segs.Add(new Seg { Type = (int)seg.Type, Length = seg.Length * Foot });
+                        segs.Add(new PatternSegment { Type = (int)seg.Type, Length = seg.Length * MmPerFoot });
                 }
                 catch { }
                 all.Add((lp, segs));
@@ -304,11 +304,11 @@ namespace Evdefen.Commands.ProjectCleanup
             return rows.OrderBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
         }
 
-        private static string SegText(Seg s) =>
+        private static string SegText(PatternSegment s) =>
             s.Type == (int)LinePatternSegmentType.Dash ? "Ш" + s.Length.ToString("0.#", Inv)
             : s.Type == (int)LinePatternSegmentType.Dot ? "·" : "П" + s.Length.ToString("0.#", Inv);
 
-        private static double LineDistance(List<Seg> a, List<Seg> b)
+        private static double LineDistance(List<PatternSegment> a, List<PatternSegment> b)
         {
             // Two empty segment lists count as identical; one empty and one non-empty get the
             // largest line distance (2), so unreadable patterns sort last.
@@ -364,13 +364,13 @@ namespace Evdefen.Commands.ProjectCleanup
                         // get the same group key. Example: offset 3, shift −1 gives ((−1 % 3) + 3)
                         // % 3 = 2. A zero offset keeps the raw shift so nothing is divided by
                         // zero.
-                        double offset = grid.Offset * Foot, mod = offset > 1e-9 ? ((grid.Shift * Foot) % offset + offset) % offset : grid.Shift * Foot;
+                        double offset = grid.Offset * MmPerFoot, mod = offset > 1e-9 ? ((grid.Shift * MmPerFoot) % offset + offset) % offset : grid.Shift * MmPerFoot;
                         info.Grids.Add(new Grid
                         {
                             Angle = angle,
                             Offset = offset,
                             Shift = mod,
-                            Segs = string.Join(",", grid.GetSegments().Select(x => Math.Round(x * Foot, 2).ToString("0.##", Inv)))
+                            Segs = string.Join(",", grid.GetSegments().Select(x => Math.Round(x * MmPerFoot, 2).ToString("0.##", Inv)))
                         });
                     }
                 }

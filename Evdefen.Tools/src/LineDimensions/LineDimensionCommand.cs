@@ -991,10 +991,10 @@ namespace Evdefen.Commands.LineDimensions
             XYZ delta = second - first;
             XYZ right = view.RightDirection.Normalize();
             XYZ up = view.UpDirection.Normalize();
-            double right2 = delta.DotProduct(right);
-            double up2 = delta.DotProduct(up);
-            return first + (Math.Abs(right2) >= Math.Abs(up2)
-                ? right.Multiply(right2) : up.Multiply(up2));
+            double alongRight = delta.DotProduct(right);
+            double alongUp = delta.DotProduct(up);
+            return first + (Math.Abs(alongRight) >= Math.Abs(alongUp)
+                ? right.Multiply(alongRight) : up.Multiply(alongUp));
         }
 
         private static void FormatWallThicknessSegments(

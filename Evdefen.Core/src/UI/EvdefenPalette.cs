@@ -24,34 +24,34 @@ namespace Evdefen.UI
             Id = id;
             Title = title;
             IsDark = dark;
-            Primary = C(hex[0]);
-            PrimaryText = C(hex[1]);
-            PrimaryDeep = C(hex[2]);
-            AccentHover = C(hex[3]);
-            AccentSelected = C(hex[4]);
-            AccentTint = C(hex[5]);
-            AccentBorder = C(hex[6]);
-            FieldHover = C(hex[7]);
-            Window = C(hex[8]);
-            Surface = C(hex[9]);
-            Panel = C(hex[10]);
-            Text = C(hex[11]);
-            Muted = C(hex[12]);
-            Edge = C(hex[13]);
-            BorderStrong = C(hex[14]);
-            Divider = C(hex[15]);
-            Header = C(hex[16]);
-            AltRow = C(hex[17]);
-            Subtle = C(hex[18]);
-            Danger = C(hex[19]);
-            DangerBg = C(hex[20]);
-            DangerBorder = C(hex[21]);
-            Warning = C(hex[22]);
-            WarningBg = C(hex[23]);
-            WarningBorder = C(hex[24]);
-            Success = C(hex[25]);
-            SuccessBg = C(hex[26]);
-            SuccessBorder = C(hex[27]);
+            Primary = FromHex(hex[0]);
+            PrimaryText = FromHex(hex[1]);
+            PrimaryDeep = FromHex(hex[2]);
+            AccentHover = FromHex(hex[3]);
+            AccentSelected = FromHex(hex[4]);
+            AccentTint = FromHex(hex[5]);
+            AccentBorder = FromHex(hex[6]);
+            FieldHover = FromHex(hex[7]);
+            Window = FromHex(hex[8]);
+            Surface = FromHex(hex[9]);
+            Panel = FromHex(hex[10]);
+            Text = FromHex(hex[11]);
+            Muted = FromHex(hex[12]);
+            Edge = FromHex(hex[13]);
+            BorderStrong = FromHex(hex[14]);
+            Divider = FromHex(hex[15]);
+            Header = FromHex(hex[16]);
+            AltRow = FromHex(hex[17]);
+            Subtle = FromHex(hex[18]);
+            Danger = FromHex(hex[19]);
+            DangerBg = FromHex(hex[20]);
+            DangerBorder = FromHex(hex[21]);
+            Warning = FromHex(hex[22]);
+            WarningBg = FromHex(hex[23]);
+            WarningBorder = FromHex(hex[24]);
+            Success = FromHex(hex[25]);
+            SuccessBg = FromHex(hex[26]);
+            SuccessBorder = FromHex(hex[27]);
         }
 
         public string Id { get; }
@@ -90,7 +90,7 @@ namespace Evdefen.UI
         /// Adds the '#' itself. An eight-digit entry would therefore be read as ARGB, and an
         /// unparsable one throws.
         /// </summary>
-        private static Color C(string hex) => (Color)ColorConverter.ConvertFromString("#" + hex);
+        private static Color FromHex(string hex) => (Color)ColorConverter.ConvertFromString("#" + hex);
 
         /// <summary>
         /// Собрать полную палитру из одного акцентного цвета. Хром (окно,
@@ -102,8 +102,8 @@ namespace Evdefen.UI
         internal static EvdefenPaletteTheme FromPrimary(
             string id, string title, bool dark, Color primary, EvdefenPaletteTheme basis)
         {
-            // Produces bare RRGGBB with alpha dropped, the form the constructor's C expects.
-            string H(Color by) => by.R.ToString("X2") + by.G.ToString("X2") + by.B.ToString("X2");
+            // Produces bare RRGGBB with alpha dropped, the form the constructor's FromHex expects.
+            string ToHex(Color color) => color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
             Color white = Colors.White, black = Colors.Black;
             Color p = primary;
 
@@ -153,17 +153,17 @@ namespace Evdefen.UI
             {
                 // primary, primaryText, primaryDeep, accentHover, accentSelected,
                 // accentTint, accentBorder, fieldHover : всё родное акценту
-                H(p), H(pText), H(pDeep), H(accentHover), H(accentSelected),
-                H(accentTint), H(accentBorder), H(fieldHover),
-                H(Tint(basis.Window, 0.03)), H(dark ? Tint(surface, 0.02) : surface),
-                H(Tint(basis.Panel, 0.03)), H(text), H(basis.Muted),
-                H(Tint(edge, 0.05)), H(Tint(basis.BorderStrong, 0.05)),
-                H(Tint(divider, 0.04)), H(Tint(basis.Header, 0.04)),
-                H(Tint(basis.AltRow, 0.03)), H(subtle),
+                ToHex(p), ToHex(pText), ToHex(pDeep), ToHex(accentHover), ToHex(accentSelected),
+                ToHex(accentTint), ToHex(accentBorder), ToHex(fieldHover),
+                ToHex(Tint(basis.Window, 0.03)), ToHex(dark ? Tint(surface, 0.02) : surface),
+                ToHex(Tint(basis.Panel, 0.03)), ToHex(text), ToHex(basis.Muted),
+                ToHex(Tint(edge, 0.05)), ToHex(Tint(basis.BorderStrong, 0.05)),
+                ToHex(Tint(divider, 0.04)), ToHex(Tint(basis.Header, 0.04)),
+                ToHex(Tint(basis.AltRow, 0.03)), ToHex(subtle),
                 // состояния: сигнальные цвета берём у базы как есть
-                H(basis.Danger), H(basis.DangerBg), H(basis.DangerBorder),
-                H(basis.Warning), H(basis.WarningBg), H(basis.WarningBorder),
-                H(basis.Success), H(basis.SuccessBg), H(basis.SuccessBorder),
+                ToHex(basis.Danger), ToHex(basis.DangerBg), ToHex(basis.DangerBorder),
+                ToHex(basis.Warning), ToHex(basis.WarningBg), ToHex(basis.WarningBorder),
+                ToHex(basis.Success), ToHex(basis.SuccessBg), ToHex(basis.SuccessBorder),
             });
         }
 

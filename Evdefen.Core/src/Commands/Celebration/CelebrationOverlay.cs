@@ -154,7 +154,7 @@ namespace Evdefen.Commands.Celebration
             {
                 // Each drop gets a delay of 0 to 74 frames (i % 75), so the rain enters in waves
                 // instead of all at once.
-                for (var i = 0; i < 190; i++) AddRain(initial: true, (double)(i % 75));
+                for (var i = 0; i < 190; i++) AddRain(initial: true, i % 75);
             }
             else
             {

@@ -30,7 +30,7 @@ namespace Evdefen.TagManager.Core.Placement {
             // footprints.
             foreach (var pair in CollisionContext.ViewAnnotations(document, view, common))
                 result.Add(new KeyValuePair<ElementId, double[]>(pair.Key.Id,
-                    new[] { (double)pair.Value.MinX, pair.Value.MinY, pair.Value.MaxX, pair.Value.MaxY }));
+                    new[] { pair.Value.MinX, pair.Value.MinY, pair.Value.MaxX, pair.Value.MaxY }));
             return result;
         }
     }

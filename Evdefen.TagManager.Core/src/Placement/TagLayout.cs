@@ -68,7 +68,7 @@ namespace Evdefen.TagManager.Core.Placement
                     // removed and the element is reported.
                     _document.Delete(item.Tag.Id);
                     result.Skipped++;
-                    result.Details.Add((int)item.OwnHostId.IntegerValue +
+                    result.Details.Add(item.OwnHostId.IntegerValue +
                                        ": Revit не показывает марку этого элемента на виде, элемент пропущен");
                     continue;
                 }
@@ -91,7 +91,7 @@ namespace Evdefen.TagManager.Core.Placement
                 {
                     _document.Delete(item.Tag.Id);
                     result.Skipped++;
-                    result.Details.Add((int)item.OwnHostId.IntegerValue +
+                    result.Details.Add(item.OwnHostId.IntegerValue +
                                        ": марка пустая (у элемента не заполнены параметры марки)");
                     continue;
                 }
@@ -121,7 +121,7 @@ namespace Evdefen.TagManager.Core.Placement
                     foreach (var item in group)
                     {
                         result.Failed++;
-                        result.Details.Add((int)item.OwnHostId.IntegerValue + ": " + ex.Message);
+                        result.Details.Add(item.OwnHostId.IntegerValue + ": " + ex.Message);
                         if (_document.GetElement(item.Tag.Id) != null) _document.Delete(item.Tag.Id);
                     }
                 }

@@ -108,7 +108,7 @@ namespace Evdefen.TagManager.Core.Revit
                 }
                 // The tagged host is ignored so a tag is not reported as overlapping the element
                 // it labels.
-                var ignore = (tagElement as IndependentTag) is IndependentTag host
+                var ignore = tagElement is IndependentTag host
                     ? HostId(host)
                     : ElementId.InvalidElementId;
                 var localIgnore = new[] { tagElement.Id }.Concat(collisionContext.HostIgnore(document, ignore)).ToArray();

@@ -41,7 +41,7 @@ namespace FenmeTix
             BackColor = Color.FromArgb(244, 246, 249);
             Font = new Font("Segoe UI", 9.5F);
 
-            Label title = new Label { Text = "CalneRex", Font = new Font("Segoe UI Semibold", 24F), ForeColor = Color.FromArgb(37, 42, 52), AutoSize = true, Location = new Point(30, 24) };
+            Label title = new Label { Text = Product.Name, Font = new Font("Segoe UI Semibold", 24F), ForeColor = Color.FromArgb(37, 42, 52), AutoSize = true, Location = new Point(30, 24) };
             Label subtitle = new Label { Text = "Установщик и проверка актуальной версии", ForeColor = Color.FromArgb(102, 112, 133), AutoSize = true, Location = new Point(33, 68) };
             Panel card = new Panel
             {
@@ -254,7 +254,7 @@ namespace FenmeTix
                 try
                 {
                     string path = Path.Combine(tempRoot, "fallback.zip");
-                    File.WriteAllBytes(path, ReadResource("FenmeTix.Fallback.zip"));
+                    File.WriteAllBytes(path, ReadResource(Product.FallbackResource));
                     Version version = PackageInstaller.ValidateArchive(path, publisher.Thumbprint);
                     embeddedPackage = new PackageInfo { ArchivePath = path, Source = "встроенный пакет", Version = version };
                 }
@@ -371,7 +371,7 @@ namespace FenmeTix
         private bool ResolveConflict()
         {
             List<string> evdefenManifests = new[] { InstallScope.AllUsers, InstallScope.CurrentUser }
-                .SelectMany(s => Product.RevitYears.Select(y => Path.Combine(PackageInstaller.AddinsDirectory(y, s), "Evdefen.addin")))
+                .SelectMany(s => Product.RevitYears.Select(y => Path.Combine(PackageInstaller.AddinsDirectory(y, s), Product.ConflictingManifest)))
                 .Where(File.Exists)
                 .ToList();
             if (evdefenManifests.Count == 0) return true;

@@ -11,17 +11,17 @@ using System.Linq;
 
 namespace Evdefen.Commands.AdvancedFilter
 {
-    internal sealed class Req { public Op Op; public Scope Scope; public int Cat = -1; public List<int> Ids = new List<int>(); public string Category, Param, Condition, Value; public bool AnyValue; public string SetName; }
-    internal sealed class Res
+    internal sealed class FilterRequest { public FilterOperation Op; public Scope Scope; public int Cat = -1; public List<int> Ids = new List<int>(); public string Category, Param, Condition, Value; public bool AnyValue; public string SetName; }
+    internal sealed class FilterResult
     {
-        public Op Op; public int Cat; public string Param, SetName, Message, Document;
-        public List<Item> Categories = new List<Item>();
+        public FilterOperation Op; public int Cat; public string Param, SetName, Message, Document;
+        public List<CategoryItem> Categories = new List<CategoryItem>();
         public List<ParamItem> Parameters = new List<ParamItem>();
         public List<ValueItem> Values = new List<ValueItem>();
         public List<int> Ids = new List<int>();
         public int Count;
     }
-    internal sealed class Item { public int Id; public string Name; public int Count; public override string ToString() { return Name; } }
+    internal sealed class CategoryItem { public int Id; public string Name; public int Count; public override string ToString() { return Name; } }
     internal sealed class ParamItem { public string Name, Prefix; public int Count; public string Header { get { return (string.IsNullOrWhiteSpace(Prefix) ? "" : Prefix + "  ") + Name; } } }
     internal sealed class ValueItem { public string Text; public int Count; }
     internal sealed class SessionSet { public string Name, Document; public List<int> Ids = new List<int>(); public string Display { get { return Name + " (" + Ids.Count + ")"; } } }

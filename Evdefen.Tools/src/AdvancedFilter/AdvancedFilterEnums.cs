@@ -10,7 +10,7 @@ namespace Evdefen.Commands.AdvancedFilter
     /// Operations one filter request can ask for; members have no explicit values, so order sets
     /// their numbers.
     /// </summary>
-    internal enum Op
+    internal enum FilterOperation
     {
         Categories,
         Parameters,

@@ -38,7 +38,7 @@ namespace Evdefen.Tests.FilterSyncLinks
         private FilterResult Run(FilterRequest request)
         {
             FilterResult result = null;
-            var handler = new Handler { Request = request };
+            var handler = new AdvancedFilterHandler { Request = request };
             handler.Done += r => result = r;
             handler.Execute(_app);
             return result;
@@ -78,7 +78,7 @@ namespace Evdefen.Tests.FilterSyncLinks
             Assert.Equal(new[] { _door.Id }, Search("Все", "Марка", "Содержит", "д"));
             Assert.Equal(new[] { _wallA.Id, _wallBlank.Id }, Search(_walls.Name.ToUpperInvariant(), "Длина", "Больше", "1 000,5"));
             Assert.Equal(new[] { _wallB.Id, _door.Id }, Search("Все", "Длина", "Меньше или равно", "900"));
-            Assert.Equal(new[] { _wallBlank.Id }, Search("Все", "Марка", "Равно", Handler.EmptyValue));
+            Assert.Equal(new[] { _wallBlank.Id }, Search("Все", "Марка", "Равно", AdvancedFilterHandler.EmptyValue));
             Assert.Equal(new[] { _door.Id }, Search("Все", "Описание", "Не заполнено", ""));
             Assert.Empty(Search("Все", "Длина", "Больше", "много"));
         }

@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Evdefen.Commands.AdvancedFilter
 {
-    internal sealed class Handler : IExternalEventHandler
+    internal sealed class AdvancedFilterHandler : IExternalEventHandler
     {
         internal const string EmptyValue = "Пусто";
         public FilterRequest Request;

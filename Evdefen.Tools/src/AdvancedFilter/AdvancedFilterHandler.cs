@@ -54,9 +54,9 @@ namespace Evdefen.Commands.AdvancedFilter
             if (q.Op == FilterOperation.Values) { var r = Result(q, doc, "Значения загружены за " + watch.ElapsedMilliseconds + " мс."); r.Count = data.Count; r.Values = data.Select(element => { var value = Text(Find(doc, element, q.Param)); return string.IsNullOrWhiteSpace(value) ? EmptyValue : value; }).GroupBy(value => value, StringComparer.CurrentCultureIgnoreCase).Select(group => new ValueItem { Text = group.First(), Count = group.Count() }).OrderBy(value => string.Equals(value.Text, EmptyValue, StringComparison.CurrentCultureIgnoreCase) ? 0 : 1).ThenBy(value => value.Text).Take(5000).ToList(); return r; }
             // Collect returns the matches without touching the current selection. It carries
             // SetName back to the caller.
-            if (q.Op == FilterOperation.Collect) { var bag = Result(q, doc, "", data.Where(x => Match(doc, x, q)).Select(x => x.Id)); bag.SetName = q.SetName; return bag; }
+            if (q.Op == FilterOperation.Collect) { var collected = Result(q, doc, "", data.Where(x => Match(doc, x, q)).Select(x => x.Id)); collected.SetName = q.SetName; return collected; }
             var ids = data.Where(x => Match(doc, x, q)).Select(x => x.Id).ToList(); ui.Selection.SetElementIds(ids);
-            var result = Result(q, doc, "Найдено: " + ids.Count + ". Время: " + watch.ElapsedMilliseconds + " мс.", ids); return result;
+            return Result(q, doc, "Найдено: " + ids.Count + ". Время: " + watch.ElapsedMilliseconds + " мс.", ids);
         }
 
         private static FilterResult Result(FilterRequest q, Document d, string m, IEnumerable<ElementId> ids = null) { return new FilterResult { Op = q.Op, Cat = q.Cat, Param = q.Param, Message = m, Document = d.Title, Ids = ids == null ? new List<int>() : ids.Select(x => x.IntegerValue).ToList() }; }

@@ -153,13 +153,13 @@ internal static class OpeningFamilyLibrary
     {
         // Cubes and openings are checked separately so the dialog lists only the group the calling
         // command needs.
-        var issues = cubes ? GetOutdatedCubeFamilies(document) : GetOutdatedOpeningFamilies(document);
-        if (issues.Count == 0) return;
+        var outdated = cubes ? GetOutdatedCubeFamilies(document) : GetOutdatedOpeningFamilies(document);
+        if (outdated.Count == 0) return;
 
         var dialog = new Autodesk.Revit.UI.TaskDialog(EvdefenProduct.Name + " — семейства " + (cubes ? "кубиков" : "отверстий"))
         {
             MainInstruction = "Семейства устарели: нужна версия " + RequiredVersion,
-            MainContent = "• " + string.Join("\n• ", issues) + "\n\n" +
+            MainContent = "• " + string.Join("\n• ", outdated) + "\n\n" +
                           "В старых семействах нет опорных плоскостей, по которым ставятся размеры и привязки. " +
                           "Обновить их из поставки " + EvdefenProduct.Name + " сейчас? " +
                           "Значения параметров экземпляров сохранятся; действие отменяется через Ctrl+Z.",
@@ -169,20 +169,20 @@ internal static class OpeningFamilyLibrary
         };
         if (dialog.Show() != Autodesk.Revit.UI.TaskDialogResult.Yes) return;
 
-        var issues_result = UpdateFamilies(document, issues.Select(x => x.Family));
+        var failures = UpdateFamilies(document, outdated.Select(x => x.Family));
 
         // Re-checks after the reload, because a load can succeed while the archive still holds an
         // old version; those families are reported as not updated.
-        var issuesAfter = (cubes ? GetOutdatedCubeFamilies(document) : GetOutdatedOpeningFamilies(document))
+        var stillOutdated = (cubes ? GetOutdatedCubeFamilies(document) : GetOutdatedOpeningFamilies(document))
             .Select(x => "Не обновлено: " + x)
             .ToList();
         // Distinct below removes duplicates when a family fails to load and also stays outdated.
-        issues_result = issues_result.Concat(issuesAfter).ToList();
+        failures = failures.Concat(stillOutdated).ToList();
         Autodesk.Revit.UI.TaskDialog.Show(
             EvdefenProduct.Name + " — семейства",
-            issues_result.Count == 0
+            failures.Count == 0
                 ? "Семейства обновлены до версии " + RequiredVersion + "."
-                : "Не всё удалось обновить:\n\n" + string.Join("\n", issues_result.Distinct()));
+                : "Не всё удалось обновить:\n\n" + string.Join("\n", failures.Distinct()));
     }
 
     /// <summary>Обновить загруженные семейства из архива поставки с отменяемой транзакцией.</summary>

@@ -44,11 +44,11 @@ namespace Evdefen.Commands.Openings
                 // An unloaded link has no document and is skipped.
                 Document linked = link.GetLinkDocument();
                 if (linked == null) continue;
-                Transform tr = link.GetTotalTransform();
+                Transform linkTransform = link.GetTotalTransform();
                 foreach (FamilyInstance instance in new FilteredElementCollector(linked).OfCategory(BuiltInCategory.OST_GenericModel).WhereElementIsNotElementType().OfType<FamilyInstance>())
                 {
                     if (Matches(instance, settings.CubeFamilies))
-                        result.Add(Read(instance, settings, tr, ElementId.InvalidElementId, link.Id, false));
+                        result.Add(Read(instance, settings, linkTransform, ElementId.InvalidElementId, link.Id, false));
                 }
             }
             return result;
@@ -808,10 +808,10 @@ namespace Evdefen.Commands.Openings
             return new XElement("Cube",
                 new XAttribute("uid", r.UniqueId ?? ""), new XAttribute("eid", r.ElementId),
                 new XAttribute("family", r.Family ?? ""), new XAttribute("type", r.Type ?? ""),
-                new XAttribute("x", R(r.Center?.X ?? 0)), new XAttribute("y", R(r.Center?.Y ?? 0)), new XAttribute("z", R(r.Center?.Z ?? 0)),
-                new XAttribute("w", R(r.Width)), new XAttribute("h", R(r.Height)), new XAttribute("d", R(r.Depth)), new XAttribute("diameter", R(r.Diameter)),
-                new XAttribute("gw", R(r.GeometryWidth)), new XAttribute("gd", R(r.GeometryDepth)), new XAttribute("gh", R(r.GeometryHeight)),
-                new XAttribute("scheme", r.GeometryScheme ?? ""), new XAttribute("offset1", R(r.Offset1)), new XAttribute("offset2", R(r.Offset2)),
+                new XAttribute("x", FormatDouble(r.Center?.X ?? 0)), new XAttribute("y", FormatDouble(r.Center?.Y ?? 0)), new XAttribute("z", FormatDouble(r.Center?.Z ?? 0)),
+                new XAttribute("w", FormatDouble(r.Width)), new XAttribute("h", FormatDouble(r.Height)), new XAttribute("d", FormatDouble(r.Depth)), new XAttribute("diameter", FormatDouble(r.Diameter)),
+                new XAttribute("gw", FormatDouble(r.GeometryWidth)), new XAttribute("gd", FormatDouble(r.GeometryDepth)), new XAttribute("gh", FormatDouble(r.GeometryHeight)),
+                new XAttribute("scheme", r.GeometryScheme ?? ""), new XAttribute("offset1", FormatDouble(r.Offset1)), new XAttribute("offset2", FormatDouble(r.Offset2)),
                 new XAttribute("status", r.Status ?? ""), new XAttribute("systemType", r.SystemType ?? ""),
                 PointXml("p", r.PlacementPoint), PointXml("aw", r.AxisWidth), PointXml("ad", r.AxisDepth), PointXml("ah", r.AxisHeight),
                 new XElement("Parameters", r.Parameters.Select(p => new XElement("P", new XAttribute("key", p.Key), new XAttribute("value", p.Value ?? "")))));
@@ -819,35 +819,35 @@ namespace Evdefen.Commands.Openings
 
         private static CubeRecord FromXml(XElement x)
         {
-            var r = new CubeRecord { UniqueId = (string)x.Attribute("uid"), ElementId = I(x, "eid"), Family = (string)x.Attribute("family"), Type = (string)x.Attribute("type"),
-                Center = new XYZ(D(x, "x"), D(x, "y"), D(x, "z")), PlacementPoint = ReadPoint(x, "p"),
+            var r = new CubeRecord { UniqueId = (string)x.Attribute("uid"), ElementId = ReadInt(x, "eid"), Family = (string)x.Attribute("family"), Type = (string)x.Attribute("type"),
+                Center = new XYZ(ReadDouble(x, "x"), ReadDouble(x, "y"), ReadDouble(x, "z")), PlacementPoint = ReadPoint(x, "p"),
                 AxisWidth = ReadPoint(x, "aw"), AxisDepth = ReadPoint(x, "ad"), AxisHeight = ReadPoint(x, "ah"),
-                Width = D(x, "w"), Height = D(x, "h"), Depth = D(x, "d"), Diameter = D(x, "diameter"), GeometryWidth = D(x, "gw"), GeometryDepth = D(x, "gd"), GeometryHeight = D(x, "gh"),
-                GeometryScheme = (string)x.Attribute("scheme") ?? "", Offset1 = D(x, "offset1"), Offset2 = D(x, "offset2"),
+                Width = ReadDouble(x, "w"), Height = ReadDouble(x, "h"), Depth = ReadDouble(x, "d"), Diameter = ReadDouble(x, "diameter"), GeometryWidth = ReadDouble(x, "gw"), GeometryDepth = ReadDouble(x, "gd"), GeometryHeight = ReadDouble(x, "gh"),
+                GeometryScheme = (string)x.Attribute("scheme") ?? "", Offset1 = ReadDouble(x, "offset1"), Offset2 = ReadDouble(x, "offset2"),
                 Status = (string)x.Attribute("status"), SystemType = (string)x.Attribute("systemType") ?? "" };
-            XElement params_ = x.Element("Parameters");
+            XElement parametersNode = x.Element("Parameters");
             // Entries without a key are stored under the empty key, and a repeated key keeps the
             // last value.
-            if (params_ != null) foreach (XElement p in params_.Elements("P")) r.Parameters[(string)p.Attribute("key") ?? ""] = (string)p.Attribute("value") ?? "";
+            if (parametersNode != null) foreach (XElement p in parametersNode.Elements("P")) r.Parameters[(string)p.Attribute("key") ?? ""] = (string)p.Attribute("value") ?? "";
             return r;
         }
-        private static string R(double value) { return value.ToString("R", CultureInfo.InvariantCulture); }
+        private static string FormatDouble(double value) { return value.ToString("R", CultureInfo.InvariantCulture); }
         /// <summary>
         /// Missing or unreadable numbers become 0, which the size checks treat as empty.
         /// </summary>
-        private static double D(XElement x, string n) { double v; return double.TryParse((string)x.Attribute(n), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0; }
-        private static int I(XElement x, string n) { int v; return int.TryParse((string)x.Attribute(n), out v) ? v : 0; }
+        private static double ReadDouble(XElement x, string n) { double v; return double.TryParse((string)x.Attribute(n), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0; }
+        private static int ReadInt(XElement x, string n) { int v; return int.TryParse((string)x.Attribute(n), out v) ? v : 0; }
         private static XElement PointXml(string name, XYZ value)
         {
             return new XElement(name,
-                new XAttribute("x", R(value?.X ?? 0)), new XAttribute("y", R(value?.Y ?? 0)), new XAttribute("z", R(value?.Z ?? 0)));
+                new XAttribute("x", FormatDouble(value?.X ?? 0)), new XAttribute("y", FormatDouble(value?.Y ?? 0)), new XAttribute("z", FormatDouble(value?.Z ?? 0)));
         }
         private static XYZ ReadPoint(XElement parent, string name)
         {
             XElement p = parent.Element(name);
             // A missing point element reads as null rather than the origin, so Position falls back
             // to the centre.
-            return p == null ? null : new XYZ(D(p, "x"), D(p, "y"), D(p, "z"));
+            return p == null ? null : new XYZ(ReadDouble(p, "x"), ReadDouble(p, "y"), ReadDouble(p, "z"));
         }
     }
 }

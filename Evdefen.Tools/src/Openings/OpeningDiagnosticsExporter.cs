@@ -58,7 +58,7 @@ namespace Evdefen.Commands.Openings
                 {
                 CubeRecord opening=row.OpeningRecord;
                 CubeRecord cube=row.CubeRecord;
-                List<string> values=new List<string>{row.State,row.Details,N(settings.PositionToleranceMm),N(settings.SizeToleranceMm)};
+                List<string> values=new List<string>{row.State,row.Details,FormatNumber(settings.PositionToleranceMm),FormatNumber(settings.SizeToleranceMm)};
                 AddRecord(values,opening);
                 AddRecord(values,cube);
                 AddDelta(values,opening,cube);
@@ -93,12 +93,12 @@ namespace Evdefen.Commands.Openings
             // aligned with the headers.
             if(r==null){for(int i=0;i<24;i++)v.Add("");return;}
             v.Add(r.Family);v.Add(r.Type);v.Add(r.ElementId.ToString());v.Add(r.UniqueId);v.Add(r.GeometryScheme);
-            v.Add(M(r.PlacementPoint?.X));v.Add(M(r.PlacementPoint?.Y));v.Add(M(r.PlacementPoint?.Z));
-            v.Add(M(r.Offset1));v.Add(M(r.Offset2));
-            v.Add(M(r.Center?.X));v.Add(M(r.Center?.Y));v.Add(M(r.Center?.Z));
+            v.Add(FormatMm(r.PlacementPoint?.X));v.Add(FormatMm(r.PlacementPoint?.Y));v.Add(FormatMm(r.PlacementPoint?.Z));
+            v.Add(FormatMm(r.Offset1));v.Add(FormatMm(r.Offset2));
+            v.Add(FormatMm(r.Center?.X));v.Add(FormatMm(r.Center?.Y));v.Add(FormatMm(r.Center?.Z));
             v.Add(r.WidthParameterName);v.Add(r.HeightParameterName);v.Add(r.DepthParameterName);v.Add(r.DiameterParameterName);
-            v.Add(M(r.Width));v.Add(M(r.Height));v.Add(M(r.Depth));v.Add(M(r.Diameter));
-            v.Add(M(r.GeometryWidth));v.Add(M(r.GeometryDepth));v.Add(M(r.GeometryHeight));
+            v.Add(FormatMm(r.Width));v.Add(FormatMm(r.Height));v.Add(FormatMm(r.Depth));v.Add(FormatMm(r.Diameter));
+            v.Add(FormatMm(r.GeometryWidth));v.Add(FormatMm(r.GeometryDepth));v.Add(FormatMm(r.GeometryHeight));
             }
         private static void AddDelta(List<string> v,CubeRecord o,CubeRecord c)
             {
@@ -106,9 +106,9 @@ namespace Evdefen.Commands.Openings
             // computed as cube minus opening.
             if(o==null||c==null){for(int i=0;i<11;i++)v.Add("");return;}
             // This assumes Center is non-null on both records when both exist.
-            v.Add(M(c.Center.X-o.Center.X));v.Add(M(c.Center.Y-o.Center.Y));v.Add(M(c.Center.Z-o.Center.Z));v.Add(M(c.Center.DistanceTo(o.Center)));
-            v.Add(M(c.Width-o.Width));v.Add(M(c.Height-o.Height));v.Add(M(c.Depth-o.Depth));v.Add(M(c.Diameter-o.Diameter));
-            v.Add(M(c.GeometryWidth-o.GeometryWidth));v.Add(M(c.GeometryDepth-o.GeometryDepth));v.Add(M(c.GeometryHeight-o.GeometryHeight));
+            v.Add(FormatMm(c.Center.X-o.Center.X));v.Add(FormatMm(c.Center.Y-o.Center.Y));v.Add(FormatMm(c.Center.Z-o.Center.Z));v.Add(FormatMm(c.Center.DistanceTo(o.Center)));
+            v.Add(FormatMm(c.Width-o.Width));v.Add(FormatMm(c.Height-o.Height));v.Add(FormatMm(c.Depth-o.Depth));v.Add(FormatMm(c.Diameter-o.Diameter));
+            v.Add(FormatMm(c.GeometryWidth-o.GeometryWidth));v.Add(FormatMm(c.GeometryDepth-o.GeometryDepth));v.Add(FormatMm(c.GeometryHeight-o.GeometryHeight));
             }
         private static string Parameter(CubeRecord r,string key)
             {
@@ -126,12 +126,12 @@ namespace Evdefen.Commands.Openings
         /// <summary>
         /// Converts feet to millimetres; null gives an empty cell.
         /// </summary>
-        private static string M(double? feet){return feet==null?"":N(OpeningCoordinationService.Millimeters(feet.Value));}
+        private static string FormatMm(double? feet){return feet==null?"":FormatNumber(OpeningCoordinationService.Millimeters(feet.Value));}
         /// <summary>
         /// Invariant culture keeps "." as the decimal separator, so it never clashes with the ";"
         /// delimiter. Up to 3 decimals are kept, e.g. 12.34567 gives "12.346".
         /// </summary>
-        private static string N(double value){return value.ToString("0.###",CultureInfo.InvariantCulture);}
+        private static string FormatNumber(double value){return value.ToString("0.###",CultureInfo.InvariantCulture);}
         private static string Join(IEnumerable<string> values){return string.Join(";",values.Select(Csv));}
         /// <summary>
         /// Every field is quoted and inner quotes are doubled. Any line break becomes " · ", so

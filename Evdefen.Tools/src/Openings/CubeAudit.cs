@@ -9,7 +9,7 @@ namespace Evdefen.Commands.Openings
     internal sealed class CubeAudit
     {
         private readonly OpeningCoordinationSettings _settings;
-        private readonly CubeToolsSettings _s;
+        private readonly CubeToolsSettings _cubeTools;
         private readonly CubeSpatialIndex _model;
         private readonly CubeSpatialIndex _cubes;
         private readonly Action<CubeToolRow> _output;
@@ -22,7 +22,7 @@ namespace Evdefen.Commands.Openings
         private readonly Dictionary<string, CubeRecord> _records = new Dictionary<string, CubeRecord>();
 
         public CubeAudit(OpeningCoordinationSettings settings, CubeSpatialIndex model, CubeSpatialIndex cubes, Action<CubeToolRow> output)
-        { _settings = settings; _s = settings.CubeTools; _model = model; _cubes = cubes; _output = output; }
+        { _settings = settings; _cubeTools = settings.CubeTools; _model = model; _cubes = cubes; _output = output; }
 
         public CubeToolRow Row(CubeModelItem cube, string status, string rule, string reason)
         {
@@ -32,7 +32,7 @@ namespace Evdefen.Commands.Openings
                 CubeUniqueId = cube.Element.UniqueId,
                 Status = status,
                 ModelStatus = CubeGeometry.ParameterText(cube.Element, _settings.StatusParameterName),
-                Section = CubeGeometry.ParameterText(cube.Element, _s.DisciplineParameter),
+                Section = CubeGeometry.ParameterText(cube.Element, _cubeTools.DisciplineParameter),
                 Level = CubeGeometry.LevelName(cube),
                 Rule = rule,
                 Reason = reason,
@@ -53,7 +53,7 @@ namespace Evdefen.Commands.Openings
                 bool? intersects;
                 // A failed intersection test is stored as null, meaning unknown. Hosts reports it
                 // later instead of letting the exception stop the audit.
-                try { intersects = CubeGeometry.Intersects(cube, item, _s.UseGeometry); }
+                try { intersects = CubeGeometry.Intersects(cube, item, _cubeTools.UseGeometry); }
                 catch { intersects = null; }
                 hosts.Add(new HostProbe { Item = item, Intersects = intersects });
             }
@@ -84,7 +84,7 @@ namespace Evdefen.Commands.Openings
             // The setting is a semicolon-separated list. Each non-blank part is matched
             // case-insensitively as a substring of "name;family". An empty setting ignores no
             // column.
-            return (_s.IgnoredColumnNameParts ?? "").Split(new[] { ';' }).Any(x => !string.IsNullOrWhiteSpace(x) && text.IndexOf(x.Trim(), StringComparison.OrdinalIgnoreCase) >= 0);
+            return (_cubeTools.IgnoredColumnNameParts ?? "").Split(new[] { ';' }).Any(x => !string.IsNullOrWhiteSpace(x) && text.IndexOf(x.Trim(), StringComparison.OrdinalIgnoreCase) >= 0);
         }
         /// <summary>
         /// Maps the level elevation through the cube's transform, so levels and a linked cube's box
@@ -112,26 +112,26 @@ namespace Evdefen.Commands.Openings
             {
                 // A column crossing is always an error. Without geometry it rests on box overlap
                 // only, and the message says so.
-                if (IsColumn(host) && !IsIgnoredColumn(host)) Report(cube, "Ошибка", "Колонны", "Кубик пересекает колонну АР " + host.Element.Id + (_s.UseGeometry ? "." : " по BBox; требуется геометрическое подтверждение."));
+                if (IsColumn(host) && !IsIgnoredColumn(host)) Report(cube, "Ошибка", "Колонны", "Кубик пересекает колонну АР " + host.Element.Id + (_cubeTools.UseGeometry ? "." : " по BBox; требуется геометрическое подтверждение."));
                 else if (host.Element is Wall) CheckWall(cube, host);
                 else if (host.Element is Floor) CheckFloor(cube, host);
             }
             // Every cube gets this note when box mode is on, because all gaps above come from
             // boxes.
-            if (!_s.UseGeometry) Report(cube, "Проверить", "Точность", "Использован BBox. Геометрические зазоры и пересечения предварительные, особенно для повёрнутых и сложных элементов.");
+            if (!_cubeTools.UseGeometry) Report(cube, "Проверить", "Точность", "Использован BBox. Геометрические зазоры и пересечения предварительные, особенно для повёрнутых и сложных элементов.");
         }
         private void CheckLevel(CubeModelItem cube, Level level, bool floor)
         {
             // Levels are read once, from the first checked cube's document, and reused for every
             // later cube.
             if (_levels == null) _levels = new FilteredElementCollector(cube.Element.Document).OfClass(typeof(Level)).Cast<Level>().OrderBy(x => x.ProjectElevation).ToList();
-            double reference = floor ? cube.Box.Max.Z + CubeGeometry.Ft(300) : cube.Box.Min.Z + CubeGeometry.Ft(_s.NumericTolerance);
+            double reference = floor ? cube.Box.Max.Z + CubeGeometry.Ft(300) : cube.Box.Min.Z + CubeGeometry.Ft(_cubeTools.NumericTolerance);
             // Levels are sorted by ascending elevation, so this takes the highest level at or
             // below the reference. For a floor cube the reference is its top plus 300 mm, which
             // assigns an opening just below a level to that level. For a wall cube it is the
             // bottom plus tolerance, so a bottom lying exactly on a level still matches it.
             var best = _levels.LastOrDefault(x => Elev(cube, x) <= reference);
-            if (best != null && Math.Abs(Elev(cube, best) - Elev(cube, level)) >= CubeGeometry.Ft(_s.NumericTolerance))
+            if (best != null && Math.Abs(Elev(cube, best) - Elev(cube, level)) >= CubeGeometry.Ft(_cubeTools.NumericTolerance))
                 Report(cube, "Ошибка", "Уровень", "Привязан к уровню «" + level.Name + "», а по положению относится к уровню «" + best.Name + "» ("
                     + "смещение от уровня " + CubeGeometry.Mm(cube.Box.Min.Z - Elev(cube, level)).ToString("0")
                     + " мм). Привяжите кубик к уровню своего этажа.");
@@ -190,7 +190,7 @@ namespace Evdefen.Commands.Openings
             string idName = string.IsNullOrWhiteSpace(_settings.CubeIdParameterName) ? "ID кубика" : _settings.CubeIdParameterName;
             var record = RecordOf(cube);
             // The pad is the larger of the two millimetre tolerances, converted to feet.
-            double pad = CubeGeometry.Ft(Math.Max(_settings.PositionToleranceMm, _s.NumericTolerance));
+            double pad = CubeGeometry.Ft(Math.Max(_settings.PositionToleranceMm, _cubeTools.NumericTolerance));
             List<CubeRecord> live = null;
             Func<CubeModelItem, bool> isLiveCube = x => x.Key != cube.Key && !CubeGeometry.IsDeleteStatus(x.Element, _settings.StatusParameterName);
             Func<CubeModelItem, bool> isLiveOpening = x => x.IsOpening && x.Box.Overlaps(cube.Box, pad);
@@ -239,7 +239,7 @@ namespace Evdefen.Commands.Openings
         {
             // Passes when the value is a multiple of the rounding step within the numeric
             // tolerance.
-            Report(cube, CubeRuleMath.Multiple(value, _s.RoundingStep, _s.NumericTolerance) ? "Пройдено" : "Ошибка", "Кратность", label + ": " + value.ToString("0.##") + " мм; шаг " + _s.RoundingStep + " мм.");
+            Report(cube, CubeRuleMath.Multiple(value, _cubeTools.RoundingStep, _cubeTools.NumericTolerance) ? "Пройдено" : "Ошибка", "Кратность", label + ": " + value.ToString("0.##") + " мм; шаг " + _cubeTools.RoundingStep + " мм.");
         }
         public Tuple<CubeModelItem, double, CubeModelItem, double> Slabs(CubeModelItem cube)
         {
@@ -266,18 +266,18 @@ namespace Evdefen.Commands.Openings
         }
         private void CheckWall(CubeModelItem cube, CubeModelItem wall)
         {
-            string value = CubeGeometry.ParameterText(wall.Element, _s.WallParameter); bool masonry = CubeToolsSettings.Matches(value, _s.MasonryValues); bool monolith = CubeToolsSettings.Matches(value, _s.ConcreteValues); string rule = masonry ? "Кладка" : monolith ? "Монолит" : "Стена";
+            string value = CubeGeometry.ParameterText(wall.Element, _cubeTools.WallParameter); bool masonry = CubeToolsSettings.Matches(value, _cubeTools.MasonryValues); bool monolith = CubeToolsSettings.Matches(value, _cubeTools.ConcreteValues); string rule = masonry ? "Кладка" : monolith ? "Монолит" : "Стена";
             if (!masonry && !monolith) { Report(cube, "Проверить", rule, "Для значения «" + value + "» не определена группа правил."); return; }
             // Applies only to concrete walls, and only when a structural role parameter is
             // configured.
-            if (monolith && !string.IsNullOrWhiteSpace(_s.StructuralRoleParameter) && CubeToolsSettings.Matches(CubeGeometry.ParameterText(wall.Element, _s.StructuralRoleParameter), _s.ForbiddenWallValues)) Report(cube, "Ошибка", rule, "Стена " + wall.Element.Id + " обозначена как пилон / диафрагма жёсткости.");
+            if (monolith && !string.IsNullOrWhiteSpace(_cubeTools.StructuralRoleParameter) && CubeToolsSettings.Matches(CubeGeometry.ParameterText(wall.Element, _cubeTools.StructuralRoleParameter), _cubeTools.ForbiddenWallValues)) Report(cube, "Ошибка", rule, "Стена " + wall.Element.Id + " обозначена как пилон / диафрагма жёсткости.");
             // A null frame means no straight vertical wall frame was available. All clearance
             // checks for this wall are then skipped.
             var frame = CubeGeometry.WallFrame(wall, false); if (frame == null) { Report(cube, "Проверить", rule, "Криволинейная или наклонная стена: автоматическая проверка зазоров не выполнена."); return; }
             // The side gap is the smaller distance from the cube to either wall end along the wall
             // frame's X axis. A wall spanning 0–3000 mm with a cube at 500–1300 mm gives min(500,
             // 1700) = 500 mm.
-            var c = CubeGeometry.Project(cube, frame, _s.UseGeometry); var w = CubeGeometry.Project(wall, frame, _s.UseGeometry); double need = masonry ? _s.MasonryGap : _s.ConcreteGap; double side = CubeGeometry.Mm(Math.Min(c.Min.X - w.Min.X, w.Max.X - c.Max.X)); Report(cube, side + _s.NumericTolerance < need ? "Ошибка" : "Пройдено", rule, "Минимум до торца стены " + wall.Element.Id + ": " + side.ToString("0.##") + " мм; порог " + need + " мм.");
+            var c = CubeGeometry.Project(cube, frame, _cubeTools.UseGeometry); var w = CubeGeometry.Project(wall, frame, _cubeTools.UseGeometry); double need = masonry ? _cubeTools.MasonryGap : _cubeTools.ConcreteGap; double side = CubeGeometry.Mm(Math.Min(c.Min.X - w.Min.X, w.Max.X - c.Max.X)); Report(cube, side + _cubeTools.NumericTolerance < need ? "Ошибка" : "Пройдено", rule, "Минимум до торца стены " + wall.Element.Id + ": " + side.ToString("0.##") + " мм; порог " + need + " мм.");
             // A round cube is located by its axis and any other cube by its left edge, both
             // measured from the wall's left end.
             bool round = cube.IsRound && cube.AxisPoint != null; double insertX = round ? frame.Inverse.OfPoint(cube.AxisPoint).X : c.Min.X; CheckMultiple(cube, CubeGeometry.Mm(insertX - w.Min.X), round ? "Привязка оси к левому торцу стены" : "Привязка к левому торцу стены");
@@ -285,22 +285,22 @@ namespace Evdefen.Commands.Openings
             // a positive gap below the masonry gap is an error. With a 100 mm masonry gap, 40 mm
             // fails and 0 mm passes.
             var slabs = Slabs(cube); if (slabs == null) Report(cube, "Проверить", rule, "Не определена пара горизонтальных плит под/над кубиком; проверьте фильтр плит и их геометрию.");
-            else { double gap = CubeGeometry.Mm(slabs.Item4 - cube.Box.Max.Z); if (masonry) Report(cube, gap > _s.NumericTolerance && gap < _s.MasonryGap - _s.NumericTolerance ? "Ошибка" : "Пройдено", rule, "Зазор до нижней грани верхней плиты: " + gap.ToString("0.##") + " мм. Зазор менее " + _s.MasonryGap + " мм следует убрать, доведя отверстие до плиты."); CheckMultiple(cube, CubeGeometry.Mm((round ? cube.AxisPoint.Z : cube.Box.Min.Z) - slabs.Item2), round ? "Привязка оси к верхней грани нижней плиты" : "Привязка к верхней грани нижней плиты"); }
+            else { double gap = CubeGeometry.Mm(slabs.Item4 - cube.Box.Max.Z); if (masonry) Report(cube, gap > _cubeTools.NumericTolerance && gap < _cubeTools.MasonryGap - _cubeTools.NumericTolerance ? "Ошибка" : "Пройдено", rule, "Зазор до нижней грани верхней плиты: " + gap.ToString("0.##") + " мм. Зазор менее " + _cubeTools.MasonryGap + " мм следует убрать, доведя отверстие до плиты."); CheckMultiple(cube, CubeGeometry.Mm((round ? cube.AxisPoint.Z : cube.Box.Min.Z) - slabs.Item2), round ? "Привязка оси к верхней грани нижней плиты" : "Привязка к верхней грани нижней плиты"); }
             // The search radius is the required clearance converted to feet. Only cubes whose
             // boxes touch this wall's box are considered.
             foreach (var other in _cubes.Near(cube.Box, CubeGeometry.Ft(need)).Where(x => x.Key != cube.Key && x.Box.Overlaps(wall.Box)))
             {
-                bool? hasIntersection = CubeGeometry.Intersects(other, wall, _s.UseGeometry); if (hasIntersection != true) continue;
+                bool? hasIntersection = CubeGeometry.Intersects(other, wall, _cubeTools.UseGeometry); if (hasIntersection != true) continue;
                 // The clearance combines the along-wall gap (frame X) and the vertical gap (frame
                 // Y) of the two projections into one distance.
-                var o = CubeGeometry.Project(other, frame, _s.UseGeometry); double dx = CubeRuleMath.Gap(c.Min.X, c.Max.X, o.Min.X, o.Max.X), dz = CubeRuleMath.Gap(c.Min.Y, c.Max.Y, o.Min.Y, o.Max.Y); double distance = CubeGeometry.Mm(Math.Sqrt(dx * dx + dz * dz));
-                if (distance < need - _s.NumericTolerance) Report(cube, "Ошибка", rule, "До кубика " + other.Element.Id + ": " + distance.ToString("0.##") + " мм; требуется не менее " + need + " мм или объединение отверстий.");
+                var o = CubeGeometry.Project(other, frame, _cubeTools.UseGeometry); double dx = CubeRuleMath.Gap(c.Min.X, c.Max.X, o.Min.X, o.Max.X), dz = CubeRuleMath.Gap(c.Min.Y, c.Max.Y, o.Min.Y, o.Max.Y); double distance = CubeGeometry.Mm(Math.Sqrt(dx * dx + dz * dz));
+                if (distance < need - _cubeTools.NumericTolerance) Report(cube, "Ошибка", rule, "До кубика " + other.Element.Id + ": " + distance.ToString("0.##") + " мм; требуется не менее " + need + " мм или объединение отверстий.");
                 // Cubes that overlap along the wall but are separated vertically are stacked,
                 // which is flagged for masonry only.
                 if (masonry && CubeRuleMath.Overlap(c.Min.X, c.Max.X, o.Min.X, o.Max.X, 0) && dz > 0) Report(cube, "Проверить", rule, "Кубики " + cube.Element.Id + " и " + other.Element.Id + " расположены друг над другом. Проверить нависающий простенок и необходимость единого контура.");
             }
             if (monolith) CheckRowElevation(cube, wall, frame, c, rule);
-            if (monolith) Report(cube, "Проверить", rule, "Проверить деформационные швы" + (string.IsNullOrWhiteSpace(_s.StructuralRoleParameter) ? ", пилоны/диафрагмы" : "") + " и расположение под дверным проёмом этажом выше. Эти признаки нельзя надёжно установить только по габаритам.");
+            if (monolith) Report(cube, "Проверить", rule, "Проверить деформационные швы" + (string.IsNullOrWhiteSpace(_cubeTools.StructuralRoleParameter) ? ", пилоны/диафрагмы" : "") + " и расположение под дверным проёмом этажом выше. Эти признаки нельзя надёжно установить только по габаритам.");
         }
         private void CheckRowElevation(CubeModelItem cube, CubeModelItem wall, Transform frame, CubeBounds b, string rule)
         {
@@ -308,12 +308,12 @@ namespace Evdefen.Commands.Openings
             // counts as a separate row.
             double pad = CubeGeometry.Ft(3000);
             double segment = CubeGeometry.Ft(300);
-            double tolerance = CubeGeometry.Ft(_s.NumericTolerance);
+            double tolerance = CubeGeometry.Ft(_cubeTools.NumericTolerance);
             var rowed = new List<string>();
             foreach (var other in _cubes.Near(cube.Box, pad).Where(x => x.Key != cube.Key && x.Box.Overlaps(wall.Box)))
             {
-                bool? intersects = CubeGeometry.Intersects(other, wall, _s.UseGeometry); if (intersects != true) continue;
-                var o = CubeGeometry.Project(other, frame, _s.UseGeometry); if (CubeRuleMath.Gap(b.Min.X, b.Max.X, o.Min.X, o.Max.X) > pad) continue;
+                bool? intersects = CubeGeometry.Intersects(other, wall, _cubeTools.UseGeometry); if (intersects != true) continue;
+                var o = CubeGeometry.Project(other, frame, _cubeTools.UseGeometry); if (CubeRuleMath.Gap(b.Min.X, b.Max.X, o.Min.X, o.Max.X) > pad) continue;
                 // Only near-equal bottoms are listed. A 50 mm difference is listed, while an equal
                 // bottom or one 400 mm away is not.
                 double delta = Math.Abs(o.Min.Y - b.Min.Y); if (delta <= tolerance || delta >= segment) continue;
@@ -331,20 +331,20 @@ namespace Evdefen.Commands.Openings
             // && binds tighter than ||, so columns that are not ignored are taken whatever their
             // wall parameter is. Walls count only when their wall parameter matches a concrete
             // value.
-            foreach (var element in _model.Near(cube.Box, required).Where(x => x.Element is Wall && CubeToolsSettings.Matches(CubeGeometry.ParameterText(x.Element, _s.WallParameter), _s.ConcreteValues) || IsColumn(x) && !IsIgnoredColumn(x)))
+            foreach (var element in _model.Near(cube.Box, required).Where(x => x.Element is Wall && CubeToolsSettings.Matches(CubeGeometry.ParameterText(x.Element, _cubeTools.WallParameter), _cubeTools.ConcreteValues) || IsColumn(x) && !IsIgnoredColumn(x)))
             {
                 // Skips elements whose box ends below the slab bottom or starts above the slab
                 // top, allowing for the tolerance. Only elements crossing the slab band count.
-                if (element.Box.Max.Z < upperBottom.Value - CubeGeometry.Ft(_s.NumericTolerance) || element.Box.Min.Z > lowerTop.Value + CubeGeometry.Ft(_s.NumericTolerance)) continue;
+                if (element.Box.Max.Z < upperBottom.Value - CubeGeometry.Ft(_cubeTools.NumericTolerance) || element.Box.Min.Z > lowerTop.Value + CubeGeometry.Ft(_cubeTools.NumericTolerance)) continue;
                 double dx = CubeRuleMath.Gap(cube.Box.Min.X, cube.Box.Max.X, element.Box.Min.X, element.Box.Max.X), dz = CubeRuleMath.Gap(cube.Box.Min.Y, cube.Box.Max.Y, element.Box.Min.Y, element.Box.Max.Y); double strip = Math.Sqrt(dx * dx + dz * dz);
                 // The box gap acts as a prefilter. Elements whose boxes already keep the strip are
                 // never measured or reported.
-                if (strip >= required - CubeGeometry.Ft(_s.NumericTolerance)) continue;
-                if (_s.UseGeometry) { var distance = CubeGeometry.PlanDistance(cube, element); if (distance == null) { Report(cube, "Проверить", "Перекрытия", "Не получен контур конструкции " + element.Element.Id + " для проверки двух толщин плиты."); continue; } strip = distance.Value; }
+                if (strip >= required - CubeGeometry.Ft(_cubeTools.NumericTolerance)) continue;
+                if (_cubeTools.UseGeometry) { var distance = CubeGeometry.PlanDistance(cube, element); if (distance == null) { Report(cube, "Проверить", "Перекрытия", "Не получен контур конструкции " + element.Element.Id + " для проверки двух толщин плиты."); continue; } strip = distance.Value; }
                 // Without geometry the status is always "Проверить", because the box distance is
                 // only approximate. With geometry, the exact plan distance decides between error
                 // and pass.
-                Report(cube, (!_s.UseGeometry ? "Проверить" : strip < required - CubeGeometry.Ft(_s.NumericTolerance) ? "Ошибка" : "Пройдено"), "Перекрытия", (_s.UseGeometry ? "По проекции геометрии до " : "По BBox до ") + (IsColumn(element) ? "колонны " : "стены ") + element.Element.Id + ": " + CubeGeometry.Mm(strip).ToString("0.##") + " мм; две толщины плиты: " + CubeGeometry.Mm(required).ToString("0.##") + " мм.");
+                Report(cube, (!_cubeTools.UseGeometry ? "Проверить" : strip < required - CubeGeometry.Ft(_cubeTools.NumericTolerance) ? "Ошибка" : "Пройдено"), "Перекрытия", (_cubeTools.UseGeometry ? "По проекции геометрии до " : "По BBox до ") + (IsColumn(element) ? "колонны " : "стены ") + element.Element.Id + ": " + CubeGeometry.Mm(strip).ToString("0.##") + " мм; две толщины плиты: " + CubeGeometry.Mm(required).ToString("0.##") + " мм.");
             }
             Report(cube, "Проверить", "Перекрытия", "Проверить зону между колоннами и конструктивное согласование отверстия; автоматическая проверка не заменяет решение конструктора.");
         }

@@ -8,7 +8,7 @@ namespace Evdefen.Commands.Openings
     internal sealed class CubeSections
     {
         private readonly Document _doc;
-        private readonly CubeToolsSettings _s;
+        private readonly CubeToolsSettings _settings;
         private readonly CubeAudit _audit;
         private readonly CubeSpatialIndex _index, _cubes;
         private readonly IList<CubeModelItem> _selected;
@@ -26,11 +26,11 @@ namespace Evdefen.Commands.Openings
         public string TransactionName { get; } =
             EvdefenProduct.Name + " — разрезы кубиков " + Guid.NewGuid().ToString("N").Substring(0, 8);
         public IEnumerable<CubeSectionGroup> Groups => _groups.Values;
-        public CubeSections(Document doc, CubeToolsSettings s, CubeAudit audit, CubeSpatialIndex index,
+        public CubeSections(Document doc, CubeToolsSettings settings, CubeAudit audit, CubeSpatialIndex index,
             CubeSpatialIndex cubes, IList<CubeModelItem> selected, Action<CubeToolRow> output)
         {
             _doc = doc;
-            _s = s;
+            _settings = settings;
             _audit = audit;
             _index = index;
             _cubes = cubes;
@@ -53,7 +53,7 @@ namespace Evdefen.Commands.Openings
         {
             var types = new FilteredElementCollector(_doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().ToList();
             var sectionType = types.FirstOrDefault(IsViewType)
-                ?? throw new InvalidOperationException(string.IsNullOrWhiteSpace(_s.SectionTypeName) ? "В проекте нет типа разреза." : "Не найден тип разреза «" + _s.SectionTypeName + "».");
+                ?? throw new InvalidOperationException(string.IsNullOrWhiteSpace(_settings.SectionTypeName) ? "В проекте нет типа разреза." : "Не найден тип разреза «" + _settings.SectionTypeName + "».");
             var view3DType = types.FirstOrDefault(x => x.ViewFamily == ViewFamily.ThreeDimensional)
                 ?? throw new InvalidOperationException("В проекте нет типа 3D-вида.");
             _sectionTypeId = sectionType.Id;
@@ -85,7 +85,7 @@ namespace Evdefen.Commands.Openings
             // On these early failures the cube is not marked as assigned, so a later group can
             // still pick it up.
             if (walls.Count == 0) { Note(cube, "Нет стены АР по фильтру и выбранному режиму пересечений. Разрез не создан."); return; }
-            var wall = walls.FirstOrDefault(x => CubeGeometry.WallFrame(x, _s.ReverseDirection) != null);
+            var wall = walls.FirstOrDefault(x => CubeGeometry.WallFrame(x, _settings.ReverseDirection) != null);
             if (wall == null) { Note(cube, "Все найденные стены криволинейные или наклонные; нужен ручной разрез."); return; }
             var levels = _audit.Slabs(cube);
             // The two slabs must be at least 10 units apart. Item2 and Item4 are the bottom and
@@ -113,9 +113,9 @@ namespace Evdefen.Commands.Openings
         }
         private List<CubeModelItem> WallChain(CubeModelItem seed, double bottom, double top)
         {
-            var frame = CubeGeometry.WallFrame(seed, _s.ReverseDirection);
+            var frame = CubeGeometry.WallFrame(seed, _settings.ReverseDirection);
             var candidates = _index.All().Where(x => x.HostEligible && x.Element is Wall
-                && x.Box.Max.Z >= bottom && x.Box.Min.Z <= top && CubeGeometry.WallFrame(x, _s.ReverseDirection) != null).ToList();
+                && x.Box.Max.Z >= bottom && x.Box.Min.Z <= top && CubeGeometry.WallFrame(x, _settings.ReverseDirection) != null).ToList();
             var result = new List<CubeModelItem> { seed };
             bool changed;
             // Walls are added until nothing changes. A wall joins when it is parallel within 1e-4
@@ -128,7 +128,7 @@ namespace Evdefen.Commands.Openings
                 var bounds = CubeBounds.Of(result.SelectMany(x => CubeGeometry.Project(x, frame, true).Corners()));
                 foreach (var candidate in candidates.Where(x => !result.Contains(x)).ToList())
                 {
-                    if (Math.Abs(Math.Abs(CubeGeometry.WallFrame(candidate, _s.ReverseDirection).BasisX.DotProduct(frame.BasisX)) - 1.0) > 0.0001) continue;
+                    if (Math.Abs(Math.Abs(CubeGeometry.WallFrame(candidate, _settings.ReverseDirection).BasisX.DotProduct(frame.BasisX)) - 1.0) > 0.0001) continue;
                     var box = CubeGeometry.Project(candidate, frame, true);
                     if (Math.Min(Math.Abs(box.Min.Z), Math.Abs(box.Max.Z)) > CubeGeometry.Ft(100)) continue;
                     if (CubeRuleMath.Gap(bounds.Min.X, bounds.Max.X, box.Min.X, box.Max.X) > CubeGeometry.Ft(100)) continue;
@@ -146,7 +146,7 @@ namespace Evdefen.Commands.Openings
         public void Analyze(CubeSectionGroup group)
         {
             if (_ray == null) throw new InvalidOperationException("Служебный поиск граней не инициализирован.");
-            var frame = CubeGeometry.WallFrame(group.Wall, _s.ReverseDirection);
+            var frame = CubeGeometry.WallFrame(group.Wall, _settings.ReverseDirection);
             List<Target> targets;
             // Targets are computed once per group and cached. DimensionChain reads the same list
             // later for datums.
@@ -159,7 +159,7 @@ namespace Evdefen.Commands.Openings
                 {
                     var axis = horizontal ? frame.BasisX : frame.BasisY;
                     var hidden = RayTargets(_ray, group, b, axis, frame, horizontal,
-                        CubeGeometry.Ft(Math.Max(1, _s.NumericTolerance)));
+                        CubeGeometry.Ft(Math.Max(1, _settings.NumericTolerance)));
                     foreach (var positive in new[] { false, true })
                     {
                         var source = CubeGeometry.Extreme(cube, axis, positive);
@@ -173,10 +173,10 @@ namespace Evdefen.Commands.Openings
                             // through the ray search instead.
                             var candidates = targets.Where(t => t.OwnerKey != cube.Key && t.Horizontal == horizontal && (!IsLinked(t.Face.Reference) || t.IsDatum)
                                     && PerpendicularGap(t.Box, b, horizontal) <= NeighborCorridor
-                                    && (horizontal ? positive ? t.Box.Min.X >= b.Max.X - CubeGeometry.Ft(_s.NumericTolerance) : t.Box.Max.X <= b.Min.X + CubeGeometry.Ft(_s.NumericTolerance)
-                                       : positive ? t.Box.Min.Y >= b.Max.Y - CubeGeometry.Ft(_s.NumericTolerance) : t.Box.Max.Y <= b.Min.Y + CubeGeometry.Ft(_s.NumericTolerance)))
+                                    && (horizontal ? positive ? t.Box.Min.X >= b.Max.X - CubeGeometry.Ft(_settings.NumericTolerance) : t.Box.Max.X <= b.Min.X + CubeGeometry.Ft(_settings.NumericTolerance)
+                                       : positive ? t.Box.Min.Y >= b.Max.Y - CubeGeometry.Ft(_settings.NumericTolerance) : t.Box.Max.Y <= b.Min.Y + CubeGeometry.Ft(_settings.NumericTolerance)))
                                 .Select(t => { var d = (t.Face.Origin.DotProduct(axis) - start) * (positive ? 1 : -1); var q = PerpendicularGap(t.Box, b, horizontal); return new Candidate { Target = t, Distance = Math.Sqrt(d * d + q * q) }; })
-                                .Where(t => t.Distance > CubeGeometry.Ft(_s.NumericTolerance)).ToList();
+                                .Where(t => t.Distance > CubeGeometry.Ft(_settings.NumericTolerance)).ToList();
                             var opening = positive ? hidden.Item2 : hidden.Item1;
                             // The ray hit is added with its plain distance along the axis, with no
                             // perpendicular term, so it ranks ahead of a model target at the same
@@ -206,9 +206,9 @@ namespace Evdefen.Commands.Openings
             if (sectionType == null) throw new InvalidOperationException("Тип разреза удалён после анализа.");
             List<CubePlan> plans;
             if (!_plans.TryGetValue(group.Key, out plans)) throw new InvalidOperationException("Для группы не подготовлен план размеров.");
-            var frame = CubeGeometry.WallFrame(group.Wall, _s.ReverseDirection);
+            var frame = CubeGeometry.WallFrame(group.Wall, _settings.ReverseDirection);
             var wall = CubeBounds.Of(group.Walls.SelectMany(x => CubeGeometry.Project(x, frame, true).Corners()));
-            var margin = CubeGeometry.Ft(_s.SectionMargin);
+            var margin = CubeGeometry.Ft(_settings.SectionMargin);
             // The view depth covers all walls and cubes plus the margin. The box origin is shifted
             // to minU so that the local Z runs from 0 to the depth.
             var minU = group.Walls.Min(x => CubeGeometry.Project(x, frame, true).Min.Z) - margin;
@@ -241,15 +241,15 @@ namespace Evdefen.Commands.Openings
                 {
                     view = ViewSection.CreateSection(_doc, sectionType.Id, box);
                     view.ViewTemplateId = ElementId.InvalidElementId;
-                    view.Name = UniqueName(_s.SectionPrefix + " — стена " + group.Wall.Element.Id + " — " + CubeGeometry.LevelName(group.Cubes[0]));
-                    view.Scale = _s.Scale; view.DetailLevel = ViewDetailLevel.Fine; view.CropBoxActive = true;
+                    view.Name = UniqueName(_settings.SectionPrefix + " — стена " + group.Wall.Element.Id + " — " + CubeGeometry.LevelName(group.Cubes[0]));
+                    view.Scale = _settings.Scale; view.DetailLevel = ViewDetailLevel.Fine; view.CropBoxActive = true;
                     var farClip = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR);
                     // The far clip offset is set to the computed view depth; the far clipping
                     // mode is set after the view is duplicated in FinalizeView.
                     if (farClip != null && !farClip.IsReadOnly) farClip.Set(maxU - minU);
                 }
                 finished = view.Id; _doc.Regenerate();
-                var offset = CubeGeometry.Ft(_s.DimensionOffset);
+                var offset = CubeGeometry.Ft(_settings.DimensionOffset);
                 var committedDimensions = new List<string>(); int created = 0;
                 foreach (var horizontal in new[] { true, false })
                     foreach (var cluster in Clusters(plans, frame, horizontal))
@@ -396,7 +396,7 @@ namespace Evdefen.Commands.Openings
                 // sorting, a reference within tolerance of the last kept one is dropped, because
                 // two references at the same place would give a zero segment.
                 if (!keys.Add(reference.Key)) continue;
-                if (unique.Count > 0 && Math.Abs(unique.Last().Coordinate - reference.Coordinate) <= CubeGeometry.Ft(Math.Max(1, _s.NumericTolerance))) continue;
+                if (unique.Count > 0 && Math.Abs(unique.Last().Coordinate - reference.Coordinate) <= CubeGeometry.Ft(Math.Max(1, _settings.NumericTolerance))) continue;
                 unique.Add(reference);
             }
             var note = missing.Count == 0 ? "" : "без привязки кубики " + string.Join(", ", missing);
@@ -666,7 +666,7 @@ namespace Evdefen.Commands.Openings
         {
             why = "";
             if (a?.Reference == null || b?.Reference == null) { why = "нет геометрической ссылки"; return false; }
-            if (Math.Abs((b.Origin - a.Origin).DotProduct(axis)) < CubeGeometry.Ft(_s.NumericTolerance))
+            if (Math.Abs((b.Origin - a.Origin).DotProduct(axis)) < CubeGeometry.Ft(_settings.NumericTolerance))
             { why = "нулевое расстояние"; return false; }
             using (var t = new SubTransaction(_doc))
             {
@@ -698,8 +698,8 @@ namespace Evdefen.Commands.Openings
             return result;
         }
         private bool IsViewType(ViewFamilyType x)
-        { return x.ViewFamily == ViewFamily.Section && (string.IsNullOrWhiteSpace(_s.SectionTypeName) || x.Name == _s.SectionTypeName); }
+        { return x.ViewFamily == ViewFamily.Section && (string.IsNullOrWhiteSpace(_settings.SectionTypeName) || x.Name == _settings.SectionTypeName); }
         private bool IsDimensionType(DimensionType x)
-        { return x.Name == _s.DimensionTypeName && x.StyleType == DimensionStyleType.Linear; }
+        { return x.Name == _settings.DimensionTypeName && x.StyleType == DimensionStyleType.Linear; }
     }
 }

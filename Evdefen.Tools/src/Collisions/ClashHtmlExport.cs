@@ -7,7 +7,6 @@ using System.Net;
 using System.Text;
 using System.Windows.Media.Imaging;
 using Evdefen.UI;
-using mediaColor = System.Windows.Media.Color;
 
 namespace Evdefen.Commands.Collisions
 {
@@ -243,13 +242,12 @@ namespace Evdefen.Commands.Collisions
         // Для печати подставляется светлая тема.
         static string CssFor(EvdefenPaletteTheme t)
         {
-            string H(mediaColor color) { return EvdefenPalette.Hex(color); }
             // The print colours come from the light theme with the same Id, or from the first
             // theme when there is none.
             var light = EvdefenPalette.Themes.FirstOrDefault(x => !x.IsDark && x.Id == t.Id) ?? EvdefenPalette.Themes[0];
             string Vars(EvdefenPaletteTheme x)
             {
-                return "--text:" + H(x.Text) + ";--muted:" + H(x.Muted) + ";--border:" + H(x.Edge) + ";--soft:" + H(x.Panel) + ";--primary:" + H(x.Primary) + ";--bg:" + H(x.Window) + ";--card:" + H(x.Surface) + ";--accent:" + H(x.AccentSelected) + ";--divider:" + H(x.Divider) + ";";
+                return "--text:" + EvdefenPalette.Hex(x.Text) + ";--muted:" + EvdefenPalette.Hex(x.Muted) + ";--border:" + EvdefenPalette.Hex(x.Edge) + ";--soft:" + EvdefenPalette.Hex(x.Panel) + ";--primary:" + EvdefenPalette.Hex(x.Primary) + ";--bg:" + EvdefenPalette.Hex(x.Window) + ";--card:" + EvdefenPalette.Hex(x.Surface) + ";--accent:" + EvdefenPalette.Hex(x.AccentSelected) + ";--divider:" + EvdefenPalette.Hex(x.Divider) + ";";
             }
             var css = Css;
             // «Квадратные углы» распространяются и на отчёт.

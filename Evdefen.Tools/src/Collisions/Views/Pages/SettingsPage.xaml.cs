@@ -115,14 +115,13 @@ namespace Evdefen.Commands.Collisions.Views.Pages
                 {
                     errorContext = false;
                 }
-                bool isError = errorContext;
                 Paragraph paragraph = new Paragraph(new Run(line))
                 {
                     Margin = new Thickness(0),
-                    Foreground = isError
+                    Foreground = errorContext
                         ? ClashPalette.ActiveForeground
                         : ClashPalette.Text,
-                    Background = isError
+                    Background = errorContext
                         ? ClashPalette.ActiveBackground
                         : System.Windows.Media.Brushes.Transparent
                 };

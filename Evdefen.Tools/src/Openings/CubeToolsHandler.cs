@@ -107,12 +107,7 @@ namespace Evdefen.Commands.Openings
             if (_closeCompleted != null)
             {
                 Action completed = _closeCompleted;
-                if (_sectionsMode && _sections != null && _doc.IsValidObject)
-                {
-                    try { _ownWrite = true; _sections.DeleteRayView(); }
-                    catch (Exception ex) { EvdefenLogger.Error("Cube tools: service 3D view cleanup failed", ex); }
-                    finally { _ownWrite = false; }
-                }
+                DeleteServiceView();
                 try { Dispose(); }
                 catch (Exception ex) { EvdefenLogger.Error("Cube tools: close failed", ex); }
                 finally { _closeCompleted = null; completed(); }
@@ -368,12 +363,7 @@ namespace Evdefen.Commands.Openings
         {
             // The service 3D view is removed on every stop, including cancel and error. A failure
             // here is only logged, so the stop message still reaches the user.
-            if (_sectionsMode && _sections != null && _doc.IsValidObject)
-            {
-                try { _ownWrite = true; _sections.DeleteRayView(); }
-                catch (Exception ex) { EvdefenLogger.Error("Cube tools: service 3D view cleanup failed", ex); }
-                finally { _ownWrite = false; }
-            }
+            DeleteServiceView();
             _elapsed.Stop();
             if (_phaseTime.IsRunning)
             {
@@ -384,6 +374,16 @@ namespace Evdefen.Commands.Openings
             // Clear drops the indexes and lists but keeps the settings and callbacks, so the
             // handler can start again.
             Clear();
+        }
+
+        private void DeleteServiceView()
+        {
+            if (_sectionsMode && _sections != null && _doc.IsValidObject)
+            {
+                try { _ownWrite = true; _sections.DeleteRayView(); }
+                catch (Exception ex) { EvdefenLogger.Error("Cube tools: service 3D view cleanup failed", ex); }
+                finally { _ownWrite = false; }
+            }
         }
 
         private void Clear()
